@@ -1,0 +1,13 @@
+namespace Kiosk.Database
+{
+    public enum MessageTypes
+    {
+        /// <summary>
+        /// Numbering has gaps, so values are not contiguous; do not iterate by range.
+        /// </summary>
+        EQUIPMENTALERT = 1,
+        EMAIL = 2,
+        RECEIPTEMAIL = 6,
+        RECEIPTSMS = 7
+    }
+}

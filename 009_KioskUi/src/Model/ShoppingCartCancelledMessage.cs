@@ -1,0 +1,9 @@
+namespace Kiosk.Ui.Model
+{
+    /// <summary>
+    /// Carries no data; the type alone identifies this notification.
+    /// </summary>
+    public class ShoppingCartCancelledMessage
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace SessionService
+{
+    /// <summary>
+    /// Subject and body of an alert sent to alert subscribers.
+    /// </summary>
+    public class ActivityAlert
+    {
+        public string Subject { get; set; }
+        public string Body { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace SessionService
+{
+    /// <summary>
+    /// Outcome categories for a card registration.
+    /// </summary>
+    public enum RegistrationResult
+    {
+        TIMEOUT,
+        SUCCESS,
+        ERROR
+    }
+}
