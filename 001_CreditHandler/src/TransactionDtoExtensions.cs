@@ -384,12 +384,12 @@ namespace CreditHandler
             {
                 switch (configuration.TieredPricingType)
                 {
-                    case tieredPricingTypes.CASH:
+                    case tieredPricingTypes.tiered:
                         if (transaction.CardSwipes != null)
                         {
                             if (transaction.CardSwipes.Where(x => x.CardType == CardType.CASH).Any())
                             {
-                                if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.PERCENTAGE)
+                                if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.percentage)
                                 {
                                     transaction.Sale.SaleItems.ForEach(x =>
                                     {
@@ -400,7 +400,7 @@ namespace CreditHandler
                                     });
                                 }
 
-                                if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.SET)
+                                if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.Fixed)
                                 {
                                     transaction.Sale.SaleItems.ForEach(x =>
                                     {
@@ -411,12 +411,12 @@ namespace CreditHandler
                         }
                         break;
 
-                    case tieredPricingTypes.CREDIT:
+                    case tieredPricingTypes.cashDiscount:
                         // Any transaction with no cash swipe counts as a credit transaction,
                         // including one with no swipes at all.
                         if (transaction.CardSwipes == null || !transaction.CardSwipes.Where(x => x.CardType == CardType.CASH).Any())
                         {
-                            if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.PERCENTAGE)
+                            if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.percentage)
                             {
                                 transaction.Sale.SaleItems.ForEach(x =>
                                 {
@@ -424,7 +424,7 @@ namespace CreditHandler
                                 });
                             }
 
-                            if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.SET)
+                            if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.Fixed)
                             {
                                 transaction.Sale.SaleItems.ForEach(x =>
                                 {

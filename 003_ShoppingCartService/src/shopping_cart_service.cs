@@ -340,7 +340,7 @@ namespace ShoppingCartService
                 // A fee of zero or less disables both tiered modes.
                 if (configuration.TieredPricingFee > 0 && configuration.TieredPricingType == tieredPricingTypes.tiered)
                 {
-                    if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.fixedValue)
+                    if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.Fixed)
                     {
                         // Calculate the Tiered Fee
                         total.TieredFee = shoppingCart.Sum(x => configuration.TieredPricingFee * x.Quantity);
@@ -383,7 +383,7 @@ namespace ShoppingCartService
 
                 if (configuration.TieredPricingFee > 0 && configuration.TieredPricingType == tieredPricingTypes.cashDiscount)
                 {
-                    if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.fixedValue)
+                    if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.Fixed)
                     {
 
                         // The fixed value is charged per unit, not per line or per cart.

@@ -196,7 +196,7 @@ namespace Kiosk.Configuration
 
         /// <summary>
         /// Database values win over in-memory ones. Names that exist only in memory are inserted
-        /// with their in-memory value. The typed properties are then rebuilt from the merged
+        /// with their in-memory value, and names that exist only in the database are added. The typed properties are then rebuilt from the merged
         /// Settings.
         /// </summary>
         public static KioskConfiguration LoadFromDB(this KioskConfiguration config)
@@ -225,6 +225,9 @@ namespace Kiosk.Configuration
                             setting.Value = settingFromDB.Value;
                         }
                     }
+
+                    // Rows that exist only in the database are taken too.
+                    config.Settings.AddRange(settingsFromDB.Where(x => !config.Settings.Any(y => y.Name == x.Name)));
 
                     context.SaveChanges();
                 }
@@ -294,6 +297,7 @@ namespace Kiosk.Configuration
             config.CastlesTerminal = config.GetSetting("Devices.CastlesTerminal").ToEnum(castlesTerminalTypes.None);
             config.DoorSwitch = config.GetSetting("Devices.DoorSwitch").ToEnum(doorSwitchTypes.None);
             config.DP4500ComparisonThreshold = config.GetSetting("Devices.DP4500ComparisonThreshold").DefaultString("100000");
+            config.DP4500TimeoutMilleseconds = config.GetSetting("Devices.DP4500TimeoutMilliseconds").ToInt(7000);
             config.FingerprintScanner = config.GetSetting("Devices.FingerprintScanner").ToEnum(fingerprintScannerTypes.None);
             config.MagneticStripeReader = config.GetSetting("Devices.MagneticStripeReader").ToEnum(magneticStripeReaderTypes.None);
             config.NayaxTerminal = config.GetSetting("Devices.NayaxTerminal").ToEnum(nayaxTerminalTypes.None);
@@ -419,6 +423,7 @@ namespace Kiosk.Configuration
             config.UpsertSetting("Devices.CastlesTerminal", config.CastlesTerminal.ToString());
             config.UpsertSetting("Devices.DoorSwitch", config.DoorSwitch.ToString());
             config.UpsertSetting("Devices.DP4500ComparisonThreshold", config.DP4500ComparisonThreshold);
+            config.UpsertSetting("Devices.DP4500TimeoutMilliseconds", config.DP4500TimeoutMilleseconds.ToString());
             config.UpsertSetting("Devices.FingerprintScanner", config.FingerprintScanner.ToString());
             config.UpsertSetting("Devices.MagneticStripeReader", config.MagneticStripeReader.ToString());
             config.UpsertSetting("Devices.NayaxTerminal", config.NayaxTerminal.ToString());

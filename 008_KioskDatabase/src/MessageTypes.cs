@@ -7,6 +7,9 @@ namespace Kiosk.Database
         /// </summary>
         EQUIPMENTALERT = 1,
         EMAIL = 2,
+        Successful_Sales = 3,
+        Failed_Sales = 4,
+        Events = 5,
         RECEIPTEMAIL = 6,
         RECEIPTSMS = 7
     }
