@@ -27,6 +27,12 @@ namespace ShoppingCartService
         event EventHandler<string> ShoppingCartMaxQuantityExceeded;
 
         /// <summary>
+        /// Event to fire when removing one unit would remove the item's line, and the caller asked
+        /// for a confirmation first
+        /// </summary>
+        event EventHandler<ShoppingCartItem> ConfirmRemoval;
+
+        /// <summary>
         /// The current cart, holds all of our items
         /// </summary>
         ObservableCollection<ShoppingCartItem> ShoppingCart { get; set; }
@@ -66,6 +72,12 @@ namespace ShoppingCartService
         /// </summary>
         /// <param name="product">The product to remove</param>
         void RemoveItem(Product product);
+
+        /// <summary>
+        /// Removes a single quantity item from our shopping cart; with confirm, the last unit is
+        /// not removed but ConfirmRemoval is raised
+        /// </summary>
+        void RemoveItem(Product product, bool confirm);
 
         /// <summary>
         /// Removes all quantity of a particular item from our shopping cart

@@ -1,3 +1,4 @@
+using ConfigurationService;
 using Kiosk.Configuration;
 using Kiosk.Database;
 using NLog;
@@ -32,6 +33,8 @@ namespace ShoppingCartService
         public event EventHandler<string> ShoppingCartMaxAmountExceeded;
 
         public event EventHandler<string> ShoppingCartMaxQuantityExceeded;
+
+        public event EventHandler<ShoppingCartItem> ConfirmRemoval;
 
         #endregion Events
 
@@ -184,6 +187,17 @@ namespace ShoppingCartService
             logger.Error("Shopping Cart Service - Attempted to remove NULL product from cart");
         }
 
+        public void RemoveItem(Product product, bool confirm)
+        {
+            ShoppingCartItem cartItem = product == null ? null : ShoppingCart.Where(i => i.Product.Id == product.Id).FirstOrDefault();
+            if (confirm && cartItem != null && cartItem.Quantity <= 1)
+            {
+                ConfirmRemoval?.Invoke(this, cartItem);
+                return;
+            }
+            RemoveItem(product);
+        }
+
         /// <summary>
         /// Completly removes an product from the cart regardless of quantity.
         /// </summary>
@@ -297,6 +311,11 @@ namespace ShoppingCartService
                 TaxRate4 = x.Product.TaxRate4,
                 TaxId4 = x.Product.TaxID4,
             }).ToList();
+        }
+
+        public static ShoppingCartTotal GetShoppingCartTotal(this List<ShoppingCartItem> shoppingCart, iConfigurationService configuration)
+        {
+            return shoppingCart.GetShoppingCartTotal((KioskConfiguration)configuration);
         }
 
         /// <summary>

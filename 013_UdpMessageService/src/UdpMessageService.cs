@@ -39,6 +39,9 @@ namespace UdpMessageService
         public void Start()
         {
             MessageClient = new UdpClient();
+            // The subnet address is a broadcast address, which a socket may send to only when
+            // broadcasting is enabled.
+            MessageClient.EnableBroadcast = true;
             // Binds to the configured port on all local interfaces; a second Start without Stop
             // creates another client on the same port.
             MessageClient.Client.Bind(new IPEndPoint(IPAddress.Any, UdpPort));
