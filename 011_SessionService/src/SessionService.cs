@@ -1,3 +1,4 @@
+using Kiosk.Configuration;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -13,12 +14,16 @@ namespace SessionService
         private static readonly string SERVICE_NAME = "Session Service";
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private int sessionTimeout;
+        private int idleTimeout;
+        private int idleCounter;
 
         private Timer timer;
+        private Timer idleTimer;
         private List<iSessionActivity> activities;
 
         public event EventHandler SessionTimeout;
         public event EventHandler SessionTimeoutWarning;
+        public event EventHandler SessionIdleTimeout;
         public event EventHandler<string> SessionActivityDetected;
         public event EventHandler<ActivityAlert> SessionActivityAlert;
 
@@ -39,6 +44,18 @@ namespace SessionService
             activities = new List<iSessionActivity>();
             // Ticks every second, and each tick takes one second off CurrentSessionCounter.
             this.timer = new Timer(1000);
+            this.idleTimer = new Timer(1000);
+        }
+
+        /// <summary>
+        /// The session countdown from SessionTimeout, and the idle countdown (the screen saver)
+        /// from ScreenSaverTimeout, both in seconds.
+        /// </summary>
+        public SessionService(KioskConfiguration configuration) : this()
+        {
+            SetSessionTimeout(configuration.SessionTimeout);
+            this.idleTimeout = configuration.ScreenSaverTimeout;
+            this.idleCounter = this.idleTimeout;
         }
 
         public void SetSessionTimeout(int sessionTimeout)
@@ -76,8 +93,13 @@ namespace SessionService
         {
             logger.Info(string.Format("SessionService GetActivity - Retreiving Activity of Type {0}", type));
             // Matches by interface type only, so T must be an interface the activity implements
-            // directly. With no match this returns null and the next line throws.
+            // directly. With no match this returns null.
             var sessionActivity = activities.Where(x => x.GetType().GetInterfaces().Contains(type)).FirstOrDefault();
+            if (sessionActivity == null)
+            {
+                logger.Error(string.Format("SessionService GetActivity - No activity of Type {0} is registered", type));
+                return null;
+            }
             if(!sessionActivity.IsFocused)
             {
                 if(switchFocus)
@@ -96,6 +118,7 @@ namespace SessionService
             logger.Info(string.Format("SessionService: Activity Detected from {0}, Resetting Timer (Message:{1})", sender.GetType(), message));
             Trace.WriteLine(string.Format("SessionService ActivityDetected?.({0}, '{1}')", sender.GetType(), message));
             SessionActivityDetected?.Invoke(this, message);
+            this.idleCounter = this.idleTimeout;
             // The countdown restarts only while the timer is running. Input while idle does not
             // start it.
             ResetSessionTimer();
@@ -126,6 +149,25 @@ namespace SessionService
                 SessionTimeout?.Invoke(this, EventArgs.Empty);
                 ResetActivities();
                 logger.Warn(SERVICE_NAME + " - SessionTimeoutElapsed - Session Timeout has occurred, firing session timeout event");
+            }
+        }
+
+        /// <summary>
+        /// Counts down while the session is idle; at zero SessionIdleTimeout fires and the count
+        /// starts again. Any activity, or leaving idle, restarts it.
+        /// </summary>
+        public void IdleTimerElapsed(object sender, EventArgs e)
+        {
+            if (!IsIdle)
+            {
+                this.idleCounter = this.idleTimeout;
+                return;
+            }
+
+            if (--this.idleCounter < 1)
+            {
+                this.idleCounter = this.idleTimeout;
+                SessionIdleTimeout?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -161,6 +203,8 @@ namespace SessionService
             // Once unsubscribed, ticks are ignored until Start subscribes again, and the timer
             // itself starts only when focus switches.
             timer.Elapsed -= SessionTimerElapsed;
+            idleTimer.Elapsed -= IdleTimerElapsed;
+            idleTimer.Stop();
             StopSessionTimer();
             StopActivities();
         }
@@ -169,6 +213,9 @@ namespace SessionService
         {
             logger.Info("SessionService Start - Subscribe to timer and focus IdleActivity");
             timer.Elapsed += SessionTimerElapsed;
+            idleTimer.Elapsed += IdleTimerElapsed;
+            if (this.idleTimeout > 0)
+                idleTimer.Start();
             this.IdleActivity?.Focus();
         }
 

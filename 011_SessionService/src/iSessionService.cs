@@ -10,6 +10,7 @@ namespace SessionService
     {
         event EventHandler SessionTimeout;
         event EventHandler SessionTimeoutWarning;
+        event EventHandler SessionIdleTimeout;
         event EventHandler<string> SessionActivityDetected;
         event EventHandler<ActivityAlert> SessionActivityAlert;
 
