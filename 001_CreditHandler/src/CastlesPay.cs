@@ -415,7 +415,7 @@ namespace CreditHandler
                             Sale = new Sale()
                             {
                                 TransactionDate = DateTime.Now,
-                                PaymentTypeId = PaymentType.VISA,
+                                PaymentTypeId = PaymentType.CREDIT_CARD,
                                 GrandTotal = transaction.ReloadAmount,
                                 SaleItems = new List<SaleItem>()
                                 {

@@ -312,7 +312,7 @@ namespace CreditHandler
                                 Sale = new Sale()
                                 {
                                     TransactionDate = DateTime.Now,
-                                    PaymentTypeId = Kiosk.Database.PaymentType.CreditCard,
+                                    PaymentTypeId = Kiosk.Database.PaymentType.CREDIT_CARD,
                                     GrandTotal = transaction.ReloadAmount,
                                     SaleItems = new List<SaleItem>() { new SaleItem() { Price = transaction.ReloadAmount, Quantity = 1, ProductName = "Heartland - Stored Value Reload", ProductCode = "StoredValueReload" } }
                                 },

@@ -209,7 +209,7 @@ namespace CreditHandler
                 case TransactionType.AUTH_PURCHASE:
                     if (transaction.GetGrandTotal() > 0)
                     {
-                        transaction.Sale.PaymentTypeId = PaymentType.Card;
+                        transaction.Sale.PaymentTypeId = PaymentType.CREDIT_CARD;
                         Purchase(transaction);
                     }
                     else

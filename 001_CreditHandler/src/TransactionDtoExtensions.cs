@@ -290,10 +290,10 @@ namespace CreditHandler
                             TransactionId = transaction.TransactionId,
                             TransactionDate = transaction.TransactionDate,
                             ReloadAmount = transaction.ReloadAmount,
-                            PaymentTypeId = transaction.TransactionMethod == TransactionMethod.CASH ? PaymentType.CASH : PaymentType.CREDITCARD,
+                            PaymentTypeId = transaction.TransactionMethod == TransactionMethod.CASH ? PaymentType.CASH : PaymentType.CREDIT_CARD,
                         };
 
-                        if (reloadRecord.PaymentTypeId == PaymentType.CREDITCARD)
+                        if (reloadRecord.PaymentTypeId == PaymentType.CREDIT_CARD)
                         {
                             // ReloadTransactionId refers to the database Id of the paying
                             // transaction, not to its provider TransactionId.

@@ -62,7 +62,7 @@ namespace AlertService
         {
             // Unlike the event handlers, which pass null, this passes an empty string as the
             // second argument. Body may be null when the caller omits it.
-            MessageExtension.CreateNew(MessageTypes.Alert, string.Empty, subject, body);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, string.Empty, subject, body);
         }
 
         #region Public Service Methods
@@ -130,7 +130,7 @@ namespace AlertService
         {
             // Handlers run on the thread that raised the event. If recording the message throws,
             // the exception reaches the raising service instead of being caught here.
-            MessageExtension.CreateNew(MessageTypes.Alert, null, e.Subject, e.Body);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, e.Subject, e.Body);
         }
 
         // Pending Offline Transactions event handler
@@ -138,7 +138,7 @@ namespace AlertService
         {
             // The string argument of the event becomes the alert body unchanged, including when it
             // is null or empty.
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "PendingOfflineTransactions", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "PendingOfflineTransactions", e);
         }
 
         #endregion
@@ -152,25 +152,25 @@ namespace AlertService
             // The subject text is fixed per event kind. Credit handler client failures are
             // recorded under this subject, so anything that groups alerts by subject groups them
             // with it.
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "DeviceAlert", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "DeviceAlert", e);
         }
 
         // Transaction Failure event handler
         private void CreditHandlerService_TransactionFailure(object sender, string e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "TransactionFailure", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "TransactionFailure", e);
         }
 
         // Transaction Reversed event handler
         private void CreditHandlerService_TransactionReversed(object sender, string e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "TransactionReversed", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "TransactionReversed", e);
         }
 
         // Authorization Failure event handler
         private void CreditHandlerService_AuthorizationFailure(object sender, string e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "AuthorizationFailure", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "AuthorizationFailure", e);
         }
 
         #endregion
@@ -181,13 +181,13 @@ namespace AlertService
         // Temperature Threshold Exceeded event handler
         private void TempMonService_TemperatureThresholdExceeded(object sender, string e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "TemperatureThreshold", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "TemperatureThreshold", e);
         }
 
         // Temperature Lockout event handler
         private void TempMonService_TemperatureLockoutTriggered(object sender, string e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "TemperatureLockout", e);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "TemperatureLockout", e);
         }
 
         #endregion
@@ -198,7 +198,7 @@ namespace AlertService
         // Session Activity Alert event handler
         private void SessionService_SessionActivityAlert(object sender, ActivityAlert e)
         {
-            MessageExtension.CreateNew(MessageTypes.Alert, null, e.Subject, e.Body);
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, e.Subject, e.Body);
         }
 
         // Session Timeout event handler
@@ -206,7 +206,7 @@ namespace AlertService
         {
             // The timeout event carries no details, so the body is always an empty string and
             // never null.
-            MessageExtension.CreateNew(MessageTypes.Alert, null, "SessionTimeout", "");
+            MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "SessionTimeout", "");
         }
 
         #endregion

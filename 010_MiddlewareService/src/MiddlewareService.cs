@@ -903,7 +903,7 @@ namespace MiddlewareService
                 {
                     var messageTypes = new List<MessageTypes>()
                     {
-                        MessageTypes.Alerts,
+                        MessageTypes.EQUIPMENTALERT,
                         MessageTypes.Successful_Sales,
                         MessageTypes.Failed_Sales
                     };

@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService;
 using DeviceService.Devices;
 using CreditHandler;
@@ -313,7 +313,7 @@ namespace Kiosk.Ui.Activities
                 TransactionDate = DateTime.Now,
                 TransactionId = Transaction.TransactionId,
                 SaleItems = shoppingCartService.GetShoppingCart().ToSaleItems(),
-                PaymentTypeId = PaymentTypes.Cash
+                PaymentTypeId = PaymentType.CASH
             };
 
             Transaction.ApplyTieredPricing(configurationService);

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using DeviceService;
 using FingerprintService;
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService.Devices;
 using NLog;
 using SessionService;
@@ -482,7 +482,7 @@ namespace Kiosk.Ui.Activities
             {
                 TransactionDate = DateTime.Now,
                 SaleItems = shoppingCartService.GetShoppingCart().ToSaleItems(),
-                PaymentTypeId = String.IsNullOrEmpty(Transaction.GetStoredValueCardNumber()) ? PaymentTypes.CreditCard : PaymentTypes.StoredValue 
+                PaymentTypeId = String.IsNullOrEmpty(Transaction.GetStoredValueCardNumber()) ? PaymentType.CREDIT_CARD : PaymentType.STORED_VALUE 
             };
 
             Transaction.ApplyTieredPricing(configurationService);

@@ -1,6 +1,6 @@
 using System;
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using FingerprintService;
 using DeviceService;
 using DeviceService.Devices;

@@ -1,5 +1,5 @@
 using System;
-using DatabaseService;
+using Kiosk.Database;
 using CreditHandler;
 using CreditHandler.Helpers;
 using DeviceService;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService;
 using DeviceService.Devices;
 using NLog;

@@ -1,5 +1,5 @@
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService;
 using DeviceService.Devices;
 using FingerprintService;

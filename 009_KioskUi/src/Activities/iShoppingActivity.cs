@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService.Devices;
 using SessionService;
 using System;

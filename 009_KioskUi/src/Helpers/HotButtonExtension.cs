@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Media;

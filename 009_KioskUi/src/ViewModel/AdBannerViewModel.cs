@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using MiddlewareService;
@@ -177,7 +177,7 @@ namespace Kiosk.Ui.ViewModel
                     // leaves that side open. Including DataFile loads the image bytes before the
                     // context is disposed, so CreateBannerAd can read them afterwards without lazy
                     // loading.
-                    advertisements = _context.Advertisements.Include("DataFile").Where(p => p.AdvertisementType == EadvertisementType.Marquee
+                    advertisements = _context.Advertisements.Include("DataFile").Where(p => p.AdvertisementType == AdvertisementTypes.MarqueeImage
                                                                        && (p.StartDate == null || p.StartDate < DateTime.Now)
                                                                        && (p.EndDate == null || p.EndDate > DateTime.Now)).ToList();
                 }

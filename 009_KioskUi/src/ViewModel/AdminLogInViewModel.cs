@@ -9,7 +9,7 @@ using GalaSoft.MvvmLight.Messaging;
 using NLog;
 using ConfigurationService;
 using LanguageService;
-using DatabaseService;
+using Kiosk.Database;
 using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 
@@ -223,7 +223,7 @@ namespace Kiosk.Ui.ViewModel
                 {
                     // A failed attempt is only recorded as a warning; the entry is kept and the
                     // dialog stays open.
-                    DatabaseService.MessageExtension.CreateNew(MessageTypes.warning, null, "OperatorMenuLoginFailure");
+                    Kiosk.Database.MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "OperatorMenuLoginFailure");
                 }
                 return;
             }
@@ -241,7 +241,7 @@ namespace Kiosk.Ui.ViewModel
             }
             else
             {
-                DatabaseService.MessageExtension.CreateNew(MessageTypes.warning, null, "AdminMenuLoginFailure");
+                Kiosk.Database.MessageExtension.CreateNew(MessageTypes.EQUIPMENTALERT, null, "AdminMenuLoginFailure");
             }
         }
 

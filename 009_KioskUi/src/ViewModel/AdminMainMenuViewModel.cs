@@ -1,7 +1,7 @@
 using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService;
 using DeviceService.Devices;
 using LanguageService;

@@ -1,5 +1,5 @@
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;

@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;

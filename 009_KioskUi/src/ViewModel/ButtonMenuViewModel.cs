@@ -1,5 +1,5 @@
 using CreditHandler;
-using DatabaseService;
+using Kiosk.Database;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -253,7 +253,7 @@ namespace Kiosk.Ui.ViewModel
             {
                 using (EfDbContext db = new EfDbContext())
                 {
-                    Advertisement ad = db.Advertisements.Include("DataFile").Where(p => p.AdvertisementType == AdvertisementTypes.ButtonMenu && ((p.StartDate == null || p.StartDate < DateTime.Now) && (p.EndDate == null || p.EndDate > DateTime.Now))).FirstOrDefault();
+                    Advertisement ad = db.Advertisements.Include("DataFile").Where(p => p.AdvertisementType == AdvertisementTypes.MenuBarImage && ((p.StartDate == null || p.StartDate < DateTime.Now) && (p.EndDate == null || p.EndDate > DateTime.Now))).FirstOrDefault();
 
                     if (ad != null)
                     {

@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using DeviceService.Devices;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Kiosk.Ui.Activities;
@@ -33,8 +33,8 @@ namespace Kiosk.Ui.ViewModel
         /// and that change is made on an entity loaded from a context that is disposed once the
         /// draw finishes.
         /// </summary>
-        DatabaseService.Product _product0;
-        public DatabaseService.Product Product0
+        Kiosk.Database.Product _product0;
+        public Kiosk.Database.Product Product0
         {
             get { return _product0; }
             set
@@ -81,8 +81,8 @@ namespace Kiosk.Ui.ViewModel
             }
         }
 
-        DatabaseService.Product _product1;
-        public DatabaseService.Product Product1
+        Kiosk.Database.Product _product1;
+        public Kiosk.Database.Product Product1
         {
             get { return _product1; }
             set
@@ -125,8 +125,8 @@ namespace Kiosk.Ui.ViewModel
             }
         }
 
-        DatabaseService.Product _product2;
-        public DatabaseService.Product Product2
+        Kiosk.Database.Product _product2;
+        public Kiosk.Database.Product Product2
         {
             get { return _product2; }
             set
@@ -168,8 +168,8 @@ namespace Kiosk.Ui.ViewModel
                 RaisePropertyChanged("Product2ColPos");
             }
         }
-        DatabaseService.Product _product3;
-        public DatabaseService.Product Product3
+        Kiosk.Database.Product _product3;
+        public Kiosk.Database.Product Product3
         {
             get { return _product3; }
             set
@@ -212,8 +212,8 @@ namespace Kiosk.Ui.ViewModel
             }
         }
 
-        DatabaseService.Product _product4;
-        public DatabaseService.Product Product4
+        Kiosk.Database.Product _product4;
+        public Kiosk.Database.Product Product4
         {
             get { return _product4; }
             set
@@ -256,8 +256,8 @@ namespace Kiosk.Ui.ViewModel
             }
         }
 
-        DatabaseService.Product _product5;
-        public DatabaseService.Product Product5
+        Kiosk.Database.Product _product5;
+        public Kiosk.Database.Product Product5
         {
             get { return _product5; }
             set
@@ -347,7 +347,7 @@ namespace Kiosk.Ui.ViewModel
             this.sessionService = sessionService;
             this.middlewareService = middlewareService;
 
-            SelectProductCommand = new RelayCommand<DatabaseService.Product>(SelectProduct);
+            SelectProductCommand = new RelayCommand<Kiosk.Database.Product>(SelectProduct);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
         }
@@ -387,7 +387,7 @@ namespace Kiosk.Ui.ViewModel
         /// </summary>
         private void DrawHotButtons()
         {
-            using(var context = new DatabaseService.EfDbContext())
+            using(var context = new Kiosk.Database.EfDbContext())
             {
                 // Every slot is hidden first, so a slot that is empty after this draw does not
                 // keep showing the button from the previous draw.
@@ -398,7 +398,7 @@ namespace Kiosk.Ui.ViewModel
                 Product4Visibility = Visibility.Collapsed;
                 Product5Visibility = Visibility.Collapsed;
 
-                var jsonHotButtons = new List<DatabaseService.HotButton>();
+                var jsonHotButtons = new List<Kiosk.Database.HotButton>();
                 // Treats a null HotButton and an empty one the same. Only products with some JSON
                 // take part, and the JSON is not checked for validity here.
                 var hbList = context.Products.Where(x => (x.HotButton ?? string.Empty) != string.Empty).ToList();

@@ -1,4 +1,4 @@
-using DatabaseService;
+using Kiosk.Database;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Ioc;
@@ -382,7 +382,7 @@ namespace Kiosk.Ui.ViewModel
             {
                 advertisements = context.Advertisements
                     .Include("DataFile")
-                    .Where(p => p.AdvertisementType == AdvertisementType.Promotion && p.HomeScreen == true &&
+                    .Where(p => p.AdvertisementType == AdvertisementTypes.CarouselImage && p.HomeScreen == true &&
                     (p.StartDate == null || p.StartDate < DateTime.Now) &&
                     (p.EndDate == null || p.EndDate > DateTime.Now))
                     .ToList();

@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ConfigurationService;
-using DatabaseService;
+using Kiosk.Database;
 using System.Windows;
 
 namespace Kiosk.Ui.ViewModel
@@ -113,7 +113,7 @@ namespace Kiosk.Ui.ViewModel
 
             // Records the cancellation with the sale and snapshot id; these must be set before the
             // view loads because ViewUnloaded clears them.
-            MessageExtension.CreateNew(MessageTypes.Warn, string.Empty, "ShoppingCartCancelled", null, CancelledSale, SnapshotGuid);
+            MessageExtension.CreateNew(MessageTypes.Events, string.Empty, "ShoppingCartCancelled", null, CancelledSale, SnapshotGuid);
         }
 
         private void ViewUnloaded()
