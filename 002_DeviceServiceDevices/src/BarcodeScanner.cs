@@ -32,6 +32,7 @@ namespace DeviceService.Devices
                     case barcodeScannerTypes.Jadak:
                         barcodeScanner = new JadakJE223();
                         break;
+                    case barcodeScannerTypes.None:
                     case barcodeScannerTypes.mock:
                         barcodeScanner = new MockBarcodeScanner();
                         break;

@@ -21,6 +21,7 @@ namespace DeviceService.Devices
             {
                 switch (kioskConfiguration.BillValidatorReader)
                 {
+                    case billValidatorTypes.None:
                     case billValidatorTypes.mock:
                         billValidator = new MockBillValidator();
                         break;

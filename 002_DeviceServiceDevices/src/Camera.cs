@@ -82,6 +82,13 @@ namespace DeviceService.Devices
             IEnumMoniker devEnum = null;
             IMoniker[] moniker = new IMoniker[100];
 
+            // DirectShow is COM, which exists only on Windows; elsewhere (Mono aborts on it) no
+            // camera is listed.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return webCameraFriendlyNames;
+            }
+
             try
             {
                 ICreateDevEnum sysDevEnum = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum));

@@ -18,6 +18,7 @@ namespace DeviceService.Devices
             {
                 switch (kioskConfiguration.CastlesTerminal)
                 {
+                    case castlesTerminalTypes.None:
                     case castlesTerminalTypes.mock:
                         castlesTerminal = new MockCastlesTerminal();
                         break;

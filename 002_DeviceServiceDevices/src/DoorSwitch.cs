@@ -27,6 +27,7 @@ namespace DeviceService.Devices
 
                         break;
 
+                    case Kiosk.Configuration.doorSwitchTypes.None:
                     case Kiosk.Configuration.doorSwitchTypes.MockDoorSwitch:
                         doorSwitch = new MockDoorSwitch();
 

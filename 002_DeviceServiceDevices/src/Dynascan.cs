@@ -11,9 +11,11 @@ namespace DeviceService.Devices
     /// MagTek USB magstripe reader. Status depends on the serial number that is set when the device
     /// connects and cleared when it disconnects.
     /// </summary>
-    public class Dynascan : DeviceAbstract, iMagneticStripeReader
+    public class Dynascan : DeviceAbstract, iCardReader
     {
         public event EventHandler<CardData> MagstripeScanned;
+        public event EventHandler<CardData> CardRead { add { MagstripeScanned += value; } remove { MagstripeScanned -= value; } }
+        public event EventHandler<CardReadErrorTypes> CardReadError;
 
         private MTSCRA reader;
         private string serialNumber = string.Empty;

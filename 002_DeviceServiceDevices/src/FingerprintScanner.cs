@@ -27,6 +27,7 @@ namespace DeviceService.Devices
 
                         break;
 
+                    case fingerprintScannerTypes.None:
                     case fingerprintScannerTypes.MockScanner:
                         fingerprintScanner = new MockFingerprintScanner();
 

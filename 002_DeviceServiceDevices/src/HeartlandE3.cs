@@ -12,7 +12,7 @@ namespace DeviceService.Devices
     /// Serial magstripe reader located through a plug-and-play lookup. The constructor throws when
     /// no device or port is found.
     /// </summary>
-    public class HeartlandE3 : DeviceAbstract, iMagneticStripeReader
+    public class HeartlandE3 : DeviceAbstract, iCardReader
     {
         const string deviceName = "Heartland E3 MSR (HPS-E3-M1)";
 
@@ -32,6 +32,8 @@ namespace DeviceService.Devices
         const StopBits DefaultStopBits = StopBits.One;
 
         public event EventHandler<CardData> MagstripeScanned;
+        public event EventHandler<CardData> CardRead { add { MagstripeScanned += value; } remove { MagstripeScanned -= value; } }
+        public event EventHandler<CardReadErrorTypes> CardReadError;
 
         public HeartlandE3()
         {

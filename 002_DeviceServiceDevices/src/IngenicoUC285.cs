@@ -11,9 +11,11 @@ namespace DeviceService.Devices
     /// Ingenico pinpad on a USB virtual COM port. It reads magstripe and, when enabled, contactless
     /// cards through the RBA SDK, and re-arms the card read after every result.
     /// </summary>
-    public class IngenicoUC285 : DeviceAbstract, iMagneticStripeReader, iNfcReader
+    public class IngenicoUC285 : DeviceAbstract, iCardReader, iNfcReader
     {
         public event EventHandler<CardData> MagstripeScanned;
+        public event EventHandler<CardData> CardRead { add { MagstripeScanned += value; } remove { MagstripeScanned -= value; } }
+        public event EventHandler<CardReadErrorTypes> CardReadError;
 
         private string serialPort;
         private const string deviceName = "Ingenico iUC285";
@@ -34,6 +36,12 @@ namespace DeviceService.Devices
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         SETTINGS_COMMUNICATION CommSet;
+
+        /// <summary>
+        /// Set by the device tests screen. This driver always reads the magstripe, so it changes
+        /// nothing here.
+        /// </summary>
+        public bool MsrFallbackEnabled { get; set; }
 
         public IngenicoUC285()
         {

@@ -10,7 +10,7 @@ namespace DeviceService.Devices
 
         /// <summary>
         /// Never returns null. An unrecognized setting or a throwing constructor yields
-        /// MockMagneticStripeReader with an alert logged; None selects the mock without an alert.
+        /// MockCardReader with an alert logged; None selects the mock without an alert.
         /// </summary>
         public static iMagneticStripeReader Factory(KioskConfiguration kioskConfiguration, iDeviceService deviceService)
         {
@@ -34,11 +34,11 @@ namespace DeviceService.Devices
                         break;
 
                     case magneticStripeReaderTypes.None:
-                        device = new MockMagneticStripeReader();
+                        device = new MockCardReader();
                         break;
 
                     default:
-                        device = new MockMagneticStripeReader();
+                        device = new MockCardReader();
                         logger.Error(deviceService.CreateDeviceServiceAlert("DeviceAlert", $"{serviceName} ConfigFailure - Configuration unrecognized {kioskConfiguration.MagneticStripeReader}"));
                         break;
                 }
@@ -47,7 +47,7 @@ namespace DeviceService.Devices
             {
                 // Reached when a device constructor throws, as HeartlandE3 does when no reader or
                 // port is found.
-                device = new MockMagneticStripeReader();
+                device = new MockCardReader();
                 logger.Error(ex, deviceService.CreateDeviceServiceAlert("DeviceAlert", "MagneticStripeReader Failure - Failed to initialize"));
             }
 

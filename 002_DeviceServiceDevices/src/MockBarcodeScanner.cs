@@ -13,5 +13,10 @@ namespace DeviceService.Devices
         {
             BarcodeScanned?.Invoke(this, barcode);
         }
+
+        public void ScanBarcode(string barcode)
+        {
+            BarcodeScanned?.Invoke(this, barcode);
+        }
     }
 }

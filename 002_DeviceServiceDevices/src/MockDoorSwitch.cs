@@ -11,5 +11,18 @@ namespace DeviceService.Devices
 
         public MockDoorSwitch()
         { }
+
+        /// <summary>
+        /// Test hooks that raise the door events; IsDoorOpen stays false.
+        /// </summary>
+        public void OnDoorOpened()
+        {
+            DoorOpened?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void OnDoorClosed()
+        {
+            DoorClosed?.Invoke(this, EventArgs.Empty);
+        }
     }
 }

@@ -2,9 +2,11 @@ using System;
 
 namespace DeviceService.Devices
 {
-    public class MockMagneticStripeReader : DeviceAbstract, iMagneticStripeReader
+    public class MockMagneticStripeReader : DeviceAbstract, iCardReader
     {
         public event EventHandler<CardData> MagstripeScanned;
+        public event EventHandler<CardData> CardRead { add { MagstripeScanned += value; } remove { MagstripeScanned -= value; } }
+        public event EventHandler<CardReadErrorTypes> CardReadError;
         /// <summary>
         /// Raises one fixed card on demand. KeySerialNumber is the current Unix time in seconds, so
         /// it changes between calls a second or more apart.
@@ -21,6 +23,14 @@ namespace DeviceService.Devices
                 Track3Masked = string.Empty,
                 KeySerialNumber = new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString()
             });
+        }
+
+        /// <summary>
+        /// Test hook that raises a card read error, by default an invalid card.
+        /// </summary>
+        public void OnCardReadError(CardReadErrorTypes error = CardReadErrorTypes.INVALID_CARD_DETECTED)
+        {
+            CardReadError?.Invoke(this, error);
         }
 
         public string GetManufacturer()

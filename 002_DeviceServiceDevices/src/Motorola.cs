@@ -209,6 +209,14 @@ namespace DeviceService.Devices
         }
 
         /// <summary>
+        /// A barcode typed in by hand is raised as it is, without the one-second window.
+        /// </summary>
+        public void ScanBarcode(string barcode)
+        {
+            BarcodeScanned?.Invoke(this, barcode);
+        }
+
+        /// <summary>
         /// True if at least one port is open. False when the list is empty.
         /// </summary>
         public bool Status()

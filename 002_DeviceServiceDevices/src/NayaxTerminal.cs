@@ -10,7 +10,7 @@ namespace DeviceService.Devices
 
         /// <summary>
         /// Never returns null. Every fallback to MockNayaxTerminal, other than an explicit Mock
-        /// setting, logs a DeviceAlert.
+        /// or None setting, logs a DeviceAlert.
         /// </summary>
         public static iNayaxTerminal Factory(KioskConfiguration kioskConfiguration, iDeviceService deviceService)
         {
@@ -20,6 +20,7 @@ namespace DeviceService.Devices
             {
                 switch (kioskConfiguration.NayaxTerminal)
                 {
+                    case nayaxTerminalTypes.None:
                     case nayaxTerminalTypes.Mock:
                         {
                             device = new MockNayaxTerminal();

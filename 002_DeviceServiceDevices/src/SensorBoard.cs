@@ -9,7 +9,7 @@ namespace DeviceService.Devices
 
         /// <summary>
         /// Never returns null. An unrecognized setting or a throwing VE1015234 constructor yields
-        /// MockSensorBoard with an alert logged; an explicit Mock setting logs none.
+        /// MockSensorBoard with an alert logged; an explicit Mock or None setting logs none.
         /// </summary>
         public static iSensorBoard Factory(KioskConfiguration kioskConfiguration, iDeviceService deviceService)
         {
@@ -19,6 +19,7 @@ namespace DeviceService.Devices
             {
                 switch (kioskConfiguration.SensorBoard)
                 {
+                    case sensorBoardTypes.None:
                     case sensorBoardTypes.Mock:
                         sensorboard = new MockSensorBoard();
                         break;

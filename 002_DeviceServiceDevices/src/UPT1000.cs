@@ -37,8 +37,8 @@ namespace DeviceService.Devices
 
         public UPT1000(string comPort)
         {
-            // Names are upper-cased before lookup, so "com3" matches COM3.
-            if (SerialPort.GetPortNames().Contains(comPort.ToUpper()))
+            // Names are compared ignoring case, so "com3" matches COM3.
+            if (SerialPort.GetPortNames().Contains(comPort, StringComparer.OrdinalIgnoreCase))
             {
                 this.comPort = comPort;
                 logger.Info($"{deviceName} configured on existing COM port {comPort} - attempting to open");
@@ -75,9 +75,8 @@ namespace DeviceService.Devices
 
         public override void Stop()
         {
-            // The runner is stopped before the port closes. This call throws if Start never
-            // reached the runner's creation.
-            serialCommandRunner.Stop();
+            // The runner is stopped before the port closes, when Start has created one.
+            serialCommandRunner?.Stop();
             
             if (sp.IsOpen)
             {
