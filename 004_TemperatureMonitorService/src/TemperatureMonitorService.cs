@@ -115,6 +115,10 @@ namespace TemperatureMonitorService
             // seconds or until Stop.
             while (!cts.IsCancellationRequested)
             {
+                // A failed pass (sensor board or database) is logged and the loop goes on with
+                // the next pass.
+                try
+                {
                 //get temps from bag
                 var temps = GetTemperatures();
 
@@ -163,6 +167,11 @@ namespace TemperatureMonitorService
                 if (TempLogInterval > 0 && (DateTime.Now.Hour * 60 + DateTime.Now.Minute) % TempLogInterval == 0)
                 {
                     temperatureLogger.Info(TempLogOutput(temps));
+                }
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, $"{SERVICE_NAME} - RunMonitor - An unhandled exception has occurred");
                 }
                 // Waits on the token's handle rather than sleeping, so Stop wakes the loop at
                 // once.

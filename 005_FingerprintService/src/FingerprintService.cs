@@ -7,6 +7,7 @@ using Kiosk.Database;
 using NLog;
 using Constants = DPUruNet.Constants; // Explicitly here as we use Constants over other libs
 using DeviceService.Devices;
+using Kiosk.Configuration;
 
 namespace FingerprintService
 {
@@ -36,6 +37,17 @@ namespace FingerprintService
         {
             localFingerprints = new List<Fingerprint>();
             localFmds = new List<Fmd>();
+        }
+
+        /// <summary>
+        /// The match threshold is read as DP4500 reads it: text that does not parse becomes
+        /// 100000, and values of zero or less become 10000.
+        /// </summary>
+        public FingerprintService(KioskConfiguration kioskConfiguration) : this()
+        {
+            if (!int.TryParse(kioskConfiguration.DP4500ComparisonThreshold, out int comparisonThreshold))
+                comparisonThreshold = 100000;
+            ComparisonThreshold = comparisonThreshold > 0 ? comparisonThreshold : 10000;
         }
 
         public Fingerprint IdentifyFingerprint(object fmd)
