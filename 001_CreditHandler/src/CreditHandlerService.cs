@@ -4,6 +4,7 @@ using Kiosk.Database;
 using NLog;
 using DeviceService;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
@@ -27,7 +28,7 @@ namespace CreditHandler
         private iDeviceService deviceService;
 
         private List<TransactionDto> transactions;
-        private Stack<TransactionDto> inboundTransactions;
+        private ConcurrentQueue<TransactionDto> inboundTransactions;
 
         public event EventHandler<string> ClientFailure;
         public event EventHandler<string> TransactionFailure;
@@ -55,7 +56,7 @@ namespace CreditHandler
             RetryIntervalSeconds = (int)kioskConfiguration.CreditHandlerRetryIntervalSeconds;
 
             transactions = new List<TransactionDto>();
-            inboundTransactions = new Stack<TransactionDto>();
+            inboundTransactions = new ConcurrentQueue<TransactionDto>();
         }
 
         public void Start()
@@ -233,7 +234,8 @@ namespace CreditHandler
         }
 
         /// <summary>
-        /// Looks up the local balance for a credential, or returns null when OfflineSales is off.
+        /// Looks up the local balance for a credential, or returns null when OfflineSales is off or
+        /// the credential is empty.
         /// If no row exists and OfflineSalesDefaultBalance is 0 or more, a row with that default
         /// amount and an empty AccountId is created and saved at once. A negative default means
         /// unknown cards get null.
@@ -244,7 +246,7 @@ namespace CreditHandler
 
             try
             {
-                if (OfflineSales)
+                if (OfflineSales && !string.IsNullOrEmpty(credential))
                 {
                     using (SHA256 hasAlg = SHA256.Create())
                     {
@@ -335,8 +337,8 @@ namespace CreditHandler
         /// <summary>
         /// At start-up, transactions left SUBMITTED or PROCESSING are failed if they are older than
         /// MaxLifetime days. The rest are reloaded as offline and resubmitted. Card reloads are
-        /// picked up only when OfflineCCSales is on, cash reloads always, and purchases only when
-        /// OfflineSales is on.
+        /// picked up only when OfflineCCSales is on, cash reloads and reversals always, and
+        /// purchases only when OfflineSales is on.
         /// </summary>
         private void InitTransactions()
         {
@@ -378,6 +380,10 @@ namespace CreditHandler
                     logger.Info(string.Format("CreditHandlerService InitTransactions - There are {0} OfflineReloads (CASH) retrieved from DB for processing", tranOfflineReloadCashList.Count));
                     unprocessedDbTransactions.AddRange(tranOfflineReloadCashList);
                 }
+
+                var tranReversalList = db.Transactions.Where(t => t.TransactionType == TransactionType.REVERSAL.ToString() &&
+                                                                  retryStatusStrings.Contains(t.Status)).ToList();
+                unprocessedDbTransactions.AddRange(tranReversalList);
 
                 if (OfflineSales)
                 {
@@ -429,8 +435,8 @@ namespace CreditHandler
                         }
                     }
 
-                    // Resubmitting sets each transaction back to SUBMITTED and pushes it onto the
-                    // inbound stack before the worker tasks start.
+                    // Resubmitting sets each transaction back to SUBMITTED and queues it before the
+                    // worker tasks start.
                     unprocessedTransactions.ForEach(x => SubmitTransaction(x));
                 }
             }
@@ -488,7 +494,10 @@ namespace CreditHandler
             {
                 try
                 {
-                    openTransactions = transactions.Where(x => x != null && x.Status == CreditHandlerTransactionStatus.OPENAUTH).ToList();
+                    lock (transactions)
+                    {
+                        openTransactions = transactions.Where(x => x != null && x.Status == CreditHandlerTransactionStatus.OPENAUTH).ToList();
+                    }
 
                     if (openTransactions.Any())
                     {
@@ -516,18 +525,22 @@ namespace CreditHandler
         /// <summary>
         /// Main loop, about every 250 ms. It moves at most one inbound transaction into the working
         /// list, removes finished ones after updating balances and raising failure events, then
-        /// gives eligible pending ones to the client. The Stack makes inbound work LIFO: the most
-        /// recent submission is taken first.
+        /// gives eligible pending ones to the client. Inbound work is taken in submission order.
+        /// Only this loop changes the working list, under its lock, so other threads can take a
+        /// snapshot of it under the same lock.
         /// </summary>
         public void TransactionProcessor()
         {
-            var completedStatuses = new List<CreditHandlerTransactionStatus>() { CreditHandlerTransactionStatus.FAILURE, CreditHandlerTransactionStatus.SUCCESS };
+            var completedStatuses = new List<CreditHandlerTransactionStatus>() { CreditHandlerTransactionStatus.FAILURE, CreditHandlerTransactionStatus.SUCCESS, CreditHandlerTransactionStatus.TIMEDOUT };
 
             while (!cts.IsCancellationRequested)
             {
-                if (inboundTransactions.Count() > 0)
+                if (inboundTransactions.TryDequeue(out TransactionDto inbound))
                 {
-                    transactions.Add(inboundTransactions.Pop());
+                    lock (transactions)
+                    {
+                        transactions.Add(inbound);
+                    }
                 }
 
                 if (transactions.Any())
@@ -559,7 +572,10 @@ namespace CreditHandler
                         // Balances are updated and failure events are raised before removal,
                         // because once a transaction leaves the list it is no longer visible to
                         // this service.
-                        doneTransactions.ForEach(x => transactions.Remove(x));
+                        lock (transactions)
+                        {
+                            doneTransactions.ForEach(x => transactions.Remove(x));
+                        }
                     }
 
                     var pendingTransactions = GetPendingTransactions();
@@ -596,7 +612,7 @@ namespace CreditHandler
                 transaction.Status = CreditHandlerTransactionStatus.SUBMITTED;
                 transaction.SaveToDb();
 
-                inboundTransactions.Push(transaction);
+                inboundTransactions.Enqueue(transaction);
             }
         }
 
@@ -626,9 +642,10 @@ namespace CreditHandler
         }
 
 
-        public void GetCardDataType(CardData cardData)
+        public bool GetCardDataType(CardData cardData)
         {
             Client.GetCardDataType(cardData);
+            return cardData.CardType != CardType.Unknown;
         }
 
         public int GetPendingTransactionsCount()
@@ -640,7 +657,10 @@ namespace CreditHandler
                 return deviceService.GetDevice<iCastlesTerminal>().PendingTransactions;
             }
 
-            return GetPendingTransactions().Count;
+            lock (transactions)
+            {
+                return GetPendingTransactions().Count;
+            }
         }
 
         private List<TransactionDto> GetPendingTransactions()
@@ -697,7 +717,7 @@ namespace CreditHandler
                         if (transaction.LastAttempt.AddSeconds(RetryIntervalSeconds) < DateTime.Now)
                         {
                             // Process this transaction offline because the configuration has been set as such
-                            if (transaction.TransactionType == TransactionType.RELOAD)
+                            if (transaction.TransactionType == TransactionType.RELOAD || transaction.TransactionType == TransactionType.REVERSAL)
                             {
                                 pendingTransactions.Add(transaction);
                             }
@@ -750,9 +770,9 @@ namespace CreditHandler
 
         /// <summary>
         /// Decides whether a transaction may go offline, and resets and recomputes
-        /// InsufficientFunds as it goes. Without a Card swipe, purchases are allowed when
+        /// InsufficientFunds as it goes. Without a Credit swipe, purchases are allowed when
         /// OfflineSales is on, even with insufficient funds, which are only flagged, and cash
-        /// reloads are always allowed. With a Card swipe, both the client and the OfflineCCSales
+        /// reloads are always allowed. With a Credit swipe, both the client and the OfflineCCSales
         /// setting must allow offline card processing.
         /// </summary>
         public bool CanRunOffline(TransactionDto transaction)
@@ -762,7 +782,7 @@ namespace CreditHandler
             transaction.InsufficientFunds = false;
 
             // Only support offline if it's not a card transaction
-            if (!transaction.CardSwipes.Where(x => x.CardType == CardType.Card).Any())
+            if (!transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).Any())
             {
                 if (transaction.TransactionType == TransactionType.AUTH_PURCHASE && OfflineSales)
                 {

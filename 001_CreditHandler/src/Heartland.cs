@@ -297,16 +297,16 @@ namespace CreditHandler
                     // Card Reload Dependency CreditSale.
                     if (transaction.ReloadTransaction == null)
                     {
-                        // Only chip-and-pin swipes can fund a reload; without one no dependency is
+                        // Only Credit swipes can fund a reload; without one no dependency is
                         // created and ReloadTransaction stays null.
-                        if (transaction.CardSwipes.Where(x => x.CardType == CardType.ChipAndPin).Any())
+                        if (transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).Any())
                         {
                             //Populate the CardData Belongs to Enums if the payment gateway is already knonwn.
                             transaction.CardSwipes.ForEach((x) => { GetCardDataType(x); });
                             //If we have a new card we might need to make this a dependency transaction to pay for the Stored Value Card.
                             transaction.ReloadTransaction = new TransactionDto()
                             {
-                                CardSwipes = transaction.CardSwipes.Where(x => x.CardType == CardType.ChipAndPin).ToList(),
+                                CardSwipes = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).ToList(),
                                 Status = CreditHandlerTransactionStatus.SUBMITTED,
                                 TransactionMethod = TransactionMethod.CARD,
                                 Sale = new Sale()
@@ -687,8 +687,8 @@ namespace CreditHandler
 
                 transaction.CardSwipes.ForEach((x) => { GetCardDataType(x); });
                 // Swipes are classified first so that stored-value cards are never sent to the
-                // card gateway; only the first chip-and-pin swipe is used.
-                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.ChipAndPin).FirstOrDefault();
+                // card gateway; only the first Credit swipe is used.
+                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).FirstOrDefault();
 
                 if (cardData != null)
                 {
@@ -776,7 +776,7 @@ namespace CreditHandler
                 logger.Info($@"Credit Auth: Transaction: {transaction.Id} Attempt: {transaction.NumberOfAttempts}");
 
                 transaction.CardSwipes.ForEach((x) => { GetCardDataType(x); });
-                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.ChipAndPin).FirstOrDefault();
+                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).FirstOrDefault();
 
                 if (cardData != null)
                 {
@@ -1040,7 +1040,7 @@ namespace CreditHandler
             {
                 logger.Info($@"Credit Sale: Transaction: {transaction.TransactionId} Attempt: {transaction.NumberOfAttempts}");
 
-                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.ChipAndPin).FirstOrDefault();
+                var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).FirstOrDefault();
 
                 if (cardData != null)
                 {
@@ -1168,12 +1168,12 @@ namespace CreditHandler
                     {
                         // Classification here decides routing: StoredValue goes to the
                         // stored-value service, and anything else with track data is treated as a
-                        // chip card.
+                        // credit card.
                         cardData.CardType = CardType.StoredValue;
                     }
                     else
                     {
-                        cardData.CardType = CardType.ChipAndPin;
+                        cardData.CardType = CardType.Credit;
                     }
                 }
                 else

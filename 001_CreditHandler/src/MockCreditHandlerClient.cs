@@ -1,4 +1,5 @@
 using DeviceService.Devices;
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -27,18 +28,42 @@ namespace CreditHandler
         }
 
         /// <summary>
-        /// Saves the PROCESSING state first so the stored row reflects an in-flight payment, then
-        /// sets the final status without saving it; the caller must persist the result.
+        /// Records a new attempt first (PROCESSING, saved), so the stored row reflects an in-flight
+        /// payment and the retry policy counts it, then settles with the chosen status and saves
+        /// it. On SUCCESS it saves what a provider would have: a purchase's Sale, a reload's Reload
+        /// row (each under a new TransactionId), and account info for a stored-value inquiry that
+        /// has none.
         /// </summary>
         public void ProcessTransaction(TransactionDto transaction)
         {
-            transaction.Status = CreditHandlerTransactionStatus.PROCESSING;
-            transaction.SaveToDb();
+            transaction.NewAttempt();
 
             // Blocks the calling thread for half a second to imitate provider latency.
             Task.Delay(500).Wait();
 
+            if (outputStatus == CreditHandlerTransactionStatus.SUCCESS)
+            {
+                switch (transaction.TransactionType)
+                {
+                    case TransactionType.AUTH_PURCHASE:
+                        transaction.TransactionId = Guid.NewGuid().ToString();
+                        transaction.SaveSalesToDB();
+                        break;
+                    case TransactionType.RELOAD:
+                        transaction.TransactionId = Guid.NewGuid().ToString();
+                        transaction.SaveReloadToDB();
+                        break;
+                    case TransactionType.BALANCE_INQUIRY:
+                        if (transaction.StoredValueInfo == null)
+                        {
+                            transaction.StoredValueInfo = new AccountInfo { AccountId = "Demo", Balance = 0m, Attributes = new Dictionary<string, string>() };
+                        }
+                        break;
+                }
+            }
+
             transaction.Status = outputStatus;
+            transaction.SaveToDb();
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace CreditHandler
 
         public void GetCardDataType(CardData cardData)
         {
-            cardData.CardType = DeviceService.Devices.CardType.Purchase;
+            cardData.CardType = DeviceService.Devices.CardType.Credit;
         }
 
         public void ProcessTransaction(TransactionDto transaction)

@@ -1,3 +1,4 @@
+using ConfigurationService;
 using DeviceService.Devices;
 using Kiosk.Configuration;
 using Kiosk.Database;
@@ -370,6 +371,14 @@ namespace CreditHandler
         }
 
         /// <summary>
+        /// The UI hands over its configuration service, which is the kiosk configuration.
+        /// </summary>
+        public static void ApplyTieredPricing(this TransactionDto transaction, iConfigurationService configurationService)
+        {
+            transaction.ApplyTieredPricing((KioskConfiguration)configurationService);
+        }
+
+        /// <summary>
         /// Totals are computed before and after the adjustment so the Sale fields are current
         /// either way. Each call adds to Fee or Discount again, so calling it twice on the same
         /// sale applies the adjustment twice.
@@ -482,9 +491,13 @@ namespace CreditHandler
                             transaction.CardSwipes.Clear();
                         }
 
-                        // Adds null when the source has no STORED_VALUE swipe, and throws when the
+                        // Adds nothing when the source has no StoredValue swipe, and throws when the
                         // source CardSwipes list is null.
-                        transaction.CardSwipes.Add(copyFrom.CardSwipes.Where(x => x.CardType == CardType.STORED_VALUE).FirstOrDefault());
+                        var storedValueSwipe = copyFrom.CardSwipes.Where(x => x.CardType == CardType.StoredValue).FirstOrDefault();
+                        if (storedValueSwipe != null)
+                        {
+                            transaction.CardSwipes.Add(storedValueSwipe);
+                        }
                         break;
 
                     case TransactionMethod.TOKEN:
@@ -512,13 +525,13 @@ namespace CreditHandler
             }
             else
             {
-                if (transaction.CardSwipes != null && transaction.CardSwipes.Where(x => x.CardType == CardType.STORED_VALUE).Any())
+                if (transaction.CardSwipes != null && transaction.CardSwipes.Where(x => x.CardType == CardType.StoredValue).Any())
                 {
-                    string track2 = transaction.CardSwipes.Where(x => x.CardType == CardType.STORED_VALUE).FirstOrDefault().Track2Masked;
-                    int length = track2.Length > 16 ? 16 : track2.Length;
-                    // Takes up to 16 characters after the first semicolon; Substring throws if
-                    // fewer than that many follow it.
-                    storedValueCardNumber = track2.Substring(track2.IndexOf(";") + 1, length);
+                    string track2 = transaction.CardSwipes.Where(x => x.CardType == CardType.StoredValue).FirstOrDefault().Track2Masked;
+                    int start = track2.IndexOf(";") + 1;
+                    // Takes up to 16 characters after the first semicolon (from the start when
+                    // there is none).
+                    storedValueCardNumber = track2.Substring(start, Math.Min(16, track2.Length - start));
                 }
                 else if (!string.IsNullOrEmpty(transaction.Token))
                 {

@@ -254,7 +254,7 @@ namespace CreditHandler
         }
 
         /// <summary>
-        /// Balance inquiry. For a card it uses the first MORE_CARD swipe with the card-swipe
+        /// Balance inquiry. For a card it uses the first StoredValue (MORE card) swipe with the card-swipe
         /// terminal; for a token it uses the ECOMMERCE terminal. On success it fills
         /// StoredValueInfo with the card id, balance, attributes and consumerId. The transaction is
         /// saved on every path except an exception, which is only logged.
@@ -269,7 +269,7 @@ namespace CreditHandler
                 {
                     case TransactionMethod.CARD:
                         {
-                            var cardData = transaction.CardSwipes.Where(cd => cd.CardType == CardType.MORE_CARD).FirstOrDefault();
+                            var cardData = transaction.CardSwipes.Where(cd => cd.CardType == CardType.StoredValue).FirstOrDefault();
                             if (cardData != null)
                             {
                                 var client = GetClient(USATTerminalType.CARDSWIPE_PROXIMITY);
@@ -670,9 +670,9 @@ namespace CreditHandler
                                 }
                             };
 
-                            // The paying card must be a credit swipe (MO_CREDIT). A stored-value
+                            // The paying card must be a credit swipe (Credit). A stored-value
                             // card swiped alone reaches the "unable to determine" branch.
-                            var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.MO_CREDIT).FirstOrDefault();
+                            var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).FirstOrDefault();
 
                             if (cardData != null)
                             {
@@ -753,13 +753,13 @@ namespace CreditHandler
                             // fallback then refills it.
                             var consumerIdString = string.Empty;
 
-                            // Cash reload can run without a prior inquiry. A MORE_CARD swipe lets
+                            // Cash reload can run without a prior inquiry. A StoredValue swipe lets
                             // it fetch the account and consumer ids on the spot.
                             if (string.IsNullOrEmpty(transaction.StoredValueInfo.AccountId) || !transaction.StoredValueInfo.Attributes.TryGetValue("consumerId", out consumerIdString))
                             {
                                 logger.Warn($"USAT Reload Cash - missing required AccountId/ConsumerId - attempting to retreive via call to USAT");
 
-                                var cardData = transaction.CardSwipes.Where(cd => cd.CardType == CardType.MORE_CARD).FirstOrDefault();
+                                var cardData = transaction.CardSwipes.Where(cd => cd.CardType == CardType.StoredValue).FirstOrDefault();
                                 if (cardData != null)
                                 {
                                     // The lookup result is used without checking its return code.
@@ -963,9 +963,9 @@ namespace CreditHandler
         }
 
         /// <summary>
-        /// Tokenizes a MORE_CARD swipe on the ECOMMERCE terminal. The token is stored on the
+        /// Tokenizes a StoredValue (MORE card) swipe on the ECOMMERCE terminal. The token is stored on the
         /// transaction as XML of cardId and token hex, which is the form ToUSATCardToken reads
-        /// back. With no StoredValueInfo or no MORE_CARD swipe, nothing is saved and the status
+        /// back. With no StoredValueInfo or no StoredValue swipe, nothing is saved and the status
         /// stays PROCESSING.
         /// </summary>
         private void RegisterToken(TransactionDto transaction)
@@ -977,7 +977,7 @@ namespace CreditHandler
                 string deviceSerial = credential.SerialNumber;
                 if (transaction.StoredValueInfo != null)
                 {
-                    var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.MORE_CARD).FirstOrDefault();
+                    var cardData = transaction.CardSwipes.Where(x => x.CardType == CardType.StoredValue).FirstOrDefault();
                     if (cardData != null)
                     {
                         var tranId = transaction.GetUSATTransactionID();
@@ -1078,8 +1078,8 @@ namespace CreditHandler
         }
 
         /// <summary>
-        /// Sorts a swipe into MORE_CARD or MO_CREDIT using the six characters after the first one
-        /// of the masked track. For example, ";639621…" gives "639621", a MORE_CARD. The match is
+        /// Sorts a swipe into StoredValue (MORE card) or Credit using the six characters after the first one
+        /// of the masked track. For example, ";639621…" gives "639621", a MORE card. The match is
         /// exact string equality, so "6396**" only matches those literal characters.
         /// </summary>
         public void GetCardDataType(CardData cardData)
@@ -1092,11 +1092,11 @@ namespace CreditHandler
                 {
                     if (moreCardBins.Contains(new string(cardData.Track2Masked.Substring(1).Take(6).ToArray())))
                     {
-                        cardData.CardType = CardType.MORE_CARD;
+                        cardData.CardType = CardType.StoredValue;
                     }
                     else
                     {
-                        cardData.CardType = CardType.MO_CREDIT;
+                        cardData.CardType = CardType.Credit;
                     }
                 }
                 else

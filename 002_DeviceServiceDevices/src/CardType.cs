@@ -1,17 +1,15 @@
 namespace DeviceService.Devices
 {
+    /// <summary>
+    /// What the payment client makes of a swipe: Unknown until it has looked, a stored-value card,
+    /// a credit card, or CASH (the Demo client's label for every swipe).
+    /// </summary>
     public enum CardType
     {
-        Purchase,
+        Unknown,
         StoredValue,
         Credit,
-        PrepaidVisaMastercard,
-        StoredValueCreditCard,
-        Card,
-        ChipAndPin,
-        CASH,
-        MORE_CARD,
-        MO_CREDIT
+        CASH
     }
 
     /// <summary>

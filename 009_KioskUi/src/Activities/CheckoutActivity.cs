@@ -193,7 +193,7 @@ namespace Kiosk.Ui.Activities
             IsCompleted = true;
             // Each activity begins with an empty payment transaction, so the scan handlers can
             // fill it in before Checkout.
-            Transaction = new TransactionDto() { TransactionType = TransactionType.PAYMENT };
+            Transaction = new TransactionDto() { TransactionType = TransactionType.AUTH_PURCHASE };
             listenerRegister = new AutoResetEvent(false);
             listenerTimeout = false;
         }
@@ -284,7 +284,7 @@ namespace Kiosk.Ui.Activities
             canCheckout = true;
             IsCompleted = true;
 
-            Transaction = new TransactionDto() { TransactionType = TransactionType.PAYMENT };
+            Transaction = new TransactionDto() { TransactionType = TransactionType.AUTH_PURCHASE };
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace Kiosk.Ui.Activities
                         logger.Warn("CheckoutActivity - MagneticStripeReader detected card swipe, cart is eligible for checkout");
                         creditHandler.GetCardDataType(cardData);
                         Transaction.CardSwipes.Add(cardData);
-                        Transaction.TransactionMethod = TransactionMethod.CREDIT_SWIPE;
+                        Transaction.TransactionMethod = TransactionMethod.CARD;
                         Checkout();
                     }
 
@@ -397,7 +397,7 @@ namespace Kiosk.Ui.Activities
                     if (fmd != null)
                     {
                         logger.Info("CheckoutActivity - FingerprintScanned - Successful scan & lookup - proceeding to checkout");
-                        Transaction.TransactionMethod = TransactionMethod.FINGERPRINT;
+                        Transaction.TransactionMethod = TransactionMethod.TOKEN;
                         Transaction.TokenIdentity = fmd.Id.ToString();
                         Transaction.Token = fmd.TokenData;
 
@@ -521,7 +521,7 @@ namespace Kiosk.Ui.Activities
             // refers to it by TransactionId2.
             TransactionDto voidTransaction = new TransactionDto()
             {
-                TransactionType = TransactionType.VOID,
+                TransactionType = TransactionType.REVERSAL,
                 TransactionMethod = Transaction.TransactionMethod,
                 TransactionId = Transaction.TransactionId2,
                 Sale = Transaction.Sale,
@@ -556,17 +556,15 @@ namespace Kiosk.Ui.Activities
         /// <param name="e">The e<see cref="PropertyChangedEventArgs"/></param>
         private void Transaction_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // DECLINED is treated the same as SUCCESS here. The sale message is sent, the shopping
-            // activity completes, and success listeners receive the transaction and are expected
-            // to read its status themselves.
+            // On SUCCESS the sale message is sent, the shopping activity completes, and success
+            // listeners receive the transaction.
             List<CreditHandlerTransactionStatus> successStatuses = new List<CreditHandlerTransactionStatus>()
             {
-                CreditHandlerTransactionStatus.SUCCESS,
-                CreditHandlerTransactionStatus.DECLINED
+                CreditHandlerTransactionStatus.SUCCESS
             };
 
-            // Only Status changes are acted on. Statuses other than SUCCESS, DECLINED and TIMEDOUT
-            // leave the handler attached, waiting for a later change.
+            // Only Status changes are acted on. Statuses other than SUCCESS, FAILURE (a declined
+            // card) and TIMEDOUT leave the handler attached, waiting for a later change.
             if (e.PropertyName == "Status")
             {
                 if (successStatuses.Contains(Transaction.Status))
@@ -581,7 +579,7 @@ namespace Kiosk.Ui.Activities
                     SendSaleMessage(Transaction.Sale);
                     Completed?.Invoke(this, EventArgs.Empty);
                 }
-                else if (Transaction.Status == CreditHandlerTransactionStatus.TIMEDOUT)
+                else if (Transaction.Status == CreditHandlerTransactionStatus.FAILURE || Transaction.Status == CreditHandlerTransactionStatus.TIMEDOUT)
                 {
                     logger.Info("CheckoutActivity - transaction Failure, going back to shopping");
                     CheckoutFailed?.Invoke(this, Transaction);

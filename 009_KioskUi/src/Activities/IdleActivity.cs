@@ -95,7 +95,7 @@ namespace Kiosk.Ui.Activities
             creditHandler.GetCardDataType(e);
 
             // check to see that the processor is a stored value based processor and move to StoredValue activity
-            if (creditHandler.Client.HasAccountManagement() && e.CardType == CardType.PrepaidVisaMastercard)
+            if (creditHandler.Client.HasAccountManagement() && e.CardType == CardType.StoredValue)
             {
                 logger.Info("IdleActivity - MSR Swipe read - Stored Value card swipe");
                 sessionService.GetActivity<iStoredValueActivity>(true).MagneticStripeReader_MagstripeScanned(this, e);

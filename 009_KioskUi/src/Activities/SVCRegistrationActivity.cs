@@ -62,7 +62,7 @@ namespace Kiosk.Ui.Activities
             // Sets e.CardType, which the next check reads, so this call must come first.
             creditHandlerService.GetCardDataType(e);
 
-            if (e.CardType == CardType.StoredValueCreditCard)
+            if (e.CardType == CardType.StoredValue)
             {
                 if (string.IsNullOrEmpty(e.Track2Masked))
                 {

@@ -15,7 +15,7 @@ namespace Kiosk.Ui.Activities
     /// <summary>
     /// Balance lookup screen. Listens to the barcode scanner, card reader, fingerprint scanner,
     /// payment terminal and any swipe-capable credit client while focused, and turns each read into
-    /// a QueryBalance transaction whose result is reported through GetInfoSuccess or
+    /// a BALANCE_INQUIRY transaction whose result is reported through GetInfoSuccess or
     /// GetInfoFailure.
     /// </summary>
     public class StoredValueActivity : iStoredValueActivity, iSessionActivity
@@ -114,8 +114,8 @@ namespace Kiosk.Ui.Activities
                 // as the token, the same shape as a fingerprint lookup.
                 SetTransaction(new TransactionDto()
                 {
-                    TransactionType = TransactionType.QueryBalance,
-                    TransactionMethod = TransactionMethod.Fingerprint
+                    TransactionType = TransactionType.BALANCE_INQUIRY,
+                    TransactionMethod = TransactionMethod.TOKEN
                     ,Token = cardNumber
                 });
                     GetInfo();
@@ -155,7 +155,7 @@ namespace Kiosk.Ui.Activities
 
         public void SetOffline()
         {
-            // Detaches before setting Status below. Otherwise the Completed or Failed status set
+            // Detaches before setting Status below. Otherwise the SUCCESS or FAILURE status set
             // here would raise GetInfoSuccess or GetInfoFailure as if the processor had answered.
             Transaction.Offline = true;
             Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
@@ -171,18 +171,18 @@ namespace Kiosk.Ui.Activities
                 Transaction.StoredValueInfo = offlineBalance.ToAccountInfo();
                 // Appended, not assigned, so any earlier result text is kept in the saved record.
                 Transaction.TransactionResult += "Offline Balance retreival succeeded";
-                Transaction.Status = CreditHandlerTransactionStatus.Completed;
+                Transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
             }
             else
             {
                 Transaction.TransactionResult += "Offline Balances Disabled/Failed";
-                Transaction.Status = CreditHandlerTransactionStatus.Failed;
+                Transaction.Status = CreditHandlerTransactionStatus.FAILURE;
             }
             Transaction.SaveToDb();
         }
 
         /// <summary>
-        /// With reload true, the current transaction is replaced by a fresh QueryBalance that
+        /// With reload true, the current transaction is replaced by a fresh BALANCE_INQUIRY that
         /// copies the stored value identity. The balance is then queried again, for example after a
         /// top-up, without reusing a finished transaction and its status.
         /// </summary>
@@ -195,7 +195,7 @@ namespace Kiosk.Ui.Activities
                 Transaction.Offline = false;
                 if (reload)
                 {
-                    var cloneTxn = new TransactionDto() { TransactionType = TransactionType.QueryBalance };
+                    var cloneTxn = new TransactionDto() { TransactionType = TransactionType.BALANCE_INQUIRY };
                     cloneTxn.CopyStoredValue(Transaction);
                     SetTransaction(cloneTxn);
                 }
@@ -222,8 +222,8 @@ namespace Kiosk.Ui.Activities
                 {
                     SetTransaction(new TransactionDto()
                     {
-                        TransactionType = TransactionType.QueryBalance,
-                        TransactionMethod = TransactionMethod.MagStripeCard,
+                        TransactionType = TransactionType.BALANCE_INQUIRY,
+                        TransactionMethod = TransactionMethod.CARD,
                         CardSwipes = new System.Collections.Generic.List<CardData>() { cardData }
                     });
                     GetInfo();
@@ -254,8 +254,8 @@ namespace Kiosk.Ui.Activities
                     logger.Info(GetType().Name + " FingerprintScanned - Successful scan & lookup - proceeding to checkout");
                     SetTransaction(new TransactionDto()
                     {
-                        TransactionType = TransactionType.QueryBalance,
-                        TransactionMethod = TransactionMethod.Fingerprint,
+                        TransactionType = TransactionType.BALANCE_INQUIRY,
+                        TransactionMethod = TransactionMethod.TOKEN,
                         Token = fingerprint.TokenData,
                         TokenIdentity= fingerprint.Id.ToString()
                     });
@@ -286,8 +286,8 @@ namespace Kiosk.Ui.Activities
                     logger.Info(GetType().Name + " BarcodeScanned - Account Barcode detected");
                     SetTransaction(new TransactionDto()
                     {
-                        TransactionType = TransactionType.QueryBalance,
-                        TransactionMethod = TransactionMethod.Barcode,
+                        TransactionType = TransactionType.BALANCE_INQUIRY,
+                        TransactionMethod = TransactionMethod.BARCODE,
                         Barcode = barcode
                     });
                     GetInfo();
@@ -314,7 +314,7 @@ namespace Kiosk.Ui.Activities
             // final state arrives.
             if (e.PropertyName == "Status")
             {
-                if (Transaction.Status == CreditHandlerTransactionStatus.Completed)
+                if (Transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                 {
                     logger.Info(GetType().Name + " Transaction - GetInfo transaction succeeded");
                     // Unsubscribing before raising the event means a later status change on the
@@ -322,7 +322,7 @@ namespace Kiosk.Ui.Activities
                     Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
                     GetInfoSuccess?.Invoke(this, (TransactionDto)sender);
                 }
-                else if (Transaction.Status == CreditHandlerTransactionStatus.Failed)
+                else if (Transaction.Status == CreditHandlerTransactionStatus.FAILURE)
                 {
                     logger.Info(GetType().Name + " Transaction - GetInfo transaction failed");
                     Transaction.PropertyChanged -= this.Transaction_PropertyChanged;

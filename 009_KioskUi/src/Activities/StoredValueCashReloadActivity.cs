@@ -84,12 +84,12 @@ namespace Kiosk.Ui.Activities
             if (infoTransaction.StoredValueInfo != null)
             {
                 bills = new List<Bill>();
-                transaction = new TransactionDto() { TransactionType = TransactionType.Reload };
+                transaction = new TransactionDto() { TransactionType = TransactionType.RELOAD };
                 // The balance shown to the customer is this same object, which BillInserted
                 // increases as bills arrive.
                 transaction.StoredValueInfo = infoTransaction.StoredValueInfo;
                 transaction.CopyStoredValue(infoTransaction);
-                transaction.TransactionMethod = TransactionMethod.Cash;
+                transaction.TransactionMethod = TransactionMethod.CASH;
                 billValidator.EnableAcceptance();
                 IsAcceptanceEnabled = true;
             }
@@ -142,7 +142,7 @@ namespace Kiosk.Ui.Activities
         {
             if (e.PropertyName == "Status")
             {
-                if (transaction.Status == CreditHandlerTransactionStatus.Completed)
+                if (transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                 {
                     CashReloadSuccess?.Invoke(this, transaction);
                     // Bills are re-keyed to the processor id only on success. After a failure they
@@ -151,7 +151,7 @@ namespace Kiosk.Ui.Activities
                     transaction.PropertyChanged -= this.Transaction_PropertyChanged;
                     Completed?.Invoke(this, EventArgs.Empty);
                 }
-                else if (transaction.Status == CreditHandlerTransactionStatus.Failed)
+                else if (transaction.Status == CreditHandlerTransactionStatus.FAILURE)
                 {
                     sessionService.ActivityAlert(AlertType.CashReloadFailure.ToString(), "StoredValueCashReloadActivity - Cash Reload Failure");
                     CashReloadFailure?.Invoke(this, transaction);

@@ -69,8 +69,8 @@ namespace Kiosk.Ui.Activities
             // and the amount are filled in only when a valid swipe arrives.
             Transaction = new TransactionDto()
             {
-                TransactionType = TransactionType.Reload,
-                TransactionMethod = TransactionMethod.MagStripeCard
+                TransactionType = TransactionType.RELOAD,
+                TransactionMethod = TransactionMethod.CARD
             };
             if (creditHandler.Client is iCreditHandlerSwipe castMsr)
             {
@@ -179,23 +179,23 @@ namespace Kiosk.Ui.Activities
         {
             if (e.PropertyName == "Status")
             {
-                if (Transaction.Status == CreditHandlerTransactionStatus.Completed)
+                if (Transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                 {
                     CreditReloadSuccess?.Invoke(this, (TransactionDto)sender);
                     Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
                     Completed?.Invoke(this, EventArgs.Empty);
                 }
-                else if (Transaction.Status == CreditHandlerTransactionStatus.Failed)
+                else if (Transaction.Status == CreditHandlerTransactionStatus.FAILURE)
                 {
                     CreditReloadFailure?.Invoke(this, (TransactionDto)sender);
                     Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
 
                     //void authorization
-                    if (Transaction.ReloadTransaction != null && Transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.Completed)
+                    if (Transaction.ReloadTransaction != null && Transaction.ReloadTransaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                     {
                         var voidAuthorizationTransaction = new TransactionDto()
                         {
-                            TransactionType = TransactionType.VoidAuthorization,
+                            TransactionType = TransactionType.REVERSAL,
                             TransactionId = Transaction.ReloadTransaction.TransactionId2,
                             Sale = Transaction.Sale
                         };
@@ -232,17 +232,17 @@ namespace Kiosk.Ui.Activities
             {
                 // Marked failed and saved before the void is sent, so the stored record shows the
                 // failed reload even if the void does not go through.
-                Transaction.ReloadTransaction.Status = CreditHandlerTransactionStatus.Failed;
+                Transaction.ReloadTransaction.Status = CreditHandlerTransactionStatus.FAILURE;
                 Transaction.ReloadTransaction.SaveToDb();
                 var voidAuthorizationTransaction = new TransactionDto()
                 {
-                    TransactionType = TransactionType.VoidAuthorization,
+                    TransactionType = TransactionType.REVERSAL,
                     TransactionId = Transaction.ReloadTransaction.TransactionId2,
                     Sale = Transaction.Sale
                 };
                 creditHandler.SubmitTransaction(voidAuthorizationTransaction);
             }
-            Transaction.Status = CreditHandlerTransactionStatus.Failed;
+            Transaction.Status = CreditHandlerTransactionStatus.FAILURE;
             Transaction.SaveToDb();
             Completed?.Invoke(this, EventArgs.Empty);
         }

@@ -84,12 +84,12 @@ namespace Kiosk.Ui.Activities
 				{
 					logger.Info("StoredValueFingerprintRegistrationActivity - Attempting to attach fingerprint to accountID# " + infoTransaction.StoredValueInfo.AccountId);
 					// Kept until the server approves, because the template is stored locally only
-					// after a Pass.
+					// after a SUCCESS.
 					this.enrollment = enrollment;
 
 					this.transaction = new TransactionDto()
 					{
-						TransactionType = TransactionType.Register,
+						TransactionType = TransactionType.REGISTER_TOKEN,
 						StoredValueInfo = this.infoTransaction.StoredValueInfo
 					};
 
@@ -135,7 +135,7 @@ namespace Kiosk.Ui.Activities
 
 					this.transaction = new TransactionDto()
 					{
-						TransactionType = TransactionType.Unregister,
+						TransactionType = TransactionType.UNREGISTER_TOKEN,
 						StoredValueInfo = this.infoTransaction.StoredValueInfo,
 						Token = fingerprintToUnregister.TokenData
 					};
@@ -156,13 +156,13 @@ namespace Kiosk.Ui.Activities
 		}
 
 		/// <summary>
-		/// Only Pass and Fail are final; other status values leave the handler attached and wait.
+		/// Only SUCCESS and FAILURE are final; other status values leave the handler attached and wait.
 		/// </summary>
 		private void Transaction_Registration_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			if (e.PropertyName == "Status")
 			{
-				if (this.transaction.Status == CreditHandlerTransactionStatus.Pass)
+				if (this.transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
 				{
 					// Detach first so a later Status change cannot enroll the same fingerprint
 					// twice.
@@ -191,11 +191,11 @@ namespace Kiosk.Ui.Activities
 						FingerprintRegistrationFailure?.Invoke(this, "Fingerprint Enrollment Failure\nPlease be sure to use only a single finger for enrollment and try again.");
 					}
 
-					// Completed is raised on every Pass branch, after the success or failure
+					// Completed is raised on every SUCCESS branch, after the success or failure
 					// event.
 					Completed?.Invoke(this, EventArgs.Empty);
 				}
-				else if (this.transaction.Status == CreditHandlerTransactionStatus.Fail)
+				else if (this.transaction.Status == CreditHandlerTransactionStatus.FAILURE)
 				{
 					this.transaction.PropertyChanged -= Transaction_Registration_PropertyChanged;
 					sessionService.ActivityAlert(nameof(FingerprintRegistrationFailure), "Client failure AccountId: " + transaction.StoredValueInfo.AccountId);
@@ -210,7 +210,7 @@ namespace Kiosk.Ui.Activities
 		{
 			if (e.PropertyName == "Status")
 			{
-				if (transaction.Status == CreditHandlerTransactionStatus.Pass)
+				if (transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
 				{
 					this.transaction.PropertyChanged -= Transaction_Unregister_PropertyChanged;
 					// Removed by the account ID from the info transaction, which is the same
@@ -220,7 +220,7 @@ namespace Kiosk.Ui.Activities
 					FingerprintRegistrationSuccess?.Invoke(this, EventArgs.Empty);
 					Completed?.Invoke(this, EventArgs.Empty);
 				}
-				else if (transaction.Status == CreditHandlerTransactionStatus.Fail)
+				else if (transaction.Status == CreditHandlerTransactionStatus.FAILURE)
 				{
 					this.transaction.PropertyChanged -= Transaction_Unregister_PropertyChanged;
 					sessionService.ActivityAlert("FingerprintUnregistrationFailure", "AccountId: " + transaction.StoredValueInfo.AccountId);

@@ -92,7 +92,7 @@ namespace Kiosk.Ui.Activities
             {
                 transaction = new TransactionDto()
                 {
-                    TransactionType = TransactionType.Redeem
+                    TransactionType = TransactionType.REDEEM_PROMO_CODE
                 };
 
                 // Attached before submitting so a status change raised inside SubmitTransaction is
@@ -111,7 +111,7 @@ namespace Kiosk.Ui.Activities
                 logger.Error("StoredValueRedeemPromoActivity Redeem - Missing StoredValueCard Info - Out of Sequence");
                 // A fresh Redeem DTO stands in for the missing transaction so listeners still get
                 // a typed argument.
-                RedeemPromoFailure?.Invoke(this, new TransactionDto() { TransactionType = TransactionType.Redeem });
+                RedeemPromoFailure?.Invoke(this, new TransactionDto() { TransactionType = TransactionType.REDEEM_PROMO_CODE });
                 Completed?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -125,7 +125,7 @@ namespace Kiosk.Ui.Activities
         {
             if (e.PropertyName == "Status")
             {
-                if (transaction.Status == CreditHandlerTransactionStatus.Pass)
+                if (transaction.Status == CreditHandlerTransactionStatus.SUCCESS)
                 {
                     // The sender is the submitted transaction, so listeners see its final status
                     // and fields.
@@ -133,7 +133,7 @@ namespace Kiosk.Ui.Activities
                     transaction.PropertyChanged -= Transaction_PropertyChanged;
                     Completed?.Invoke(this, EventArgs.Empty);
                 }
-                else if (transaction.Status == CreditHandlerTransactionStatus.Fail)
+                else if (transaction.Status == CreditHandlerTransactionStatus.FAILURE)
                 {
                     RedeemPromoFailure?.Invoke(this, (TransactionDto)sender);
                     transaction.PropertyChanged -= Transaction_PropertyChanged;

@@ -87,12 +87,12 @@ namespace Kiosk.Ui.ViewModel {
     }
 
     /// <summary>
-    /// Builds a fresh MyAccount transaction that carries over the stored-value details of the
+    /// Builds a fresh BALANCE_INQUIRY transaction that carries over the stored-value details of the
     /// failed one, then starts the stored-value lookup.
     /// </summary>
     private void MyAccount(object obj) {
       var storedValueActivity = sessionService.GetActivity<Activities.iStoredValueActivity>(true);
-      var tTransactionDTO = new TransactionDto() { TransactionType = TransactionType.MyAccount };
+      var tTransactionDTO = new TransactionDto() { TransactionType = TransactionType.BALANCE_INQUIRY };
       tTransactionDTO.CopyStoredValue(Transaction);
       storedValueActivity.SetTransaction(tTransactionDTO);
       storedValueActivity.GetInfo(true);

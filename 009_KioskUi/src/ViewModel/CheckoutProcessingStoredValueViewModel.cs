@@ -147,7 +147,7 @@ namespace Kiosk.Ui.ViewModel
                         var sessionMsg = new DialogWindowMessage { UserControlType = typeof(CheckoutFailureInsufficientFundsControl) };
                         this.MessengerInstance.Send(new NotificationMessage<DialogWindowMessage>(sessionMsg, "CheckoutFailureInsufficientFunds"));
 
-                        checkoutActivity.Transaction.Status = CreditHandlerTransactionStatus.Failed;
+                        checkoutActivity.Transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                         checkoutActivity.Transaction.SaveToDb();
                     }
                     else if (creditHandlerService.PurchaseOffline(checkoutActivity.Transaction))

@@ -318,12 +318,12 @@ namespace Kiosk.Ui.ViewModel
             // empty one of that type is created and added to the list, so opening the screen can
             // change the stored configuration even without edits. If several share a type, only
             // the first is edited.
-            var cred = config.USATCredentials.Where(x => x.TerminalType == USATTerminalType.CardswipeProximity).FirstOrDefault();
+            var cred = config.USATCredentials.Where(x => x.TerminalType == USATTerminalType.CARDSWIPE_PROXIMITY).FirstOrDefault();
             if (cred == null)
             {
                 cred = new USATCredential()
                 {
-                    TerminalType = USATTerminalType.CardswipeProximity,
+                    TerminalType = USATTerminalType.CARDSWIPE_PROXIMITY,
                 };
                 config.USATCredentials.Add(cred);
             }
@@ -331,12 +331,12 @@ namespace Kiosk.Ui.ViewModel
             // wrapper end up in config.USATCredentials.
             this.usatCredentialCardswipeProximity = new USATCredentialViewModel(cred);
 
-            cred = config.USATCredentials.Where(x => x.TerminalType == USATTerminalType.Ecommerce).FirstOrDefault();
+            cred = config.USATCredentials.Where(x => x.TerminalType == USATTerminalType.ECOMMERCE).FirstOrDefault();
             if (cred == null)
             {
                 cred = new USATCredential()
                 {
-                    TerminalType = USATTerminalType.Ecommerce,
+                    TerminalType = USATTerminalType.ECOMMERCE,
                 };
                 config.USATCredentials.Add(cred);
             }
