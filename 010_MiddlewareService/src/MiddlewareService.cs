@@ -12,6 +12,7 @@ using CreditHandler;
 using Kiosk.Configuration;
 using DeviceService.Devices;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace MiddlewareService
 {
@@ -98,7 +99,7 @@ namespace MiddlewareService
 
             var tvIdString = tvId == 0 ? "Not Installed" : tvId.ToString("# 000 000 000");
             logger.Info(string.Format("{0} - Equpment Name :{1} Uri :{2} Userame:{3} API Key Set: {4} SerialNumber :{5} TVID: {6}",
-                SERVICE_NAME, this.name, this.uri, this.name, !string.IsNullOrEmpty(this.apiKey), this.name, tvIdString));
+                SERVICE_NAME, this.name, this.uri, this.name, !string.IsNullOrEmpty(this.apiKey), this.serialNumber, tvIdString));
         }
 
         /// <summary>
@@ -232,9 +233,7 @@ namespace MiddlewareService
                                         this.UpdateProducts();
                                         this.UpdateAdvertisements();
                                         this.UpdateMetadata();
-                                        // The weather result is discarded here, so Weather changes
-                                        // only on the weather worker's own pass.
-                                        this.UpdateWeather();
+                                        this.Weather = this.UpdateWeather() ?? this.Weather;
                                         break;
                                     case "ResetTerminal":
                                         this.RebootTerminal();
@@ -412,7 +411,10 @@ namespace MiddlewareService
         /// <summary>
         /// Replaces the local product table with the back office list, matched by Code. A null list
         /// means the fetch failed and nothing changes; an empty list removes every local product.
+        /// One pull runs at a time, so a heartbeat's DataSync and the products worker do not both
+        /// add the same new products.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateProducts()
         {
             try
@@ -805,11 +807,11 @@ namespace MiddlewareService
                                         x.ProcessedDate = DateTime.Now;
                                     });
                                     db.SaveChanges();
-                                    logger.Info(string.Format("MiddlewareService - Successfully Sent {0} Sales records up to Middleware", posts.Count));
+                                    logger.Info(string.Format("MiddlewareService - Successfully Sent {0} Reload records up to Middleware", posts.Count));
                                 }
                                 else
                                 {
-                                    logger.Warn(string.Format("MiddlewareService - Error encountered Sending {0} Sales records to Middleware", posts.Count));
+                                    logger.Warn(string.Format("MiddlewareService - Error encountered Sending {0} Reload records to Middleware", posts.Count));
                                 }
                             }
                         }
@@ -817,7 +819,7 @@ namespace MiddlewareService
                 }
                 catch (Exception e)
                 {
-                    logger.Error(e, "MiddlewareService - RunSales: An unhandled exception has occured");
+                    logger.Error(e, "MiddlewareService - RunReloads: An unhandled exception has occured");
                 }
                 this.cts.Token.WaitHandle.WaitOne(interval);
             }
@@ -892,8 +894,8 @@ namespace MiddlewareService
 
         #region Messages Task
         /// <summary>
-        /// Alerts and sale results go in one batch stream and events in a second, each in pages of
-        /// 10 marked processed only after the back office accepts that page.
+        /// Alerts, e-mails, receipts and sale results go in one batch stream and events in a
+        /// second, each in pages of 10 marked processed only after the back office accepts that page.
         /// </summary>
         public void PostMessages()
         {
@@ -904,8 +906,11 @@ namespace MiddlewareService
                     var messageTypes = new List<MessageTypes>()
                     {
                         MessageTypes.EQUIPMENTALERT,
+                        MessageTypes.EMAIL,
                         MessageTypes.Successful_Sales,
-                        MessageTypes.Failed_Sales
+                        MessageTypes.Failed_Sales,
+                        MessageTypes.RECEIPTEMAIL,
+                        MessageTypes.RECEIPTSMS
                     };
                     // Events are left out of this query because they go through a separate
                     // endpoint below.
@@ -984,10 +989,14 @@ namespace MiddlewareService
                                     var attachments = new List<DataFileDTO>();
                                     // Attachments are a comma-separated list of data file ids;
                                     // each is loaded from DataFiles and sent with a fixed
-                                    // image/jpg type.
+                                    // image/jpg type; an id with no stored file is left out.
                                     foreach (var attachment in message.Attachments.Split(','))
                                     {
                                         var file = db.DataFiles.Where(y => y.Id == attachment).FirstOrDefault();
+                                        if (file == null)
+                                        {
+                                            continue;
+                                        }
                                         attachments.Add(new DataFileDTO
                                         {
                                             Data = file.Data,
@@ -1079,8 +1088,9 @@ namespace MiddlewareService
         #region Advertisement Task
         /// <summary>
         /// Syncs adverts by Id. A null list is treated as a failed fetch and changes nothing; an
-        /// empty list removes every local advert.
+        /// empty list removes every local advert. One pull runs at a time, as for products.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateAdvertisements()
         {
             try
@@ -1236,7 +1246,7 @@ namespace MiddlewareService
                         if (file != null)
                         {
                             logger.Info("MiddlewareService GetDataFiles - Downloaded " + file.DataFileGuid.ToString() + " (" + file.Data.Length.ToString() + " bytes)");
-                            db.DataFiles.Add(new DataFile { Id = file.DataFileGuid.ToString(), Data = file.Data });
+                            db.DataFiles.Add(new DataFile { Id = file.DataFileGuid.ToString(), Data = file.Data, Created = DateTime.Now, LastAccessed = DateTime.Now });
                             // Each file is saved as soon as it arrives, so a failure partway
                             // through keeps the files already downloaded.
                             db.SaveChanges();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Kiosk.Database;
 using Xunit;
 
@@ -41,6 +42,23 @@ namespace Kiosk.Tests
         public virtual void Dispose()
         {
             Environment.CurrentDirectory = previousDirectory;
+        }
+
+        /// <summary>
+        /// Polls the condition every 50 ms until it holds (true) or the time is up (false).
+        /// </summary>
+        protected static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
         }
     }
 }
