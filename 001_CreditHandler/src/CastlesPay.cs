@@ -11,7 +11,7 @@ using CreditHandler.Commands.GlobalConnectCastles;
 
 namespace CreditHandler
 {
-    public class CastlesPay : iCreditHandlerClient
+    public class CastlesPay : iCreditHandlerClient, iCreditHandlerSwipe
     {
         private readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -76,15 +76,15 @@ namespace CreditHandler
                 try
                 {
                     // The terminal counts as offline once more than 300 seconds have passed since
-                    // LastHeartbeat. Init sets LastHeartbeat to MinValue, so the first pass always
-                    // marks the terminal offline and clears its IP address and reception.
+                    // its last heartbeat. Init sets LastHeartbeat to MinValue, so the first pass
+                    // marks the terminal offline and clears its IP address and reception until
+                    // a heartbeat comes.
                     if (DateTime.Now > LastHeartbeat.AddSeconds(300))
                     {
                         castlesTerminal.Offline = true;
                         castlesTerminal.IpAddress = string.Empty;
                         castlesTerminal.CellularReception = 0;
                     }
-                    LastHeartbeat = DateTime.Now;
                 }
                 catch (Exception ex)
                 {
@@ -176,6 +176,7 @@ namespace CreditHandler
                 logger.Error("CastlesPay - GetSettingsCommand exited without success - Retrying");
                 // This blocks the thread that raised the completion event for 60 seconds.
                 Task.Delay(60000).Wait();
+                RunGetSettings();
             }
         }
 
@@ -216,6 +217,7 @@ namespace CreditHandler
                 
                 else if (sbc.Result == GCCastlesTransactionResult.HEARTBEAT)
                 {
+                    LastHeartbeat = DateTime.Now;
                     logger.Info(string.Format("CastlesPay - Heartbeat Offline:{0} Pending:{1} IpAddress:{2} Reception:{3}", sbc.Offline ? "Y" : "N", sbc.PendingTransactions, sbc.IpAddress, sbc.CellularReception));
                     if (castlesTerminal.Offline != sbc.Offline)
                     {
@@ -232,10 +234,7 @@ namespace CreditHandler
                     if (castlesTerminal.PendingTransactions != sbc.PendingTransactions)
                     {
                         logger.Info(string.Format("CastlesPay - PendingTransactions changed to {0} was {1}", sbc.PendingTransactions, castlesTerminal.PendingTransactions));
-                        // This compares against the count stored before the assignment below, so
-                        // the notification depends on the previous heartbeat's value. Moving the
-                        // assignment above it changes when the service is notified.
-                        if (castlesTerminal.PendingTransactions > 0)
+                        if (sbc.PendingTransactions > 0)
                         {
                             creditHandlerService.OnPendingOfflineTransactions(sbc.PendingTransactions);
                         }
@@ -358,6 +357,12 @@ namespace CreditHandler
                     transaction.SaveToDb();
                     break;
             }
+
+            if (transaction.Status == CreditHandlerTransactionStatus.PROCESSING)
+            {
+                transaction.Status = CreditHandlerTransactionStatus.SUBMITTED;
+                transaction.SaveToDb();
+            }
         }
         
         private void Purchase(TransactionDto transaction)
@@ -435,10 +440,14 @@ namespace CreditHandler
                         creditHandlerService.SubmitTransaction(transaction.ReloadTransaction);
                     }
                     bool process = false;
+                    if (string.IsNullOrEmpty(transaction.TransactionId2))
+                    {
+                        transaction.TransactionId2 = Guid.NewGuid().ToString();
+                    }
                     ReloadDto reloadDto = new ReloadDto()
                     {
                         card_number = transaction.GetStoredValueCardNumber(),
-                        external_reference_id = Guid.NewGuid().ToString(),
+                        external_reference_id = transaction.TransactionId2,
                         amount = transaction.ReloadAmount,
                         device_serial_number = kioskConfiguration.Name
                     };

@@ -297,12 +297,12 @@ namespace CreditHandler
                     // Card Reload Dependency CreditSale.
                     if (transaction.ReloadTransaction == null)
                     {
+                        //Populate the CardData Belongs to Enums if the payment gateway is already knonwn.
+                        transaction.CardSwipes.ForEach((x) => { GetCardDataType(x); });
                         // Only Credit swipes can fund a reload; without one no dependency is
                         // created and ReloadTransaction stays null.
                         if (transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).Any())
                         {
-                            //Populate the CardData Belongs to Enums if the payment gateway is already knonwn.
-                            transaction.CardSwipes.ForEach((x) => { GetCardDataType(x); });
                             //If we have a new card we might need to make this a dependency transaction to pay for the Stored Value Card.
                             transaction.ReloadTransaction = new TransactionDto()
                             {
@@ -927,9 +927,9 @@ namespace CreditHandler
                 else
                 {
                     logger.Error("Heartland CreditReversal Error: Unable to parse GatewayTxnId from Sale TransactionId: " + transaction.Sale?.TransactionId);
-                    // This early return sets FAILURE without saving it and without notifying the
-                    // credit handler.
+                    // This early return does not notify the credit handler.
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
+                    transaction.SaveToDb();
                     return;
                 }
 

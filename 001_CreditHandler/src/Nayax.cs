@@ -140,7 +140,7 @@ namespace CreditHandler
                 {
                     Usr = configuration.NayaxLynxUsername,
                     Pwd = configuration.NayaxLynxPassword,
-                    ExpirationUTC = DateTime.Now.AddHours(12).ToString("u"),
+                    ExpirationUTC = DateTime.UtcNow.AddHours(12).ToString("u"),
                     TokenId = configuration.NayaxLynxTokenId
                 };
                 request.Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(newDto), Encoding.UTF8, "application/json");
@@ -310,7 +310,7 @@ namespace CreditHandler
                     var cardNumber = transaction.GetStoredValueCardNumber();
                     Dictionary<string, string> queryParams = new Dictionary<string, string>
                     {
-                        { "CardCredit", transaction.ReloadAmount.ToString() },
+                        { "CardCredit", transaction.ReloadAmount.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                         { "CreditChangeRemarks", configuration.Name + "-cashReload" }
                     };
                     var request = GetClientRequest(HttpMethod.Post, "cards/" + cardNumber + "/credit/add", queryParams);
@@ -404,19 +404,16 @@ namespace CreditHandler
 
         private void NayaxTerminal_SessionBegin(object sender, EventArgs e)
         {
-            session.Set();
-            // The handle is set before the flag is cleared, so the waiting thread can wake and
-            // still read sessionTimedOut as true.
+            // The flag is cleared before the handle is set, so the waiting thread wakes to it.
             sessionTimedOut = false;
+            session.Set();
         }
 
         private void NayaxTerminal_SaleTransactionCompleted(object sender, bool transactionResult)
         {
             this.transactionResult = transactionResult;
-            // Same ordering as in the session handler: timedOut is cleared after Set, so the
-            // waiter may still report a timeout.
-            terminal.Set();
             timedOut = false;
+            terminal.Set();
         }
 
         public bool HasPromotionCodes()

@@ -143,10 +143,12 @@ namespace CreditHandler
                     client = new EPortConnectService.ec2PortTypeClient(binding, endPointAddress);
                     client.ClientCredentials.UserName.UserName = cred.Username;
                     client.ClientCredentials.UserName.Password = cred.Password;
-                    // The certificate is built from the UTF-8 bytes of the Token text. A null
-                    // token becomes an empty byte array, and the X509Certificate2 constructor
-                    // throws on it; that exception is logged below and null is returned.
-                    client.ClientCredentials.ClientCertificate.Certificate = new X509Certificate2(Encoding.UTF8.GetBytes(cred.Token ?? string.Empty));
+                    // The certificate is built from the UTF-8 bytes of the Token text, when
+                    // there is one.
+                    if (!string.IsNullOrEmpty(cred.Token))
+                    {
+                        client.ClientCredentials.ClientCertificate.Certificate = new X509Certificate2(Encoding.UTF8.GetBytes(cred.Token));
+                    }
                 }
                 else
                 {

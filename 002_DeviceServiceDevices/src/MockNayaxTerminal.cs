@@ -2,8 +2,14 @@ using System;
 
 namespace DeviceService.Devices
 {
+    /// <summary>
+    /// A Nayax terminal without the hardware: a sale session begins at once and completes approved
+    /// or declined as Approve (set by the caller or a test) says.
+    /// </summary>
     public class MockNayaxTerminal : DeviceAbstract, iNayaxTerminal
     {
+        public bool Approve { get; set; } = true;
+
         public event EventHandler<bool> SaleTransactionCompleted;
         public event EventHandler<string> CardRead;
         public event EventHandler SessionBegin;
@@ -17,7 +23,8 @@ namespace DeviceService.Devices
 
         public void SaleSession(decimal amount)
         {
-            // dummy implementation
+            SessionBegin?.Invoke(this, EventArgs.Empty);
+            SaleTransactionCompleted?.Invoke(this, Approve);
         }
 
         public void InfoSession()

@@ -49,6 +49,14 @@ namespace KioskServers
         }
 
         /// <summary>
+        /// The payment gateways, each under its Prefix (see its file).
+        /// </summary>
+        public PorticoApi Portico { get; } = new PorticoApi();
+        public TalveNoApi TalveNo { get; } = new TalveNoApi();
+        public EPortApi EPort { get; } = new EPortApi();
+        public LynxApi Lynx { get; } = new LynxApi();
+
+        /// <summary>
         /// Every request received, as "METHOD /path", oldest first.
         /// </summary>
         public List<string> Requests
@@ -61,6 +69,10 @@ namespace KioskServers
             Port = port;
             Middleware = new MiddlewareApi();
             Register(MiddlewareApi.Prefix, Middleware);
+            Register(PorticoApi.Prefix, Portico);
+            Register(TalveNoApi.Prefix, TalveNo);
+            Register(EPortApi.Prefix, EPort);
+            Register(LynxApi.Prefix, Lynx);
         }
 
         /// <summary>
