@@ -244,7 +244,8 @@ namespace SessionService
         public void Complete(iSessionActivity sessionActivity, Type nextFocus = null)
         {
             sessionActivity.Complete();
-            sessionActivity.Unfocus();
+            if (sessionActivity.IsFocused)
+                sessionActivity.Unfocus();
 
             // Another activity may have taken focus during Complete or Unfocus. In that case focus
             // is left with it.

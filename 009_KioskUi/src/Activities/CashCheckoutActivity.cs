@@ -143,6 +143,9 @@ namespace Kiosk.Ui.Activities
 
             IsFocused = true;
             IsCompleted = false;
+            // The first focus of a visit begins its cash purchase; a focus during Checkout keeps it.
+            if (Transaction == null)
+                BeginTransaction(new TransactionDto());
         }
 
         /// <summary>
@@ -330,7 +333,7 @@ namespace Kiosk.Ui.Activities
             // ends the session or calls Complete runs while the bills list still holds this sale's
             // bills.
             CheckoutSuccess?.Invoke(this, Transaction);
-            sessionService.Complete(sessionService.GetActivity<iShoppingActivity>(), null);
+            sessionService.Complete(sessionService.GetActivity<iShoppingActivity>(false), null);
             Completed?.Invoke(this, EventArgs.Empty); 
 
             // Bills are saved after the sale and transaction, and the list is emptied afterwards.

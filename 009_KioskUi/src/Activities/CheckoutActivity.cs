@@ -571,7 +571,7 @@ namespace Kiosk.Ui.Activities
                 {
                     logger.Info("CheckoutActivity Transaction Success - marking complete");
                     checkoutSuccess?.Invoke(this, Transaction);
-                    sessionService.Complete(sessionService.GetActivity<iShoppingActivity>(), null);
+                    sessionService.Complete(sessionService.GetActivity<iShoppingActivity>(false), null);
                     // The handler is detached before the sale message and Completed, so a status
                     // change during either one is not handled twice.
                     Transaction.PropertyChanged -= Transaction_PropertyChanged;
