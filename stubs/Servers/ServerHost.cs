@@ -55,6 +55,7 @@ namespace KioskServers
         public TalveNoApi TalveNo { get; } = new TalveNoApi();
         public EPortApi EPort { get; } = new EPortApi();
         public LynxApi Lynx { get; } = new LynxApi();
+        public CardRegistrationApi CardRegistration { get; } = new CardRegistrationApi();
 
         /// <summary>
         /// Every request received, as "METHOD /path", oldest first.
@@ -73,6 +74,7 @@ namespace KioskServers
             Register(TalveNoApi.Prefix, TalveNo);
             Register(EPortApi.Prefix, EPort);
             Register(LynxApi.Prefix, Lynx);
+            Register(CardRegistrationApi.Prefix, CardRegistration);
         }
 
         /// <summary>

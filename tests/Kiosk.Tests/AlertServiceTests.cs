@@ -9,7 +9,7 @@ namespace Kiosk.Tests
 {
     public class AlertServiceTests : DatabaseTest
     {
-        private static string[] Alerts()
+        internal static string[] Alerts()
         {
             using (var db = new EfDbContext())
             {

@@ -140,7 +140,7 @@ namespace Kiosk.Tests
         /// <summary>
         /// A print as the scanner gives it: the stand-in SDK's Fmd is its XML text.
         /// </summary>
-        private static FingerprintData Print(string finger)
+        internal static FingerprintData Print(string finger)
         {
             return new FingerprintData { Fmd = Fmd.DeserializeXml($"<Fmd>{finger}</Fmd>") };
         }

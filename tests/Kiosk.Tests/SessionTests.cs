@@ -80,6 +80,7 @@ namespace Kiosk.Tests
             Session.AddActivity(new StoredValueRedeemPromoActivity(Session, CreditHandler, Devices));
             Session.AddActivity(new StoredValueFingerprintRegistrationActivity(Session, Devices, CreditHandler, Fingerprints));
             Session.AddActivity(new SVCRegistrationActivity(Session, Devices, CreditHandler));
+            Session.AddActivity(new FingerprintActivity(Session, Devices, Fingerprints));
             Session.AddActivity(new CashCheckoutActivity(Session, Devices, CreditHandler, Cart, Ucb, Configuration));
             Session.SessionActivityDetected += (s, message) => Detected.Enqueue(message);
             Session.SessionActivityAlert += (s, alert) => Alerts.Enqueue(alert);

@@ -20,7 +20,7 @@ namespace Kiosk.Tests
         /// The Castles terminal as the Lynk client drives it: it keeps what it is sent and reports a
         /// card swipe (a stored-value card number, or none for a credit card) when asked.
         /// </summary>
-        private class GlobalConnectTerminal : MockCastlesTerminal, iCastlesTerminal
+        internal class GlobalConnectTerminal : MockCastlesTerminal, iCastlesTerminal
         {
             public readonly ConcurrentQueue<iSerialCommand> Sent = new ConcurrentQueue<iSerialCommand>();
             private SessionBeginCommand sessionBegin;

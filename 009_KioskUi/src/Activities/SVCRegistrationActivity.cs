@@ -46,6 +46,7 @@ namespace Kiosk.Ui.Activities
             // reported twice.
             magneticStripeReader.CardRead += MagneticStripeReader_MagstripeScanned;
             this.IsFocused = true;
+            this.IsCompleted = false;
         }
 
         public void Unfocus()

@@ -67,6 +67,7 @@ namespace Kiosk.Ui.Activities
         public void Focus()
         {
             IsFocused = true;
+            IsCompleted = false;
             logger.Info("StoredValueActivity - Attaching BCS/MSR/FP");
             // The null-conditional guards only deviceService. If GetDevice returns null, the
             // subscription on the next line throws.

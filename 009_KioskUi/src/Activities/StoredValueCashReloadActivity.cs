@@ -165,7 +165,7 @@ namespace Kiosk.Ui.Activities
 
         private void SaveBillsToDB()
         {
-            if (bills.Any())
+            if (bills?.Any() == true)
             {
                 using (var context = new EfDbContext())
                 {
@@ -226,12 +226,15 @@ namespace Kiosk.Ui.Activities
                 creditHandler.ReloadOffline(transaction);
             }
             IsCompleted = true;
+            // Bills a success did not re-key (taken before the transaction was saved, so under Id
+            // 0) are filed under its local Id, which it has once submitted.
+            bills?.Where(x => x.TransactionId == "0").ToList().ForEach(x => x.TransactionId = transaction.Id.ToString());
             // SaveBillsToDB runs after the transactions are cleared. It reads only the bills list,
             // which is cleared afterwards.
             transaction = null;
             infoTransaction = null;
             SaveBillsToDB();
-            bills.Clear();
+            bills?.Clear();
             canSubmit = false;
         }
 

@@ -162,7 +162,7 @@ namespace Kiosk.Ui.Activities
                 logger.Error(ACTIVITY_NAME + " - MagstripeScanned - Invalid Card Type " + cardData.CardType.ToString() + " or reload amount not yet specified");
 
                 // This client keeps the rejected swipe, so it is cleared to allow another swipe.
-                if (creditHandler.Client is CastlesPay castlePayDevice)
+                if (creditHandler.Client is iCreditHandlerSwipe castlePayDevice)
                 {
                     if (castlePayDevice != null)
                         castlePayDevice.ClearCardSwipe();
@@ -196,7 +196,7 @@ namespace Kiosk.Ui.Activities
                         var voidAuthorizationTransaction = new TransactionDto()
                         {
                             TransactionType = TransactionType.REVERSAL,
-                            TransactionId = Transaction.ReloadTransaction.TransactionId2,
+                            TransactionId = Transaction.ReloadTransaction.TransactionId,
                             Sale = Transaction.Sale
                         };
                         creditHandler.SubmitTransaction(voidAuthorizationTransaction);
@@ -237,7 +237,7 @@ namespace Kiosk.Ui.Activities
                 var voidAuthorizationTransaction = new TransactionDto()
                 {
                     TransactionType = TransactionType.REVERSAL,
-                    TransactionId = Transaction.ReloadTransaction.TransactionId2,
+                    TransactionId = Transaction.ReloadTransaction.TransactionId,
                     Sale = Transaction.Sale
                 };
                 creditHandler.SubmitTransaction(voidAuthorizationTransaction);

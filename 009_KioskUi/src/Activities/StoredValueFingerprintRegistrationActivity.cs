@@ -95,6 +95,8 @@ namespace Kiosk.Ui.Activities
 
 					// This writes into the same StoredValueInfo object the info transaction holds,
 					// so the zip code also shows up there.
+					if (this.transaction.StoredValueInfo.Attributes == null)
+						this.transaction.StoredValueInfo.Attributes = new Dictionary<string, string>();
 					this.transaction.StoredValueInfo.Attributes["billingPostalCode"] = zipCode;
 
 					this.transaction.CopyStoredValue(this.infoTransaction);
