@@ -29,7 +29,7 @@ namespace Kiosk.Ui
         public USATCardManager.iUSATCardManagerService USATCardManager { get; set; }
         public UCBMonitorService.iUCBMonitorService UCBMonitorService { get; set; }
         public UdpMessageService.iUdpMessageService UdpMessageService { get; set; }
-        public ConfigurationService.iConfigurationService ConfigurationService { get; set; }
+        public ConfigurationService.ConfigurationService ConfigurationService { get; set; }
         public LanguageService.iLanguageService LanguageService { get; set; }
 
         public System.Windows.Media.MediaPlayer MediaPlayer { get; set; }
@@ -49,8 +49,9 @@ namespace Kiosk.Ui
             // Set the serialNumber variable for NLog
             string serialNo = DeviceHelper.GetMacAddress(); 
             // Set right after DeviceService exists so later log lines carry the MAC address as
-            // serialNumber.
-            NLog.LogManager.Configuration.Variables["serialNumber"] = serialNo;
+            // serialNumber; without an NLog.config there is no configuration to set it in.
+            if (NLog.LogManager.Configuration != null)
+                NLog.LogManager.Configuration.Variables["serialNumber"] = serialNo;
                                          
             FingerprintService = new FingerprintService.FingerprintService(ConfigurationService);
             TempMonitorService = new TemperatureMonitorService.TemperatureMonitorService(this.DeviceService, ConfigurationService);
@@ -58,7 +59,7 @@ namespace Kiosk.Ui
             MiddlewareService = new MiddlewareService.MiddlewareService(this.DeviceService, TempMonitorService, CreditHandlerService, ConfigurationService, 5);
   
             ShoppingCartService = new ShoppingCartService.ShoppingCartService(ConfigurationService);
-            UCBMonitorService = new UCBMonitorService.UCBMonitorService(this.DeviceService,ConfigurationService);
+            UCBMonitorService = new UCBMonitorService.UCBMonitorService(this.DeviceService, ConfigurationService.CreditHandlerAllowCashCheckout);
             UdpMessageService = new UdpMessageService.UdpMessageService(ConfigurationService);
 
             SessionService = new SessionService.SessionService(ConfigurationService);
@@ -80,11 +81,14 @@ namespace Kiosk.Ui
             SessionService.AddActivity(new Activities.StoredValueRedeemPromoActivity(SessionService, CreditHandlerService, this.DeviceService));
             SessionService.AddActivity(new Activities.StoredValueFingerprintRegistrationActivity(SessionService, this.DeviceService, CreditHandlerService, FingerprintService));
             SessionService.AddActivity(new Activities.SVCRegistrationActivity(SessionService, this.DeviceService, CreditHandlerService));
+            SessionService.AddActivity(new Activities.FingerprintActivity(SessionService, this.DeviceService, FingerprintService));
             SessionService.AddActivity(new Activities.CashCheckoutActivity(SessionService, this.DeviceService, CreditHandlerService, ShoppingCartService, UCBMonitorService, ConfigurationService));
 
             AlertService = new AlertService.AlertService(DeviceService, TempMonitorService, SessionService, CreditHandlerService);
             USATCardManager = new USATCardManager.USATCardManagerService(AlertService, ConfigurationService);
-            MediaPlayer = new System.Windows.Media.MediaPlayer();
+            // The player belongs to the UI thread, so a restart of the services keeps it.
+            if (MediaPlayer == null)
+                MediaPlayer = new System.Windows.Media.MediaPlayer();
         }
 
         /// <summary>
@@ -107,17 +111,18 @@ namespace Kiosk.Ui
             DeviceService.AddDevice(global::DeviceService.Devices.DoorSwitch.Factory(ConfigurationService, DeviceService));
             DeviceService.AddDevice(global::DeviceService.Devices.UCB.Factory(ConfigurationService, DeviceService));
             DeviceService.StartAll();
+            FingerprintService.Start();
 
             TempMonitorService.Start();
 
             CreditHandlerService.SetCreditHandlerClient(CreditHandler.CreditHandlerClient.Factory(DeviceService, CreditHandlerService, ConfigurationService));
             CreditHandlerService.Start();
 
-            MiddlewareService.Start();
-            // Handlers are attached after MiddlewareService.Start, so any reboot request raised
-            // during Start is not handled.
+            // Handlers are attached before MiddlewareService.Start, so a reboot request raised
+            // during Start is handled.
             MiddlewareService.Reboot += MiddlewareService_Reboot;
             MiddlewareService.SoftReboot += MiddlewareService_SoftReboot;
+            MiddlewareService.Start();
 
             SessionService.Start();
 
@@ -164,6 +169,25 @@ namespace Kiosk.Ui
 
             ((UCBMonitorService.iService)this.UCBMonitorService).Stop();
             this.UdpMessageService.Stop();
+        }
+
+        /// <summary>
+        /// Raised on the UI thread when RestartServices has started the new services, so view
+        /// models that hold services take the new ones.
+        /// </summary>
+        public event EventHandler ServicesRestarted;
+
+        /// <summary>
+        /// Stops the services, builds and starts them anew, and hands the new ones to the
+        /// locator for view models created from now on. It may run off the UI thread.
+        /// </summary>
+        public void RestartServices()
+        {
+            StopServices();
+            InitServices();
+            StartServices();
+            ViewModelLocator.SubscribeServices();
+            Dispatcher.Invoke(() => ServicesRestarted?.Invoke(this, EventArgs.Empty));
         }
 
         public void Reboot()
@@ -227,10 +251,11 @@ namespace Kiosk.Ui
             ConfigurationService.LoadFromDB();
             ConfigurationService.defaultLanguages multilanguage_default = (ConfigurationService.defaultLanguages)ConfigurationService.GetValue<ConfigurationService.defaultLanguages>(global::ConfigurationService.SettingNames.MULTILANGUAGE_DEFAULT);
 
-            // Only en, fr and es create a LanguageService; any other value leaves it null and the
-            // calls below throw.
+            // en, fr and es each create a LanguageService in that language; any other value
+            // starts in English.
             switch (multilanguage_default)
             {
+                default:
                 case global::ConfigurationService.defaultLanguages.en:
                     LanguageService = new LanguageService.LanguageService(global::LanguageService.Iso639languages.en);
                     break;
@@ -285,7 +310,7 @@ namespace Kiosk.Ui
                     var driveFreeSpaceFactor = (float)primaryDrive.AvailableFreeSpace / primaryDrive.TotalSize * 100;
                     if (driveFreeSpaceFactor < 5)
                     {
-                        AlertService.CreateNewAlert("DiskFreeSpace", $"Primary Hard Disk has less than 10% free space remaining, this may affect performace");
+                        AlertService.CreateNewAlert("DiskFreeSpace", $"Primary Hard Disk has less than 5% free space remaining, this may affect performace");
                     }
                 }
             }

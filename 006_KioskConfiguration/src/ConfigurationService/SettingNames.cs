@@ -9,6 +9,7 @@ namespace ConfigurationService
         public const string CAMERAENABLED = "CameraEnabled";
         public const string CAMERASNAPSHOTPATH = "CameraSnapshotPath";
         public const string CAMERASNAPSHOTUPLOAD = "CameraSnapshotUpload";
+        public const string CREDITHANDLER_ALLOWCASHCHECKOUT = "CreditHandler.AllowCashCheckout";
         public const string CREDITHANDLER_CANCELATIONAUDIOALERT = "CreditHandler.CancelationAudioAlert";
         public const string CREDITHANDLER_CASHCHECKOUTZEROCHANGE = "CreditHandler.CashCheckoutZeroChange";
         public const string CREDITHANDLER_CLIENT = "CreditHandler.Client";
@@ -16,8 +17,12 @@ namespace ConfigurationService
         public const string CREDITHANDLER_TRANSACTIONTIMEOUTSECONDS = "CreditHandler.TransactionTimeoutSeconds";
         public const string CREDITHANDLER_USAT_CARDREGISTRATIONAUTOFILL = "CreditHandler.USAT.CardRegistrationAutoFill";
         public const string CREDITHANDLER_USAT_CARDREGISTRATIONSENABLED = "CreditHandler.USAT.CardRegistrationsEnabled";
+        public const string DEVICES_BARCODESCANNER = "Devices.BarcodeScanner";
         public const string DEVICES_BARCODESCANNERPLAYSOUND = "Devices.BarcodeScannerPlaySound";
+        public const string DEVICES_BILLVALIDATORREADER = "Devices.BillValidatorReader";
+        public const string DEVICES_FINGERPRINTSCANNER = "Devices.FingerprintScanner";
         public const string DEVICES_MAGNETICSTRIPEREADER = "Devices.MagneticStripeReader";
+        public const string DEVICES_SENSORBOARD = "Devices.SensorBoard";
         public const string DISPLAYRECEIPTOPTIONAL = "DisplayReceiptOptional";
         public const string DISPLAYRECEIPTTIMEOUT = "DisplayReceiptTimeout";
         public const string MULTILANGUAGEENABLED = "MultiLanguageEnabled";

@@ -28,11 +28,10 @@ namespace Kiosk.Ui.Helpers
 
         // Device Status Indicator
         // Untested is Gray
-        // Testing is Orange
-        // Incomplete is Gray
+        // Incomplete is Orange
         // Failed is Red
         // Passed is Green
-        // Ignored is Gray
+        // Ignored and Optional are Gray
         public TestStatus Status 
         {
             get { return _status; }

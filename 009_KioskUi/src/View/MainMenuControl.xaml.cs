@@ -1,5 +1,4 @@
 using Kiosk.Ui.Helpers;
-using Kiosk.Ui.Models;
 using Kiosk.Ui.ViewModel;
 using NLog;
 using System.Windows;

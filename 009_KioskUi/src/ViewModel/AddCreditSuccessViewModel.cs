@@ -176,13 +176,13 @@ namespace Kiosk.Ui.ViewModel
         }
 
         /// <summary>
-        /// Declining the receipt returns to the stored-value info screen limited to add-credit
-        /// actions.
+        /// Declining the receipt queries the account again, which returns to the stored-value
+        /// info screen with the new balance.
         /// </summary>
         void No()
         {
-            var activity = sessionService.GetActivity<iStoredValueActivity>(completeInvoke: true);
-            activity.GetInfo(isAddCreditOnly: true);
+            var activity = sessionService.GetActivity<iStoredValueActivity>(true);
+            activity.GetInfo(true);
         }
 
         /// <summary>
@@ -193,7 +193,7 @@ namespace Kiosk.Ui.ViewModel
         {
             Messenger.Default.Send(new NotificationMessage<DialogWindowMessage>(new DialogWindowMessage(), "ExitCreditReloadReceipt"));
 
-            var activity = sessionService.GetActivity<iStoredValueActivity>(completeInvoke: true);
+            var activity = sessionService.GetActivity<iStoredValueActivity>(false);
             sessionService.Complete(activity);
         }
 

@@ -346,7 +346,7 @@ namespace Kiosk.Ui.ViewModel
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Maximized,
                 FileName = @"C:\Program Files\DB Browser for SQLite\DB Browser for SQLite.exe",
-                Arguments = "\"Database\\EvtaVanDB.sqlite\""
+                Arguments = "\"Database\\VEKioskDB.sqlite\""
         };
             Process.Start(startInfo);
         }

@@ -16,6 +16,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ConfigurationService;
+using Kiosk.Configuration;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -180,7 +181,7 @@ namespace Kiosk.Ui.ViewModel
             // Registration needs both the USATMoneris handler and a stripe reader; otherwise the
             // button keeps its collapsed state.
             if (configurationService.GetValue(SettingNames.CREDITHANDLER_CLIENT, creditHandlerClientTypes.USAT) == creditHandlerClientTypes.USATMoneris &&
-                configurationService.GetValue(SettingNames.DEVICES_MAGNETICSTRIPEREADER, magneticStripeReaderTypes.NONE) != magneticStripeReaderTypes.NONE)
+                configurationService.GetValue(SettingNames.DEVICES_MAGNETICSTRIPEREADER, magneticStripeReaderTypes.None) != magneticStripeReaderTypes.None)
             {
                 bool enableCardRegistrationButton = configurationService.GetValue(SettingNames.CREDITHANDLER_USAT_CARDREGISTRATIONSENABLED, true);
 

@@ -144,9 +144,9 @@ namespace Kiosk.Ui.ViewModel
         private void ViewLoaded()
         {
             this.EnterFpPin = string.Format(Resources.ENTER_FP_PIN, Environment.NewLine, Environment.NewLine);
-            // Configuration is reloaded on every load, so a changed timeout applies the next time
-            // this screen opens.
-            var config = new KioskConfiguration().LoadFromFile(true);
+            // The running configuration is read on every load, so a changed timeout applies the
+            // next time this screen opens.
+            var config = ((App)Application.Current).ConfigurationService;
             this.FpTimeout = config.DP4500TimeoutMilleseconds;
             // Only timeouts from 2000 to 15000 ms inclusive are accepted; for example 1500 or
             // 20000 falls back to 7000.

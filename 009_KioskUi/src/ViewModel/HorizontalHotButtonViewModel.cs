@@ -4,6 +4,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Kiosk.Database;
+using Kiosk.Ui.Activities;
 using Kiosk.Ui.Helpers;
 using MiddlewareService;
 using Newtonsoft.Json;
@@ -529,18 +530,13 @@ namespace Kiosk.Ui.ViewModel
         }
 
         /// <summary>
-        /// Creates a shopping activity on first use and registers it with the session, then adds
-        /// the product. The product comes from the command parameter and may carry the short name
-        /// in place of its full name.
+        /// Adds the product through the shopping activity the App registered with the session.
+        /// The product comes from the command parameter and may carry the short name in place of
+        /// its full name.
         /// </summary>
         public void SelectProduct(Product product)
         {
             var shoppingActivity = this.SessionService.GetActivity<iShoppingActivity>();
-            if (shoppingActivity == null)
-            {
-                shoppingActivity = new ShoppingActivity(this.DeviceService, this.CreditHandlerService);
-                this.SessionService.AddActivity(shoppingActivity, true);
-            }
 
             // Passes null as the second argument, so no extra item data goes with the product.
             shoppingActivity.AddItem(product, null);

@@ -23,6 +23,7 @@ using SessionService;
 using ShoppingCartService;
 
 using ConfigurationService;
+using Kiosk.Configuration;
 
 using LanguageService;
 
@@ -374,12 +375,12 @@ namespace Kiosk.Ui.ViewModel {
                     case themeTypes.SolroVio:
                         dictionaries.Add(Application.LoadComponent(new Uri("Themes/SolroVio.Theme.xaml", UriKind.Relative)) as ResourceDictionary);
                         CurrentMainMenu = new MainMenuControl();
-                        logger.Info("MainViewModel - Loaded TalveNo Theme");
+                        logger.Info("MainViewModel - Loaded SolroVio Theme");
                         break;
                     case themeTypes.CybeNor:
                         dictionaries.Add(Application.LoadComponent(new Uri("Themes/CybeNor.Theme.xaml", UriKind.Relative)) as ResourceDictionary);
                         CurrentMainMenu = new MainMenuControl();
-                        logger.Info("MainViewModel - Loaded TalveNo Theme");
+                        logger.Info("MainViewModel - Loaded CybeNor Theme");
                         break;
                     case themeTypes.TalveNo:
                         dictionaries.Add(Application.LoadComponent(new Uri("Themes/TalveNo.Theme.xaml", UriKind.Relative)) as ResourceDictionary);

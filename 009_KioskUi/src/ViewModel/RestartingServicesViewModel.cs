@@ -58,11 +58,13 @@ namespace Kiosk.Ui.ViewModel
             // The timeout handler is registered while the view is shown and removed again on
             // unload, so it runs only for the visible dialog.
             MessengerInstance.Register<NotificationMessage<DialogTimeoutMessage>>(this, DialogueTimedOut);
+            ((App)Application.Current).ServicesRestarted += RestartingServicesViewModel_ServicesRestarted;
         }
 
         void ViewUnloaded()
         {
             MessengerInstance.Unregister<NotificationMessage<DialogTimeoutMessage>>(this, DialogueTimedOut);
+            ((App)Application.Current).ServicesRestarted -= RestartingServicesViewModel_ServicesRestarted;
         }
 
         void RestartingServicesViewModel_ServicesRestarted(object sender, EventArgs e)

@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.Messaging;
 using Kiosk.Ui.Activities;
-using Kiosk.Ui.Constants;
 using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 using LanguageService;
@@ -205,7 +205,7 @@ namespace Kiosk.Ui.ViewModel
                     // rather than leaving an older number in place.
                     cardNumber= string.Empty;
 
-                    if (Registration.Validate(value) == RegistrationValidationResult.Ok)
+                    if (Registration.Validate(value) == 0)
                     {
                         // Separators are removed and the number is capped at 19 digits, e.g. "1234
                         // 5678-9012 3456 7890" becomes "1234567890123456789".
@@ -221,7 +221,7 @@ namespace Kiosk.Ui.ViewModel
                 {
                     cardNumber = string.Empty;
 
-                    if (Registration.Validate(value) == RegistrationValidationResult.Ok)
+                    if (Registration.Validate(value) == 0)
                     {
                         string cardNumberPart = new string(Registration.CardNumberAuto.Where(char.IsDigit).ToArray());
 
@@ -249,7 +249,7 @@ namespace Kiosk.Ui.ViewModel
         {
             // Next proceeds only when a card number came through the last card-field validation
             // and the security code validates.
-            if (!string.IsNullOrEmpty(cardNumber) && Registration.Validate("CSV") == RegistrationValidationResult.Ok)
+            if (!string.IsNullOrEmpty(cardNumber) && Registration.Validate("CSV") == 0)
             {
                 // The shared SimpleIoc instance is filled in before the message is sent, so the
                 // next control finds its data when it loads.

@@ -403,17 +403,17 @@ namespace Kiosk.Ui.ViewModel
                     // Success and the default case show OK, which ends the flow. TimeOut and
                     // Failure show Cancel/Go Back instead, so the user can correct the details and
                     // retry.
-                    case RegistrationResult.Success:
+                    case RegistrationResult.SUCCESS:
                         FinshedMessage = e.Message;
                         OKVisible = Visibility.Visible;
                         break;
 
-                    case RegistrationResult.TimeOut:
+                    case RegistrationResult.TIMEOUT:
                         FinshedMessage = languageService.GetValueToUpper("REGISTRATION_TIMEOUT");
                         CancelPrevVisible = Visibility.Visible;
                         break;
 
-                    case RegistrationResult.Failure:
+                    case RegistrationResult.ERROR:
                         // Failure text comes from the service and is shown in upper case to match
                         // the localized labels. It assumes Message is not null.
                         FinshedMessage = e.Message.ToUpper();

@@ -14,6 +14,7 @@ namespace Kiosk.Ui.ViewModel
     using System.Windows.Media;
     using CreditHandler;
     using SessionService;
+    using Kiosk.Ui.Activities;
     using USATCardManager;
     using System.Timers;
     using System.Threading.Tasks;
@@ -536,7 +537,7 @@ namespace Kiosk.Ui.ViewModel
 
             // The configuration must be loaded before Reset, because Reset reads
             // CardRegistrationAutoFill.
-            usatConfig = USATExtensions.LoadFromFile(new USATConfiguration());
+            usatConfig = USATExtensions.LoadFromFile(new USATConfiguration(), ((App)Application.Current).ConfigurationService);
 
             Registration = new NewSVCRegistration();
             CardFullVisible = (usatConfig.CardRegistrationAutoFill ? Visibility.Collapsed : Visibility.Visible);
@@ -605,13 +606,13 @@ namespace Kiosk.Ui.ViewModel
 
                 switch (e.RegistrationResult)
                 {
-                    case RegistrationResult.Success:
+                    case RegistrationResult.SUCCESS:
                         FinshedMessage = e.Message;
                         break;
-                    case RegistrationResult.Timeout:
+                    case RegistrationResult.TIMEOUT:
                         FinshedMessage = Resources.REGISTRATION_TIMEOUT.ToUpper();
                         break;
-                    case RegistrationResult.Failure:
+                    case RegistrationResult.ERROR:
                         // A Failure result upper-cases e.Message, so a null message would throw
                         // here, whereas a Success result shows the message as it is.
                         FinshedMessage = e.Message.ToUpper();
@@ -934,7 +935,7 @@ namespace Kiosk.Ui.ViewModel
                     // number, never as both. The other field is sent empty.
                     var emailIsPrimary = Registration.EmailIsAccountName;
 
-                    CardRegistrationCommunicationType commType = emailIsPrimary ? CardRegistrationCommunicationType.Email : CardRegistrationCommunicationType.Sms;
+                    CardRegistrationCommunicationType commType = emailIsPrimary ? CardRegistrationCommunicationType.Email : CardRegistrationCommunicationType.Mobile;
                     string mobile = emailIsPrimary ? string.Empty : Registration.AccountName;
                     string email = emailIsPrimary ? Registration.AccountName : string.Empty;
 
@@ -999,5 +1000,26 @@ namespace Kiosk.Ui.ViewModel
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// The steps of the registration screen, as CurrentStep counts them.
+    /// </summary>
+    public enum CardRegistrationSteps
+    {
+        CardInput = 0,
+        AccountNumberPassword = 1,
+        AccountInfo = 2,
+        Review = 3,
+        Submitted = 4,
+        Completed = 5
+    }
+
+    /// <summary>
+    /// NewSVCRegistration.Validate returns the number of fields in error; Success is none.
+    /// </summary>
+    public enum CardRegistrationValidationResult
+    {
+        Success = 0
     }
 }

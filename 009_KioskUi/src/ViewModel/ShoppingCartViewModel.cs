@@ -675,7 +675,7 @@ namespace Kiosk.Ui.ViewModel
         #region event handling
 
         //Cancel when requested by the cart
-        private void ShoppingCartService_ShoppingCartCancelled(object sender, EventArgs e)
+        private void ShoppingCartService_ShoppingCartCancelled(object sender, string e)
         {
             // A cancel requested by the cart service takes the same path as the cancel button,
             // including the snapshot and the broadcast.
@@ -721,7 +721,7 @@ namespace Kiosk.Ui.ViewModel
         // Increments the cart product count by 1, adding if doesn't exist in cart
         private void AddProduct(CartItemViewModel item)
         {
-            shoppingCartService.AddItem(item.Product, item.ScannedBarcode, 0);
+            shoppingCartService.AddItem(item.Product, item.ScannedBarcode);
             DisplayProducts();
         }
 

@@ -4,7 +4,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Kiosk.Ui.Activities;
-using Kiosk.Ui.Enums;
 using Kiosk.Ui.Helpers;
 using Kiosk.Ui.Model;
 using Kiosk.Ui.View;

@@ -4,15 +4,27 @@ namespace Kiosk.Ui.ViewModel
 {
     /// <summary>
     /// Settings for the temperature monitor. Each setter raises a change notification only when the
-    /// value actually differs, so bindings do not refresh on assignments that change nothing.
+    /// value actually differs, so bindings do not refresh on assignments that change nothing, and
+    /// writes the value through to the configuration's monitor it wraps.
     /// </summary>
     public class TemperatureMonitorViewModel : ObservableObject
     {
+        private readonly Kiosk.Configuration.temperatureMonitorType monitor;
         private string areas;
         private string id;
         private decimal max;
         private int offset;
         private int shutdown;
+
+        public TemperatureMonitorViewModel(Kiosk.Configuration.temperatureMonitorType monitor)
+        {
+            this.monitor = monitor;
+            areas = monitor.Areas;
+            id = monitor.Id;
+            max = monitor.Max;
+            offset = (int)monitor.Offset;
+            shutdown = monitor.Shutdown;
+        }
 
         public string Areas
         {
@@ -22,6 +34,7 @@ namespace Kiosk.Ui.ViewModel
                 if (value != areas)
                 {
                     areas = value;
+                    monitor.Areas = value;
                     RaisePropertyChanged("Areas");
                 }
             }
@@ -35,6 +48,7 @@ namespace Kiosk.Ui.ViewModel
                 if (value != id)
                 {
                     id = value;
+                    monitor.Id = value;
                     RaisePropertyChanged("Id");
                 }
             }
@@ -48,6 +62,7 @@ namespace Kiosk.Ui.ViewModel
                 if (value != max)
                 {
                     max = value;
+                    monitor.Max = value;
                     RaisePropertyChanged("Max");
                 }
             }
@@ -61,6 +76,7 @@ namespace Kiosk.Ui.ViewModel
                 if (value != offset)
                 {
                     offset = value;
+                    monitor.Offset = value;
                     RaisePropertyChanged("Offset");
                 }
             }
@@ -74,6 +90,7 @@ namespace Kiosk.Ui.ViewModel
                 if (value != shutdown)
                 {
                     shutdown = value;
+                    monitor.Shutdown = (byte)value;
                     RaisePropertyChanged("Shutdown");
                 }
             }

@@ -8,7 +8,6 @@ using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 using LanguageService;
 using MiddlewareService;
-using MiddlewareService.Dto.v2_0;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -138,6 +138,13 @@ namespace Kiosk.Ui.ViewModel
             SimpleIoc.Default.Register<SVCUserInfoViewModel>(() => new SVCUserInfoViewModel(SessionService, KioskLanguage));
             // Only the stored-value card confirmation screen receives the card manager service.
             SimpleIoc.Default.Register<SVCConfirmationViewModel>(() => new SVCConfirmationViewModel(SessionService, USATCardManagerService, KioskLanguage));
+            SimpleIoc.Default.Register<FingerprintIdentityViewModel>(() => new FingerprintIdentityViewModel(SessionService));
+            SimpleIoc.Default.Register<FingerprintScanViewModel>(() => new FingerprintScanViewModel(SessionService));
+            SimpleIoc.Default.Register<FingerprintScanInvalidViewModel>(() => new FingerprintScanInvalidViewModel());
+            SimpleIoc.Default.Register<InvalidBarcodeViewModel>(() => new InvalidBarcodeViewModel());
+            SimpleIoc.Default.Register<HorizontalHotButtonViewModel>(() => new HorizontalHotButtonViewModel(SessionService, DeviceService, CreditHandlerService, MiddlewareService));
+            SimpleIoc.Default.Register<LegacyMainMenuViewModel>(() => new LegacyMainMenuViewModel());
+            SimpleIoc.Default.Register<SVCRegistrationViewModel>(() => new SVCRegistrationViewModel(CreditHandlerService, DeviceService, SessionService, USATCardManagerService));
 
         }
 
@@ -867,6 +874,83 @@ namespace Kiosk.Ui.ViewModel
             get
             {
                 return SimpleIoc.Default.GetInstance<SVCConfirmationViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the FingerprintIdentity property.
+        /// </summary>
+        public FingerprintIdentityViewModel FingerprintIdentity
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<FingerprintIdentityViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the FingerprintScan property.
+        /// </summary>
+        public FingerprintScanViewModel FingerprintScan
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<FingerprintScanViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the FingerprintScanInvalid property.
+        /// </summary>
+        public FingerprintScanInvalidViewModel FingerprintScanInvalid
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<FingerprintScanInvalidViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the InvalidBarcode property.
+        /// </summary>
+        public InvalidBarcodeViewModel InvalidBarcode
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<InvalidBarcodeViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the HorizontalHotButton property.
+        /// </summary>
+        public HorizontalHotButtonViewModel HorizontalHotButton
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<HorizontalHotButtonViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the LegacyMainMenu property.
+        /// </summary>
+        public LegacyMainMenuViewModel LegacyMainMenu
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<LegacyMainMenuViewModel>();
+            }
+        }
+
+        /// <summary>
+        /// Gets the SVCRegistration property.
+        /// </summary>
+        public SVCRegistrationViewModel SVCRegistration
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<SVCRegistrationViewModel>();
             }
         }
 
