@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -14,20 +15,29 @@ using Xunit;
 
 namespace Kiosk.Tests
 {
-    public class CheckoutActivityTests : SessionTest
+    /// <summary>
+    /// Checkout from the cart: card and cash with the Demo client, stored value with the Heartland
+    /// client against the TalveNo stand-in StoredValueTest holds.
+    /// </summary>
+    public class CheckoutActivityTests : StoredValueTest
     {
         private TransactionDto succeeded, failed;
         private readonly ManualResetEventSlim result = new ManualResetEventSlim();
 
-        /// <summary>
-        /// Water 2.00 and chips 1.50 scanned into the cart, and the processing screen that the
-        /// "Checkout" activity opens listening to the checkout's result.
-        /// </summary>
         private void Shop(params string[] settings)
+        {
+            Shop(Start, settings);
+        }
+
+        /// <summary>
+        /// Water 2.00 and chips 1.50 scanned into the cart of a session started by start, and the
+        /// processing screen that the "Checkout" activity opens listening to the checkout's result.
+        /// </summary>
+        private void Shop(Action<string[]> start, params string[] settings)
         {
             AddProduct("W", "Water", 2.00m, "111");
             AddProduct("C", "Chips", 1.50m, "222");
-            Start(settings);
+            start(settings);
             Session.SessionActivityDetected += (s, message) =>
             {
                 if (message == "Checkout")
@@ -49,6 +59,21 @@ namespace Kiosk.Tests
             {
                 return db.Transactions.Single(x => x.Id == id);
             }
+        }
+
+        /// <summary>
+        /// Waits for the Sale the client saves once it has set the purchase's status (after the
+        /// success the screens hear).
+        /// </summary>
+        private static bool SaleSaved()
+        {
+            return WaitFor(() =>
+            {
+                using (var db = new EfDbContext())
+                {
+                    return db.Sales.Any();
+                }
+            });
         }
 
         /// <summary>
@@ -146,18 +171,64 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
+        public void APaymentBarcodeTheAccountCoversPaysFromItSavesTheSaleAndEmptiesTheCart()
+        {
+            Shop(StartHeartland);
+
+            Scanner.OnBarcodeScanned(AccountBarcode);
+            Assert.True(result.Wait(5000));
+            Assert.Null(failed);
+            Assert.Equal(TransactionMethod.BARCODE, succeeded.TransactionMethod);
+            Assert.Equal(4.50m, succeeded.StoredValueInfo.Balance);
+            Assert.Equal(4.50m, Host.TalveNo.Balance(CardNumber));
+            Assert.True(WaitFor(() => Session.IsIdle));
+            Assert.Empty(Cart.GetShoppingCart());
+            Assert.True(SaleSaved());
+            using (var db = new EfDbContext())
+            {
+                var sale = db.Sales.Single();
+                Assert.Equal(succeeded.TransactionId, sale.TransactionId);
+                Assert.Equal(PaymentType.STORED_VALUE, sale.PaymentTypeId);
+                Assert.Equal(3.50m, sale.GrandTotal);
+            }
+        }
+
+        [DatabaseFact]
         public void AnEnrolledFingerprintPaysWithItsStoredValueToken()
         {
-            Shop();
-            Fingerprints.AddAccountFingerprint("A1", new List<FingerprintData> { Print("thumb") }, "token-1");
+            Shop(StartHeartland);
+            Fingerprints.AddAccountFingerprint(AccountId, new List<FingerprintData> { Print("thumb") }, CardNumber);
 
             ((MockFingerprintScanner)Devices.GetDevice<iFingerprintScanner>()).OnFingerprintScanned(Print("thumb"));
             Assert.True(result.Wait(5000));
             Assert.Equal(TransactionMethod.TOKEN, succeeded.TransactionMethod);
-            Assert.Equal("token-1", succeeded.Token);
+            Assert.Equal(CardNumber, succeeded.Token);
+            Assert.Equal(4.50m, Host.TalveNo.Balance(CardNumber));
+            Assert.True(SaleSaved());
             using (var db = new EfDbContext())
             {
                 Assert.Equal(PaymentType.STORED_VALUE, db.Sales.Single().PaymentTypeId);
+            }
+        }
+
+        [DatabaseFact]
+        public void AnAccountShortOfTheTotalRefusesTheBarcodeWithInsufficientFundsBackInShoppingWithTheCart()
+        {
+            Host.TalveNo.SetAccount(CardNumber, 2.00m, 0, AccountBarcode);
+            Shop(StartHeartland);
+
+            Scanner.OnBarcodeScanned(AccountBarcode);
+            Assert.True(result.Wait(5000));
+            Assert.Null(succeeded);
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, failed.Status);
+            Assert.True(failed.InsufficientFunds);
+            Assert.False(failed.Offline);
+            Assert.Equal(2.00m, Host.TalveNo.Balance(CardNumber));
+            Assert.True(WaitFor(() => Session.GetActivity<iShoppingActivity>(false).IsFocused));
+            Assert.Equal(2, Cart.GetShoppingCart().Count);
+            using (var db = new EfDbContext())
+            {
+                Assert.Empty(db.Sales);
             }
         }
 

@@ -272,7 +272,10 @@ namespace Kiosk.Tests
             Assert.Equal(10m, host.Lynx.Cards[Barcode]);
         }
 
-        private static void Swipe(MockCastlesTerminal terminal, string storedValueNumber)
+        /// <summary>
+        /// The terminal reports a card swipe: a stored-value card's number, or none for a credit card.
+        /// </summary>
+        internal static void Swipe(MockCastlesTerminal terminal, string storedValueNumber)
         {
             terminal.Report(command =>
             {

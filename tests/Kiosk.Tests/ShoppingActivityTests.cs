@@ -1,9 +1,7 @@
-using System.Collections.Concurrent;
 using System.Linq;
 using CreditHandler;
 using CreditHandler.Commands.GlobalConnectCastles;
 using DeviceService.Devices;
-using DeviceService.Helpers;
 using Kiosk.Database;
 using Kiosk.Ui.Activities;
 using Xunit;
@@ -15,33 +13,6 @@ namespace Kiosk.Tests
         private const string PaymentBarcode = "12345678901234";
         // The stored-value gateway is out of reach: its requests fail at once and leave no answer.
         private const string NoGateway = "http://127.0.0.1:1/";
-
-        /// <summary>
-        /// The Castles terminal as the Lynk client drives it: it keeps what it is sent and reports a
-        /// card swipe (a stored-value card number, or none for a credit card) when asked.
-        /// </summary>
-        internal class GlobalConnectTerminal : MockCastlesTerminal, iCastlesTerminal
-        {
-            public readonly ConcurrentQueue<iSerialCommand> Sent = new ConcurrentQueue<iSerialCommand>();
-            private SessionBeginCommand sessionBegin;
-
-            public new void SubmitCommand(iSerialCommand command)
-            {
-                Sent.Enqueue(command);
-            }
-
-            public new void AddRunnerCommand(string name, RunnerCommand command)
-            {
-                sessionBegin = (SessionBeginCommand)command.SerialCommand;
-            }
-
-            public void Swipe(string storedValueCardNumber)
-            {
-                sessionBegin.Result = GCCastlesTransactionResult.SUCCESS;
-                sessionBegin.StoredValueCardNumber = storedValueCardNumber;
-                sessionBegin.ProcessResponse(new byte[0]);
-            }
-        }
 
         [DatabaseFact]
         public void WhileIdleAProductScanStartsShoppingAndACardWithoutAnAccountLeavesItIdle()
@@ -64,10 +35,10 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void WhileIdleAStoredValueSwipeOrPaymentBarcodeStartsTheAccountLookupAndACreditSwipeIsCleared()
         {
-            var terminal = new GlobalConnectTerminal();
-            Start(terminal, "CreditHandler.Client", "Lynk", "CreditHandler.Heartland.TalveNoUri", NoGateway);
+            Start("Devices.CastlesTerminal", "mock", "CreditHandler.Client", "Lynk", "CreditHandler.Heartland.TalveNoUri", NoGateway);
+            var terminal = (MockCastlesTerminal)Devices.GetDevice<iCastlesTerminal>();
 
-            terminal.Swipe("6277220000001234");
+            PaymentClientTests.Swipe(terminal, "6277220000001234");
             var lookup = Focused<iStoredValueActivity>().Transaction;
             Assert.Equal(TransactionType.BALANCE_INQUIRY, lookup.TransactionType);
             Assert.Equal(TransactionMethod.CARD, lookup.TransactionMethod);
@@ -85,8 +56,8 @@ namespace Kiosk.Tests
             Assert.Equal(PaymentBarcode, lookup.Barcode);
 
             Session.ResetActivities();
-            terminal.Swipe(null);
-            Assert.Equal(0m, terminal.Sent.OfType<SaleTransactionCommand>().Single().Amount);
+            PaymentClientTests.Swipe(terminal, null);
+            Assert.Equal(0m, terminal.Commands.OfType<SaleTransactionCommand>().Single().Amount);
             Assert.True(Session.IsIdle);
         }
 

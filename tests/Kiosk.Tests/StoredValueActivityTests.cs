@@ -259,17 +259,17 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void ASwipeThatCannotPayTheReloadIsClearedAtTheTerminal()
         {
-            var terminal = new ShoppingActivityTests.GlobalConnectTerminal();
-            Start(terminal, "CreditHandler.Client", "Lynk", "CreditHandler.Heartland.TalveNoUri", Host.BaseUri + TalveNoApi.Prefix.Substring(1));
+            Start("Devices.CastlesTerminal", "mock", "CreditHandler.Client", "Lynk", "CreditHandler.Heartland.TalveNoUri", Host.BaseUri + TalveNoApi.Prefix.Substring(1));
+            var terminal = (MockCastlesTerminal)Devices.GetDevice<iCastlesTerminal>();
             int valid = 0;
             var reload = Session.GetActivity<iStoredValueCreditReloadActivity>(true);
             reload.ValidMsrSwipe += (s, e) => valid++;
 
             // A stored-value card can't pay for its own reload.
             reload.SetReloadAmount(10m);
-            terminal.Swipe(CardNumber);
+            PaymentClientTests.Swipe(terminal, CardNumber);
             Assert.Equal(0, valid);
-            Assert.Equal(0m, terminal.Sent.OfType<SaleTransactionCommand>().Single().Amount);
+            Assert.Equal(0m, terminal.Commands.OfType<SaleTransactionCommand>().Single().Amount);
         }
 
         [DatabaseFact]
