@@ -154,6 +154,19 @@ namespace Kiosk.Ui.ViewModel
         }
 
         /// <summary>
+        /// Queues the receipt of a transaction as a message for the middleware to send (e-mail or
+        /// text message) to the recipient.
+        /// </summary>
+        public static void QueueReceipt(MessageTypes messageType, string recipient, TransactionDto transaction, iLanguageService languageService, iConfigurationService configuration)
+        {
+            MessageExtension.CreateNew(messageType,
+                                       recipient,
+                                       string.Format(languageService.GetValue("RECEIPT") ?? "({0}) Receipt", configuration.GetValue(SettingNames.NAME)),
+                                       GetReceiptBody(transaction, languageService),
+                                       transaction?.Sale);
+        }
+
+        /// <summary>
         /// The receipt as plain text, for the e-mail and text message receipts.
         /// </summary>
         public static string GetReceiptBody(TransactionDto transaction, iLanguageService languageService)

@@ -106,11 +106,7 @@ namespace Kiosk.Ui.ViewModel
             // The attribute takes null as valid, so an empty address is rejected separately.
             if (!string.IsNullOrWhiteSpace(CustomerEmail) && emailValidator.IsValid(CustomerEmail.Trim()))
             {
-                MessageExtension.CreateNew(MessageTypes.RECEIPTEMAIL,
-                                           CustomerEmail.Trim(),
-                                           string.Format(languageService.GetValue("RECEIPT") ?? "({0}) Receipt", configuration.GetValue(SettingNames.NAME)),
-                                           ReceiptDisplayViewModel.GetReceiptBody(Transaction, languageService),
-                                           Transaction?.Sale);
+                ReceiptDisplayViewModel.QueueReceipt(MessageTypes.RECEIPTEMAIL, CustomerEmail.Trim(), Transaction, languageService, configuration);
 
                 CustomerEmail = string.Empty;
                 MessengerInstance.Send(new NotificationMessage<DialogWindowMessage>(

@@ -102,11 +102,7 @@ namespace Kiosk.Ui.ViewModel
 
             if (digits.Length == 10 && onlyDigitsAndSeparators)
             {
-                MessageExtension.CreateNew(MessageTypes.RECEIPTSMS,
-                                           digits,
-                                           string.Format(languageService.GetValue("RECEIPT") ?? "({0}) Receipt", configuration.GetValue(SettingNames.NAME)),
-                                           ReceiptDisplayViewModel.GetReceiptBody(Transaction, languageService),
-                                           Transaction?.Sale);
+                ReceiptDisplayViewModel.QueueReceipt(MessageTypes.RECEIPTSMS, digits, Transaction, languageService, configuration);
 
                 CustomerPhoneNumber = string.Empty;
                 MessengerInstance.Send(new NotificationMessage<DialogWindowMessage>(
