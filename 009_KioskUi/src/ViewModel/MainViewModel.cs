@@ -798,6 +798,7 @@ namespace Kiosk.Ui.ViewModel {
                     SwitchView(obj.Content.UserControlType);
                 }
             } else {
+                _sessionService.ResetActivities();
                 SwitchView(CurrentMainMenu.GetType());
             }
         }
