@@ -28,7 +28,7 @@ namespace CreditHandler
         private iDeviceService deviceService;
 
         private List<TransactionDto> transactions;
-        private ConcurrentQueue<TransactionDto> inboundTransactions;
+        private ConcurrentStack<TransactionDto> inboundTransactions;
 
         public event EventHandler<string> ClientFailure;
         public event EventHandler<string> TransactionFailure;
@@ -56,7 +56,7 @@ namespace CreditHandler
             RetryIntervalSeconds = (int)kioskConfiguration.CreditHandlerRetryIntervalSeconds;
 
             transactions = new List<TransactionDto>();
-            inboundTransactions = new ConcurrentQueue<TransactionDto>();
+            inboundTransactions = new ConcurrentStack<TransactionDto>();
         }
 
         public void Start()
@@ -435,8 +435,8 @@ namespace CreditHandler
                         }
                     }
 
-                    // Resubmitting sets each transaction back to SUBMITTED and queues it before the
-                    // worker tasks start.
+                    // Resubmitting sets each transaction back to SUBMITTED and pushes it onto the
+                    // inbound stack before the worker tasks start.
                     unprocessedTransactions.ForEach(x => SubmitTransaction(x));
                 }
             }
@@ -525,8 +525,8 @@ namespace CreditHandler
         /// <summary>
         /// Main loop, about every 250 ms. It moves at most one inbound transaction into the working
         /// list, removes finished ones after updating balances and raising failure events, then
-        /// gives eligible pending ones to the client. Inbound work is taken in submission order.
-        /// Only this loop changes the working list, under its lock, so other threads can take a
+        /// gives eligible pending ones to the client. The stack makes inbound work LIFO: the most
+        /// recent submission is taken first. Only this loop changes the working list, under its lock, so other threads can take a
         /// snapshot of it under the same lock.
         /// </summary>
         public void TransactionProcessor()
@@ -535,7 +535,7 @@ namespace CreditHandler
 
             while (!cts.IsCancellationRequested)
             {
-                if (inboundTransactions.TryDequeue(out TransactionDto inbound))
+                if (inboundTransactions.TryPop(out TransactionDto inbound))
                 {
                     lock (transactions)
                     {
@@ -612,7 +612,7 @@ namespace CreditHandler
                 transaction.Status = CreditHandlerTransactionStatus.SUBMITTED;
                 transaction.SaveToDb();
 
-                inboundTransactions.Enqueue(transaction);
+                inboundTransactions.Push(transaction);
             }
         }
 

@@ -49,9 +49,8 @@ namespace Kiosk.Ui
             // Set the serialNumber variable for NLog
             string serialNo = DeviceHelper.GetMacAddress(); 
             // Set right after DeviceService exists so later log lines carry the MAC address as
-            // serialNumber; without an NLog.config there is no configuration to set it in.
-            if (NLog.LogManager.Configuration != null)
-                NLog.LogManager.Configuration.Variables["serialNumber"] = serialNo;
+            // serialNumber.
+            NLog.LogManager.Configuration.Variables["serialNumber"] = serialNo;
                                          
             FingerprintService = new FingerprintService.FingerprintService(ConfigurationService);
             TempMonitorService = new TemperatureMonitorService.TemperatureMonitorService(this.DeviceService, ConfigurationService);

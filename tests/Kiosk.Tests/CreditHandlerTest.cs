@@ -23,6 +23,15 @@ namespace Kiosk.Tests
         /// </summary>
         protected CreditHandlerService Start(params string[] settings)
         {
+            Build(settings).Start();
+            return service;
+        }
+
+        /// <summary>
+        /// The same, not yet started.
+        /// </summary>
+        protected CreditHandlerService Build(params string[] settings)
+        {
             configuration = new ConfigurationService.ConfigurationService("KIOSKTEST");
             configuration.LoadFromDB();
             for (int i = 0; i < settings.Length; i += 2)
@@ -37,7 +46,6 @@ namespace Kiosk.Tests
 
             service = new CreditHandlerService(deviceService, configuration);
             service.SetCreditHandlerClient(CreditHandlerClient.Factory(deviceService, service, configuration));
-            service.Start();
             return service;
         }
 

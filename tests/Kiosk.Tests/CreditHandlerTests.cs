@@ -134,9 +134,9 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
-        public void SubmittedTransactionsAreWorkedInTheOrderTheyCame()
+        public void SubmittedTransactionsAreWorkedLastInFirstOut()
         {
-            Start();
+            Build();
             var order = new List<string>();
             var transactions = new[] { "A", "B" }.Select(name =>
             {
@@ -155,9 +155,10 @@ namespace Kiosk.Tests
             }).ToList();
 
             transactions.ForEach(x => service.SubmitTransaction(x));
+            service.Start();
 
             Assert.True(WaitFor(() => transactions.All(x => Row(x.Id).Status == "SUCCESS")));
-            Assert.Equal(new[] { "A", "B" }, order);
+            Assert.Equal(new[] { "B", "A" }, order);
         }
 
         [DatabaseFact]

@@ -4,12 +4,10 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
-using Kiosk.Database;
 using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 using LanguageService;
 using SessionService;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 
@@ -26,11 +24,6 @@ namespace Kiosk.Ui.ViewModel
         #region Private Variables
         private string _checkoutSuccessMessage;
         private string _receiptQuestionText;
-        private string _receiptText;
-        private string _transactionText;
-        private List<SaleItem> _saleItems;
-        private List<CartTotal> _receiptTotals;
-        private string _balanceText;
         private string _yesText;
         private string _noText;
         private string _emailText;
@@ -68,36 +61,6 @@ namespace Kiosk.Ui.ViewModel
         {
             get { return _receiptQuestionText; }
             set { _receiptQuestionText = value; RaisePropertyChanged("ReceiptQuestionText"); }
-        }
-
-        public string ReceiptText
-        {
-            get { return _receiptText; }
-            set { _receiptText = value; RaisePropertyChanged("ReceiptText"); }
-        }
-
-        public string TransactionText
-        {
-            get { return _transactionText; }
-            set { _transactionText = value; RaisePropertyChanged("TransactionText"); }
-        }
-
-        public List<SaleItem> SaleItems
-        {
-            get { return _saleItems; }
-            set { _saleItems = value; RaisePropertyChanged("SaleItems"); }
-        }
-
-        public List<CartTotal> ReceiptTotals
-        {
-            get { return _receiptTotals; }
-            set { _receiptTotals = value; RaisePropertyChanged("ReceiptTotals"); }
-        }
-
-        public string BalanceText
-        {
-            get { return _balanceText; }
-            set { _balanceText = value; RaisePropertyChanged("BalanceText"); }
         }
 
         public string YesText
@@ -171,11 +134,8 @@ namespace Kiosk.Ui.ViewModel
             }
 
             ReceiptQuestionText = languageService.GetValueToUpper("RECEIPT_LABEL");
-            ReceiptText = string.Format(languageService.GetValueToUpper("RECEIPT") ?? "({0}) RECEIPT", configuration.GetValue(SettingNames.NAME));
-            TransactionText = ReceiptDisplayViewModel.GetTransactionText(Transaction);
-            SaleItems = Transaction.Sale?.SaleItems ?? new List<SaleItem>();
-            ReceiptTotals = ReceiptDisplayViewModel.GetReceiptTotals(Transaction, languageService);
-            BalanceText = ReceiptDisplayViewModel.GetBalanceText(Transaction, languageService);
+            // CheckoutSuccessReceiptControl shows the receipt through the receipt display.
+            SimpleIoc.Default.GetInstance<ReceiptDisplayViewModel>().SetTransaction(Transaction);
 
             YesText = languageService.GetValueToUpper("YES");
             NoText = languageService.GetValueToUpper("NO");
