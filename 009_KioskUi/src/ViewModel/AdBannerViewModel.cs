@@ -90,6 +90,17 @@ namespace Kiosk.Ui.ViewModel
             // an advertisement update.
             delayTimer.Interval = 5000;
             delayTimer.AutoReset = false;
+
+            ((App)Application.Current).ServicesRestarted += AdBannerViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AdBannerViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
         }
 
         /// <summary>

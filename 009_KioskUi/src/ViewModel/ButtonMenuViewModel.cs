@@ -167,6 +167,18 @@ namespace Kiosk.Ui.ViewModel
             // The localized text takes a {0} placeholder filled with a line break, so the caption
             // can span two lines.
             NewAccountText = string.Format(this.languageService.GetValueToUpper("REGISTER_LOYALTY_CARD"), Environment.NewLine);
+
+            ((App)Application.Current).ServicesRestarted += ButtonMenuViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ButtonMenuViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         private void ViewLoaded()

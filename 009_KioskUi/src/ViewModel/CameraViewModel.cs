@@ -56,6 +56,16 @@ namespace Kiosk.Ui.ViewModel {
       ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
       takeNextTrigger = new AutoResetEvent(true);
       noCameraImage = (BitmapImage)((App)Application.Current).FindResource("NoCameraImage");
+
+      ((App)Application.Current).ServicesRestarted += CameraViewModel_ServicesRestarted;
+    }
+
+    /// <summary>
+    /// Swaps in the services the application holds after a restart; the view's next load
+    /// hooks their events.
+    /// </summary>
+    private void CameraViewModel_ServicesRestarted(object sender, EventArgs e) {
+      this.deviceService = ((App)Application.Current).DeviceService;
     }
     #endregion    
     private void ViewUnloaded() {

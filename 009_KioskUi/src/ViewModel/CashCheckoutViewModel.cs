@@ -156,6 +156,17 @@ namespace Kiosk.Ui.ViewModel {
       PurchaseCommand = new RelayCommand(PayNow);
       ViewLoadedCommand = new RelayCommand(ViewLoaded);
       ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+      ((App)Application.Current).ServicesRestarted += CashCheckoutViewModel_ServicesRestarted;
+    }
+
+    /// <summary>
+    /// Swaps in the services the application holds after a restart; the view's next load
+    /// hooks their events.
+    /// </summary>
+    private void CashCheckoutViewModel_ServicesRestarted(object sender, EventArgs e) {
+      sessionService = ((App)Application.Current).SessionService;
+      shoppingCartService = ((App)Application.Current).ShoppingCartService;
     }
     #endregion
 

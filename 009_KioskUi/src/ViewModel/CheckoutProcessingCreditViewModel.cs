@@ -59,6 +59,17 @@ namespace Kiosk.Ui.ViewModel {
       this.configurationService = configurationService;
       ViewLoadedCommand = new RelayCommand(ViewLoaded);
       ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+      ((App)System.Windows.Application.Current).ServicesRestarted += CheckoutProcessingCreditViewModel_ServicesRestarted;
+    }
+
+    /// <summary>
+    /// Swaps in the services the application holds after a restart; the view's next load
+    /// hooks their events.
+    /// </summary>
+    private void CheckoutProcessingCreditViewModel_ServicesRestarted(object sender, EventArgs e) {
+      this.sessionService = ((App)System.Windows.Application.Current).SessionService;
+      this.creditHandlerService = ((App)System.Windows.Application.Current).CreditHandlerService;
     }
     #endregion
 

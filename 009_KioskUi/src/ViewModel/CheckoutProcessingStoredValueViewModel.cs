@@ -58,6 +58,18 @@ namespace Kiosk.Ui.ViewModel
             this.ViewLoadedCommand = new RelayCommand(this.Loaded);
 
             this.ViewUnloadedCommand = new RelayCommand(this.Unloaded);
+
+            ((App)Application.Current).ServicesRestarted += CheckoutProcessingStoredValueViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void CheckoutProcessingStoredValueViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         private void Loaded()

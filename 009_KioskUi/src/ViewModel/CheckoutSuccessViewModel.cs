@@ -8,6 +8,7 @@ using Kiosk.Ui.Model;
 using Kiosk.Ui.View;
 using LanguageService;
 using SessionService;
+using System;
 using System.Windows;
 using System.Windows.Input;
 
@@ -109,6 +110,18 @@ namespace Kiosk.Ui.ViewModel
             OKCommand = new RelayCommand(Close);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += CheckoutSuccessViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void CheckoutSuccessViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
         #endregion
 

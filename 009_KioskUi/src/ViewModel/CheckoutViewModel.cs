@@ -11,6 +11,7 @@ using Kiosk.Ui.View;
 using LanguageService;
 using SessionService;
 using ShoppingCartService;
+using System;
 using System.Windows;
 using System.Windows.Input;
 
@@ -136,6 +137,19 @@ namespace Kiosk.Ui.ViewModel
             CancelCommand = new RelayCommand(Cancel);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += CheckoutViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void CheckoutViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
+            this.shoppingCartService = ((App)Application.Current).ShoppingCartService;
         }
         #endregion
 

@@ -350,6 +350,18 @@ namespace Kiosk.Ui.ViewModel
             SelectProductCommand = new RelayCommand<Kiosk.Database.Product>(SelectProduct);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += HotButtonViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void HotButtonViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
         }
         #endregion Constructors
 

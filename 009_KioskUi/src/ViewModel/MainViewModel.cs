@@ -50,11 +50,11 @@ namespace Kiosk.Ui.ViewModel {
         private int _currentDialogTimeout;
         private int _transactionTimeoutSeconds;
 
-        private readonly iSessionService _sessionService;
-        private readonly iDeviceService _deviceService;
-        private readonly iCreditHandlerService _creditHandlerService;
+        private iSessionService _sessionService;
+        private iDeviceService _deviceService;
+        private iCreditHandlerService _creditHandlerService;
         private iFingerprintScanner _fingerprintScanner;
-        private readonly iShoppingCartService _shoppingCartService;
+        private iShoppingCartService _shoppingCartService;
         private readonly iConfigurationService _configurationService;
         private readonly iLanguageService _languageService;
 
@@ -200,6 +200,21 @@ namespace Kiosk.Ui.ViewModel {
 
             _dialogTimer = new System.Timers.Timer(1000);
             DialogVisible = Visibility.Collapsed;
+
+            ((App)Application.Current).ServicesRestarted += MainViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// The window stays loaded through a restart, so its hooks leave the stopped services and
+        /// take the ones the application holds now as on load, which brings back the main menu.
+        /// </summary>
+        private void MainViewModel_ServicesRestarted(object sender, EventArgs e) {
+            Unloaded();
+            _sessionService = ((App)Application.Current).SessionService;
+            _deviceService = ((App)Application.Current).DeviceService;
+            _creditHandlerService = ((App)Application.Current).CreditHandlerService;
+            _shoppingCartService = ((App)Application.Current).ShoppingCartService;
+            Loaded();
         }
 
         private void OnSessionInfo() {

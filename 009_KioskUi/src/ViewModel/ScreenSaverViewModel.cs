@@ -111,6 +111,17 @@ namespace Kiosk.Ui.ViewModel
             VideoEndedCommand = new RelayCommand(ShowNextAdvertisement);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += ScreenSaverViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ScreenSaverViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
         }
         #endregion
 

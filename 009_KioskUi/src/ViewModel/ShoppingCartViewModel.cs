@@ -68,13 +68,13 @@ namespace Kiosk.Ui.ViewModel
         // Story board that will change the opacity of control promotions
         private Storyboard story;
 
-        private readonly CreditHandler.iCreditHandlerService creditHandlerService;
-        private readonly MiddlewareService.iMiddlewareService middlewareService;
-        private readonly ShoppingCartService.iShoppingCartService shoppingCartService;
+        private CreditHandler.iCreditHandlerService creditHandlerService;
+        private MiddlewareService.iMiddlewareService middlewareService;
+        private ShoppingCartService.iShoppingCartService shoppingCartService;
         private readonly LanguageService.iLanguageService languageService;
         private readonly ConfigurationService.iConfigurationService configuration;
-        private readonly UdpMessageService.iUdpMessageService udpMessageService;
-        private readonly SessionService.iSessionService sessionService;
+        private UdpMessageService.iUdpMessageService udpMessageService;
+        private SessionService.iSessionService sessionService;
 
         private iShoppingActivity shoppingActivity;
 
@@ -121,6 +121,21 @@ namespace Kiosk.Ui.ViewModel
             TieredDiscountText = string.Empty;
             TieredDiscountSaveText = string.Empty;
             TieredDiscountAmount = 0;
+
+            ((App)Application.Current).ServicesRestarted += ShoppingCartViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ShoppingCartViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
+            this.shoppingCartService = ((App)Application.Current).ShoppingCartService;
+            this.udpMessageService = ((App)Application.Current).UdpMessageService;
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         #region lifecycle functions

@@ -209,6 +209,17 @@ namespace Kiosk.Ui.ViewModel
 
             waitTimer = new Timer(5000);
             waitTimer.Elapsed += WaitTimer_Elapsed;
+
+            ((App)Application.Current).ServicesRestarted += TimeAndWeatherViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the middleware the application holds after a restart, whose weather the
+        /// timer shows.
+        /// </summary>
+        private void TimeAndWeatherViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            MiddlewareService = ((App)Application.Current).MiddlewareService;
         }
 
         private void WaitTimer_Elapsed(object sender, ElapsedEventArgs e)
