@@ -344,10 +344,10 @@ namespace CreditHandler
             total.TaxRate = transaction.Sale.SaleItems.OrderByDescending(x => x.TaxRate1).Select(x => x.TaxRate1).FirstOrDefault();
             total.MultipleTaxRates = transaction.Sale.SaleItems.GroupBy(x => x.TaxRate1).Count() > 1;
 
-            // Tax is charged on price plus fee minus discount, never on the deposit. Rounding
-            // happens once on the total, not per item: 6.15 at 0.0825 is 0.507375, which becomes
-            // 0.51.
-            total.TotalTaxes = transaction.Sale.SaleItems.Sum(x => (x.Price + x.Fee - x.Discount) * x.TaxRate1 * x.Quantity);
+            // Tax is charged on price plus fee minus discount, never on the deposit, at each of the
+            // item's four rates as the cart total does. Rounding happens once on the total, not per
+            // item: 6.15 at 0.0825 is 0.507375, which becomes 0.51.
+            total.TotalTaxes = transaction.Sale.SaleItems.Sum(x => (x.Price + x.Fee - x.Discount) * (x.TaxRate1 + x.TaxRate2 + x.TaxRate3 + x.TaxRate4) * x.Quantity);
             total.Total =
                 total.TotalProducts +
                 total.TotalDeposits;
@@ -396,7 +396,9 @@ namespace CreditHandler
                     case tieredPricingTypes.tiered:
                         if (transaction.CardSwipes != null)
                         {
-                            if (transaction.CardSwipes.Where(x => x.CardType == CardType.CASH).Any())
+                            // Bills pay the fee as a swipe typed CASH does, as the cart total
+                            // that the cash screen settles against shows it.
+                            if (transaction.TransactionMethod == TransactionMethod.CASH || transaction.CardSwipes.Where(x => x.CardType == CardType.CASH).Any())
                             {
                                 if (configuration.TieredPricingFeeType == tieredPricingFeeTypes.percentage)
                                 {

@@ -89,9 +89,14 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
-        public void ASwipeChecksOutTheCartAndSuccessSavesTheSaleBroadcastsItAndEmptiesTheCart()
+        public void ASwipeChecksOutTheCartAndSuccessSavesTheSaleAtTheTotalShownBroadcastsItAndEmptiesTheCart()
         {
+            AddProduct("T", "Tea", 1.00m, "333", taxRate1: 0.0825m, taxRate2: 0.02m);
             Shop();
+            Scanner.OnBarcodeScanned("333");
+            // Tea's tax at both its rates: 0.1025, which becomes 0.10.
+            decimal shown = Cart.GetShoppingCart().GetShoppingCartTotal((ConfigurationService.iConfigurationService)Configuration).Total;
+            Assert.Equal(4.60m, shown);
 
             Reader.OnMagstripeScanned();
             Assert.True(result.Wait(5000));
@@ -105,15 +110,15 @@ namespace Kiosk.Tests
                 var sale = db.Sales.Single();
                 Assert.Equal(succeeded.TransactionId, sale.TransactionId);
                 Assert.Equal(PaymentType.CREDIT_CARD, sale.PaymentTypeId);
-                Assert.Equal(3.50m, sale.GrandTotal);
-                Assert.Equal(new[] { "C", "W" }, db.SaleItems.Where(x => x.SaleId == sale.Id).Select(x => x.ProductCode).OrderBy(x => x).ToArray());
+                Assert.Equal(shown, sale.GrandTotal);
+                Assert.Equal(new[] { "C", "T", "W" }, db.SaleItems.Where(x => x.SaleId == sale.Id).Select(x => x.ProductCode).OrderBy(x => x).ToArray());
                 Assert.Equal("SUCCESS", db.Transactions.Single(x => x.Id == succeeded.Id).Status);
             }
 
             Udp.MessageClient.Client.ReceiveTimeout = 5000;
             IPEndPoint from = null;
             JArray sales = JArray.Parse(Encoding.UTF8.GetString(Udp.MessageClient.Receive(ref from)));
-            Assert.Equal(new[] { "Water", "Chips" }, sales[0]["Products"].Select(x => (string)x["Name"]));
+            Assert.Equal(new[] { "Water", "Chips", "Tea" }, sales[0]["Products"].Select(x => (string)x["Name"]));
         }
 
         [DatabaseFact]
@@ -313,13 +318,17 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
-        public void WithoutTheZeroChangeSettingWhatIsOverTheTotalStaysAsCredit()
+        public void WithoutTheZeroChangeSettingWhatIsOverTheTotalWithItsTieredFeeStaysAsCreditAndTheSaleRecordsThatTotal()
         {
-            Shop("CreditHandler.AllowCashCheckout", "True", "CreditHandler.CashCheckoutZeroChange", "False");
+            Shop("CreditHandler.AllowCashCheckout", "True", "CreditHandler.CashCheckoutZeroChange", "False",
+                "TieredPricing.TieredPricingType", "tiered", "TieredPricing.TieredPricingFee", "0.10", "TieredPricing.TieredPricingFeeType", "Fixed");
 
-            CashCheckout(out TransactionDto receipt);
-            Assert.Equal(4.50m, Ucb.Credit);
-            Assert.Equal(3.50m, receipt.Sale.GrandTotal);
+            CashCheckout(out _);
+            Assert.Equal(4.30m, Ucb.Credit);
+            using (var db = new EfDbContext())
+            {
+                Assert.Equal(3.70m, db.Sales.Single().GrandTotal);
+            }
         }
     }
 }

@@ -124,11 +124,11 @@ namespace Kiosk.Tests
         protected MockBarcodeScanner Scanner => (MockBarcodeScanner)Devices.GetDevice<iBarcodeScanner>();
         protected MockMagneticStripeReader Reader => (MockMagneticStripeReader)Devices.GetDevice<iCardReader>();
 
-        protected static Product AddProduct(string code, string name, decimal price, string barcodes, bool tempLock = false)
+        protected static Product AddProduct(string code, string name, decimal price, string barcodes, bool tempLock = false, decimal taxRate1 = 0, decimal taxRate2 = 0)
         {
             using (var db = new EfDbContext())
             {
-                var product = new Product { Code = code, Name = name, Price = price, Barcodes = barcodes, TempLock = tempLock };
+                var product = new Product { Code = code, Name = name, Price = price, Barcodes = barcodes, TempLock = tempLock, TaxRate1 = taxRate1, TaxRate2 = taxRate2 };
                 db.Products.Add(product);
                 db.SaveChanges();
                 return product;
