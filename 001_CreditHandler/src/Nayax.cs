@@ -335,8 +335,9 @@ namespace CreditHandler
                             Balance = balance,
                             Attributes = new Dictionary<string, string>() // We don't have any other attribute info available
                         };
-                        // The id is the local time formatted with the "u" pattern.
-                        transaction.TransactionId = DateTime.Now.ToString("u");
+                        // Lynx answers no id, so each reload gets one of its own: SaveReloadToDB
+                        // keeps one Reload row per id.
+                        transaction.TransactionId = Guid.NewGuid().ToString();
                         transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                         transaction.SaveReloadToDB();
                         transaction.SaveToDb();

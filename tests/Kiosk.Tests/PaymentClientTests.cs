@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using CreditHandler;
 using CreditHandler.Commands.GlobalConnectCastles;
 using DeviceService.Devices;
@@ -252,11 +254,12 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
-        public void NayaxSellsAsTheTerminalAnswersAndKeepsLynxCreditWithTheTokenItGets()
+        public void NayaxSellsAsTheTerminalAnswersAndKeepsLynxCreditWithTheTokenItGetsAndAReloadRowForEachReload()
         {
             host.Lynx.Username = "kiosk";
             host.Lynx.Password = "lynx-pw";
             host.Lynx.Cards[Barcode] = 7.50m;
+            host.Lynx.Cards[StoredValueNumber] = 0m;
             Start("CreditHandler.Client", "Nayax", "CreditHandler.NayaxLynx.Url", At(LynxApi.Prefix), "CreditHandler.NayaxLynx.Username", "kiosk", "CreditHandler.NayaxLynx.Password", "lynx-pw");
             Assert.IsType<Nayax>(service.Client);
             var terminal = (MockNayaxTerminal)deviceService.GetDevice<iNayaxTerminal>();
@@ -267,9 +270,20 @@ namespace Kiosk.Tests
 
             var balance = Run(new TransactionDto { TransactionType = TransactionType.BALANCE_INQUIRY, TransactionMethod = TransactionMethod.BARCODE, Barcode = Barcode });
             Assert.Equal(7.50m, balance.StoredValueInfo.Balance);
+            // Two reloads queued together, at the start of a second, both finish within it.
+            Thread.Sleep(1000 - DateTime.Now.Millisecond);
+            service.SubmitTransaction(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 2.00m, Barcode = StoredValueNumber });
             var reload = Run(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 2.50m, Barcode = Barcode });
             Assert.Equal(10m, reload.StoredValueInfo.Balance);
             Assert.Equal(10m, host.Lynx.Cards[Barcode]);
+            Assert.Equal(2m, host.Lynx.Cards[StoredValueNumber]);
+            Assert.True(WaitFor(() =>
+            {
+                using (var db = new EfDbContext())
+                {
+                    return db.Reloads.Count() == 2;
+                }
+            }));
         }
 
         /// <summary>
