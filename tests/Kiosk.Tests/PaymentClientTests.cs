@@ -275,8 +275,6 @@ namespace Kiosk.Tests
             service.SubmitTransaction(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 2.00m, Barcode = StoredValueNumber });
             var reload = Run(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 2.50m, Barcode = Barcode });
             Assert.Equal(10m, reload.StoredValueInfo.Balance);
-            Assert.Equal(10m, host.Lynx.Cards[Barcode]);
-            Assert.Equal(2m, host.Lynx.Cards[StoredValueNumber]);
             Assert.True(WaitFor(() =>
             {
                 using (var db = new EfDbContext())
@@ -284,6 +282,8 @@ namespace Kiosk.Tests
                     return db.Reloads.Count() == 2;
                 }
             }));
+            Assert.Equal(10m, host.Lynx.Cards[Barcode]);
+            Assert.Equal(2m, host.Lynx.Cards[StoredValueNumber]);
         }
 
         /// <summary>

@@ -248,11 +248,14 @@ namespace Kiosk.Tests
         {
             // The stored-value service stops taking the kiosk's requests.
             Assert.Equal("failure", ReloadByCard(() => Host.TalveNo.Token = "rotated"));
-            Assert.True(WaitFor(() => Host.Portico.Cards[CreditTrack] == 50m));
-            using (var db = new EfDbContext())
+            Assert.True(WaitFor(() =>
             {
-                Assert.Equal("SUCCESS", db.Transactions.Single(x => x.TransactionType == "REVERSAL").Status);
-            }
+                using (var db = new EfDbContext())
+                {
+                    return db.Transactions.Any(x => x.TransactionType == "REVERSAL" && x.Status == "SUCCESS");
+                }
+            }));
+            Assert.Equal(50m, Host.Portico.Cards[CreditTrack]);
             Assert.Equal(8m, Host.TalveNo.Balance(CardNumber));
         }
 
