@@ -919,8 +919,8 @@ namespace CreditHandler
                 if (long.TryParse(transaction.TransactionId, out gatewayTxnId))
                 {
                     creditReversal.Block1 = new HeartlandPorticoService.CreditReversalReqBlock1Type();
-                    // The stored gateway transaction id is sent in the ClientTxnId field, not as a
-                    // GatewayTxnId.
+                    // The void's TransactionId is the sale's client transaction id (its
+                    // TransactionId2), sent in the ClientTxnId field, not as a GatewayTxnId.
                     creditReversal.Block1.ClientTxnId = gatewayTxnId;
                     creditReversal.Block1.ClientTxnIdSpecified = true;
                 }

@@ -7,7 +7,6 @@
 //   POST /terminals/{serial}/heartbeat       {IpAddress}
 //   PUT  /equipment/{name}/metadata          Metadata
 //   GET  /equipment/{name}/products          -> [Product]
-//   GET  /equipment/{name}/displayograms     -> [Displayogram]
 //   GET  /equipment/{name}/weather           -> Weather (404 while none is held)
 //   GET  /equipment/{name}/advertisements    -> [Advertisement]
 //   GET  /equipment/{name}/files/{guid}      -> {DataFileGuid, Filename, MimeType, Data (base64)} (404 when not held)
@@ -36,7 +35,6 @@ namespace KioskServers
         private readonly Dictionary<Guid, JObject> files = new Dictionary<Guid, JObject>();
         private readonly List<JObject> provisionRequests = new List<JObject>();
         private readonly List<string> heartbeats = new List<string>();
-        private readonly List<JObject> terminalHeartbeats = new List<JObject>();
         private readonly List<JObject> metadata = new List<JObject>();
         private readonly List<JObject> sales = new List<JObject>();
         private readonly List<JObject> reloads = new List<JObject>();
@@ -44,7 +42,6 @@ namespace KioskServers
         private readonly List<JObject> messages = new List<JObject>();
         private readonly List<JObject> events = new List<JObject>();
         private JArray products = new JArray();
-        private JArray displayograms = new JArray();
         private JArray advertisements = new JArray();
         private JObject weather;
 
@@ -87,12 +84,6 @@ namespace KioskServers
         {
             get { lock (sync) { return products; } }
             set { lock (sync) { products = value ?? new JArray(); } }
-        }
-
-        public JArray Displayograms
-        {
-            get { lock (sync) { return displayograms; } }
-            set { lock (sync) { displayograms = value ?? new JArray(); } }
         }
 
         /// <summary>
@@ -154,10 +145,6 @@ namespace KioskServers
         /// The equipment name of each heartbeat.
         /// </summary>
         public List<string> Heartbeats { get { lock (sync) { return new List<string>(heartbeats); } } }
-        /// <summary>
-        /// {Serial, IpAddress} of each terminal heartbeat.
-        /// </summary>
-        public List<JObject> TerminalHeartbeats { get { return Copy(terminalHeartbeats); } }
         public List<JObject> Metadata { get { return Copy(metadata); } }
         public List<JObject> Sales { get { return Copy(sales); } }
         public List<JObject> Reloads { get { return Copy(reloads); } }
@@ -189,7 +176,7 @@ namespace KioskServers
 
             if (segments.Length == 3 && segments[0] == "terminals" && segments[2] == "heartbeat")
             {
-                Expect(exchange, "POST", () => TerminalHeartbeat(exchange, segments[1]));
+                Expect(exchange, "POST", () => TerminalHeartbeat(exchange));
                 return;
             }
 
@@ -228,9 +215,6 @@ namespace KioskServers
                     break;
                 case "products":
                     Expect(exchange, "GET", () => exchange.RespondJson(Products));
-                    break;
-                case "displayograms":
-                    Expect(exchange, "GET", () => exchange.RespondJson(Displayograms));
                     break;
                 case "advertisements":
                     Expect(exchange, "GET", () => exchange.RespondJson(Advertisements));
@@ -338,18 +322,12 @@ namespace KioskServers
             }
         }
 
-        private void TerminalHeartbeat(Exchange exchange, string serial)
+        private void TerminalHeartbeat(Exchange exchange)
         {
-            var request = exchange.ReadJson() as JObject;
-            if (request == null)
+            if (!(exchange.ReadJson() is JObject))
             {
                 exchange.Respond(400, "expected a JSON object", "text/plain");
                 return;
-            }
-            request["Serial"] = serial;
-            lock (sync)
-            {
-                terminalHeartbeats.Add(request);
             }
             exchange.Respond(200);
         }

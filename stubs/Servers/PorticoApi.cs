@@ -2,19 +2,22 @@
 // operation DoTransaction, body PosRequest/Ver1.0/{Header, Transaction/<kind>} in namespace
 // http://Hps.Exchange.PosGateway, answered PosResponse/Ver1.0/{Header{GatewayRspCode,
 // GatewayRspMsg, GatewayTxnId, BatchId}, Transaction/<kind>}. Point the kiosk's
-// CreditHandler.Heartland.Uri at http://127.0.0.1:<port>/portico/. It holds card accounts (the
-// card's TrackData text with its balance), the transactions it approved and the open batch:
+// CreditHandler.Heartland.Uri at http://127.0.0.1:<port>/portico/. It holds the credentials it
+// accepts (LicenseId, SiteId, DeviceId, UserName and Password of the request's Header), card
+// accounts (the card's TrackData text with its balance), the transactions it approved with the
+// Header/ClientTxnId their request carried, and the open batch:
 //   CreditSale        approved (RspCode "00", Amt taken from the balance, the sale joins the open
 //                     batch) when the card is held and its balance covers Amt, else "05" declined
 //   CreditAuth        the same, but the authorization waits for CreditAddToBatch
 //   CreditAddToBatch  puts the held authorization GatewayTxnId into the open batch -> its BatchId
 //   CreditReversal    gives a held transaction's amount back to its card -> "00"; the kiosk names
-//                     the transaction by its GatewayTxnId, sent in Block1/ClientTxnId
+//                     the transaction by the ClientTxnId its request carried, in Block1/ClientTxnId
 //   BatchClose        closes the open batch -> {BatchId, BatchSeqNbr, TotalAmt}, after which its
 //                     transactions can no longer be reversed; GatewayRspCode 5 when it is empty
-//   TestCredentials   GatewayRspCode 0
-// Every answer's Header has a new GatewayTxnId; a transaction it does not hold (or already
-// reversed) gets GatewayRspCode 3 with GatewayRspMsg.
+//   TestCredentials   GatewayRspCode 0 (the credentials are held)
+// Every answer's Header has a new GatewayTxnId; credentials it does not hold get GatewayRspCode -2
+// "Authentication Error", and a transaction it does not hold (or already reversed) gets
+// GatewayRspCode 3 with GatewayRspMsg.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -31,6 +34,7 @@ namespace KioskServers
         private class Held
         {
             public string Track;
+            public long ClientTxnId;
             public decimal Amount;
             public bool Batched;
             public bool Reversed;
@@ -38,6 +42,7 @@ namespace KioskServers
 
         private readonly object sync = new object();
         private readonly Dictionary<long, Held> held = new Dictionary<long, Held>();
+        private readonly HashSet<string> credentials = new HashSet<string>();
         private long lastTxnId = 1000;
         private int batchId = 1;
 
@@ -45,6 +50,17 @@ namespace KioskServers
         /// The cards' balances by their track data, as the kiosk sends it in TrackData.
         /// </summary>
         public Balances Cards { get; } = new Balances();
+
+        /// <summary>
+        /// Accepts requests whose Header carries these credentials.
+        /// </summary>
+        public void SetCredentials(int licenseId, int siteId, int deviceId, string userName, string password)
+        {
+            lock (sync)
+            {
+                credentials.Add(string.Join("|", licenseId, siteId, deviceId, userName, password));
+            }
+        }
 
         /// <summary>
         /// The GatewayTxnIds in the open batch, oldest first.
@@ -58,6 +74,7 @@ namespace KioskServers
         {
             var request = Soap.ReadBody(exchange);
             var transaction = request?.Element(Ns + "Ver1.0")?.Element(Ns + "Transaction")?.Elements().FirstOrDefault();
+            var sent = request?.Element(Ns + "Ver1.0")?.Element(Ns + "Header");
             if (request == null)
             {
                 return;
@@ -74,11 +91,15 @@ namespace KioskServers
             lock (sync)
             {
                 long txnId = ++lastTxnId;
-                switch (kind)
+                if (!credentials.Contains(string.Join("|", new[] { "LicenseId", "SiteId", "DeviceId", "UserName", "Password" }.Select(x => sent?.Element(Ns + x)?.Value))))
+                {
+                    answer = Error(header, kind, "Authentication Error", -2);
+                }
+                else switch (kind)
                 {
                     case "CreditSale":
                     case "CreditAuth":
-                        answer = Authorize(transaction, txnId, kind == "CreditSale");
+                        answer = Authorize(transaction, txnId, (long?)sent.Element(Ns + "ClientTxnId") ?? 0, kind == "CreditSale");
                         break;
                     case "CreditAddToBatch":
                         answer = AddToBatch(header, (long?)transaction.Element(Ns + "GatewayTxnId") ?? 0);
@@ -107,7 +128,7 @@ namespace KioskServers
                 new XElement(Ns + "Ver1.0", header, new XElement(Ns + "Transaction", answer))));
         }
 
-        private XElement Authorize(XElement transaction, long txnId, bool sale)
+        private XElement Authorize(XElement transaction, long txnId, long clientTxnId, bool sale)
         {
             var block = transaction.Element(Ns + "Block1");
             var track = block?.Element(Ns + "CardData")?.Element(Ns + "TrackData")?.Value ?? string.Empty;
@@ -118,7 +139,7 @@ namespace KioskServers
             if (approved)
             {
                 Cards[track] = balance - amount;
-                held[txnId] = new Held { Track = track, Amount = amount, Batched = sale };
+                held[txnId] = new Held { Track = track, ClientTxnId = clientTxnId, Amount = amount, Batched = sale };
             }
             return Status(transaction.Name, approved ? "00" : "05", approved ? "APPROVAL" : "DECLINE", approved ? txnId.ToString().PadLeft(6, '0') : string.Empty);
         }
@@ -133,11 +154,12 @@ namespace KioskServers
             return new XElement(Ns + "CreditAddToBatch");
         }
 
-        private XElement Reverse(XElement header, long gatewayTxnId)
+        private XElement Reverse(XElement header, long clientTxnId)
         {
-            if (!held.TryGetValue(gatewayTxnId, out Held original) || original.Reversed)
+            var original = held.Values.FirstOrDefault(x => x.ClientTxnId == clientTxnId && !x.Reversed);
+            if (original == null)
             {
-                return Error(header, "CreditReversal", "Transaction " + gatewayTxnId + " not found");
+                return Error(header, "CreditReversal", "Transaction " + clientTxnId + " not found");
             }
             original.Reversed = true;
             original.Batched = false;
@@ -162,9 +184,9 @@ namespace KioskServers
             return answer;
         }
 
-        private static XElement Error(XElement header, string kind, string message)
+        private static XElement Error(XElement header, string kind, string message, int code = 3)
         {
-            header.Add(new XElement(Ns + "GatewayRspCode", 3), new XElement(Ns + "GatewayRspMsg", message));
+            header.Add(new XElement(Ns + "GatewayRspCode", code), new XElement(Ns + "GatewayRspMsg", message));
             return new XElement(Ns + kind);
         }
 

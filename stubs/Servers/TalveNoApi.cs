@@ -1,8 +1,9 @@
 // Stand-in for Heartland's stored-value REST service ("TalveNo") as CreditHandler.Heartland calls
 // it: point the kiosk's CreditHandler.Heartland.TalveNoUri at http://127.0.0.1:<port>/talveno/
 // and CreditHandler.Heartland.TalveNoToken at Token (sent raw in the Authorization header). JSON
-// in snake_case. It holds accounts (a card number and its aliases, e.g. barcodes, with a balance
-// and points), promotion codes with their credit, and the transactions it made:
+// in snake_case. It holds accounts (a card number and its aliases, e.g. barcodes, with a balance,
+// points and whether it is active), promotion codes with their credit, and the transactions it
+// made:
 //   GET  migrate/account/{card}   -> {account_Id, active, aliases, available_balance,
 //                                     current_balance, points_balance}
 //   POST migrate/purchase {card_number, external_reference_id, device_serial_number, items[{price,
@@ -18,8 +19,8 @@
 //        answered (the kiosk sends the latter) -> {transaction_id, net_transaction_amount,
 //        new_available_balance}
 // A repeated external_reference_id is answered as the first time, without taking or adding again.
-// Errors are non-2xx with {code, message}: 401 wrong token, 404 unknown account, promotion or
-// transaction, 400 malformed body, 409 already reversed.
+// Errors are non-2xx with {code, message}: 401 wrong token (or none held), 404 unknown account,
+// promotion or transaction, 400 malformed body, 409 already reversed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,6 +39,7 @@ namespace KioskServers
             public string[] Aliases;
             public decimal Balance;
             public int Points;
+            public bool Active;
         }
 
         private class Done
@@ -55,16 +57,16 @@ namespace KioskServers
         private long lastTransactionId = 5000;
 
         /// <summary>
-        /// The one token accepted; null accepts any.
+        /// The one token accepted; while null every request is refused.
         /// </summary>
         public string Token { get; set; }
 
         /// <summary>
         /// Holds an account for the card number (and its aliases) with this balance and points.
         /// </summary>
-        public void SetAccount(string cardNumber, decimal balance, int points = 0, params string[] aliases)
+        public void SetAccount(string cardNumber, decimal balance, int points = 0, bool active = true, params string[] aliases)
         {
-            var account = new Account { Id = "A" + cardNumber, CardNumber = cardNumber, Aliases = aliases, Balance = balance, Points = points };
+            var account = new Account { Id = "A" + cardNumber, CardNumber = cardNumber, Aliases = aliases, Balance = balance, Points = points, Active = active };
             lock (sync)
             {
                 foreach (var key in aliases.Concat(new[] { cardNumber }))
@@ -95,7 +97,7 @@ namespace KioskServers
 
         public void Handle(Exchange exchange)
         {
-            if (Token != null && exchange.Header("Authorization") != Token)
+            if (Token == null || exchange.Header("Authorization") != Token)
             {
                 Error(exchange, 401, "unauthorized", "Invalid token");
                 return;
@@ -159,7 +161,7 @@ namespace KioskServers
                     answer = new JObject
                     {
                         ["account_Id"] = account.Id,
-                        ["active"] = true,
+                        ["active"] = account.Active,
                         ["aliases"] = new JArray(account.Aliases),
                         ["available_balance"] = account.Balance,
                         ["current_balance"] = account.Balance,

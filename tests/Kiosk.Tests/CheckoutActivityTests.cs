@@ -9,6 +9,7 @@ using DeviceService.Devices;
 using DPUruNet;
 using Kiosk.Database;
 using Kiosk.Ui.Activities;
+using KioskServers;
 using Newtonsoft.Json.Linq;
 using ShoppingCartService;
 using Xunit;
@@ -16,8 +17,8 @@ using Xunit;
 namespace Kiosk.Tests
 {
     /// <summary>
-    /// Checkout from the cart: card and cash with the Demo client, stored value with the Heartland
-    /// client against the TalveNo stand-in StoredValueTest holds.
+    /// Checkout from the cart: card and cash with the Demo client, a timed-out card sale and stored
+    /// value with the Heartland client against the Portico and TalveNo stand-ins StoredValueTest holds.
     /// </summary>
     public class CheckoutActivityTests : StoredValueTest
     {
@@ -139,28 +140,41 @@ namespace Kiosk.Tests
             }
         }
 
-        [DatabaseFact]
-        public void APurchaseTheScreenStopsWaitingForIsSavedTimedOutAndVoided()
+        /// <summary>
+        /// Holds each request to the Portico stand-in till Open is set.
+        /// </summary>
+        private class Gate : iRequestHandler
         {
-            Shop();
-            Client.SetTransactionOutputStatus(CreditHandlerTransactionStatus.PROCESSING);
+            public readonly ManualResetEventSlim Waiting = new ManualResetEventSlim(), Open = new ManualResetEventSlim();
+            public iRequestHandler Portico;
 
-            Reader.OnMagstripeScanned();
-            var purchase = Unanswered(Focused<iCheckoutActivity>().Transaction);
+            public void Handle(Exchange exchange)
+            {
+                Waiting.Set();
+                Open.Wait();
+                Portico.Handle(exchange);
+            }
+        }
+
+        [DatabaseFact]
+        public void AHeartlandSaleTheScreenStopsWaitingForIsSavedTimedOutAndVoidedGivingTheMoneyBack()
+        {
+            var gate = new Gate { Portico = Host.Portico };
+            Host.Register(PorticoApi.Prefix, gate);
+            Host.Portico.Cards[CreditTrack] = 10m;
+            Shop(StartHeartland);
+
+            Swiper.Swipe(CreditTrack, CreditMasked);
+            var purchase = Focused<iCheckoutActivity>().Transaction;
+            Assert.True(gate.Waiting.Wait(5000));
             // As the processing screen does when its dialog times out and the card can't go offline.
             Assert.False(CreditHandler.CanRunOffline(purchase));
-            Client.SetTransactionOutputStatus(CreditHandlerTransactionStatus.SUCCESS);
             Focused<iCheckoutActivity>().SetTransactionTimedOut();
-
             Assert.Equal("TIMEDOUT", Row(purchase.Id).Status);
-            Transaction Reversal()
-            {
-                using (var db = new EfDbContext())
-                {
-                    return db.Transactions.SingleOrDefault(x => x.TransactionType == "REVERSAL");
-                }
-            }
+            gate.Open.Set();
+
             Assert.True(WaitFor(() => Reversal()?.Status == "SUCCESS"));
+            Assert.Equal(10m, Host.Portico.Cards[CreditTrack]);
             Assert.Equal("CARD", Reversal().TransactionMethod);
             Assert.Equal(Row(purchase.Id).SaleData, Reversal().SaleData);
             Focused<iShoppingActivity>();
@@ -219,7 +233,7 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void AnAccountShortOfTheTotalRefusesTheBarcodeWithInsufficientFundsBackInShoppingWithTheCart()
         {
-            Host.TalveNo.SetAccount(CardNumber, 2.00m, 0, AccountBarcode);
+            Host.TalveNo.SetAccount(CardNumber, 2.00m, 0, true, AccountBarcode);
             Shop(StartHeartland);
 
             Scanner.OnBarcodeScanned(AccountBarcode);

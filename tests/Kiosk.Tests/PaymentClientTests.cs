@@ -44,9 +44,14 @@ namespace Kiosk.Tests
             return host.BaseUri + prefix.Substring(1);
         }
 
-        private string[] HeartlandSettings(string client, params string[] settings)
+        /// <summary>
+        /// The settings pointing the client at the host's Portico and TalveNo stand-ins, which
+        /// hold the credentials and the token they carry.
+        /// </summary>
+        internal static string[] HeartlandSettings(ServerHost host, string client, params string[] settings)
         {
-            return new[] { "CreditHandler.Client", client, "CreditHandler.Heartland.Uri", At(PorticoApi.Prefix), "CreditHandler.Heartland.TalveNoUri", At(TalveNoApi.Prefix), "CreditHandler.Heartland.TalveNoToken", host.TalveNo.Token }.Concat(settings).ToArray();
+            host.Portico.SetCredentials(122218, 122246, 6215059, "kiosk", "portico-pw");
+            return new[] { "CreditHandler.Client", client, "CreditHandler.Heartland.Uri", host.BaseUri + PorticoApi.Prefix.Substring(1), "CreditHandler.Heartland.TalveNoUri", host.BaseUri + TalveNoApi.Prefix.Substring(1), "CreditHandler.Heartland.TalveNoToken", host.TalveNo.Token, "CreditHandler.Heartland.Username", "kiosk", "CreditHandler.Heartland.Password", "portico-pw" }.Concat(settings).ToArray();
         }
 
         /// <summary>
@@ -77,7 +82,7 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void HeartlandCardSalesAreApprovedWhileTheCardCoversThemVoidedAndAuthorizationsBatched()
         {
-            Start(HeartlandSettings("Heartland"));
+            Start(HeartlandSettings(host, "Heartland"));
             var heartland = Assert.IsType<Heartland>(service.Client);
             host.Portico.Cards[CreditTrack] = 10m;
             string reversed = null;
@@ -88,7 +93,7 @@ namespace Kiosk.Tests
             Assert.Equal(4.10m, host.Portico.Cards[CreditTrack]);
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Run(CardSale(Card(CreditTrack, CreditMasked))).Status);
 
-            var voided = Run(new TransactionDto { TransactionType = TransactionType.REVERSAL, TransactionMethod = TransactionMethod.CARD, TransactionId = sale.TransactionId, Sale = NewSale() });
+            var voided = Run(new TransactionDto { TransactionType = TransactionType.REVERSAL, TransactionMethod = TransactionMethod.CARD, TransactionId = sale.TransactionId2, Sale = NewSale() });
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, voided.Status);
             Assert.StartsWith("Heartland CreditReversal: Transaction - Success", reversed);
             Assert.Equal(10m, host.Portico.Cards[CreditTrack]);
@@ -103,9 +108,21 @@ namespace Kiosk.Tests
         }
 
         [DatabaseFact]
+        public void PorticoRefusesAnotherPassword()
+        {
+            Start(HeartlandSettings(host, "Heartland", "CreditHandler.Heartland.Password", "wrong"));
+            host.Portico.Cards[CreditTrack] = 10m;
+
+            var sale = Run(CardSale(Card(CreditTrack, CreditMasked)));
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, sale.Status);
+            Assert.Contains("Authentication Error", sale.TransactionResult);
+            Assert.Equal(10m, host.Portico.Cards[CreditTrack]);
+        }
+
+        [DatabaseFact]
         public void HeartlandStoredValueAnswersTheBalanceTakesPurchasesItCoversAndGivesAReversedOneBack()
         {
-            Start(HeartlandSettings("Heartland"));
+            Start(HeartlandSettings(host, "Heartland"));
             host.TalveNo.SetAccount(StoredValueNumber, 8m, 40);
             var card = Card(StoredValueMasked, StoredValueMasked);
 
@@ -127,8 +144,8 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void HeartlandStoredValueIsReloadedWithCashOrOnceTheCardPaidAndByAPromotionCode()
         {
-            Start(HeartlandSettings("Heartland"));
-            host.TalveNo.SetAccount(StoredValueNumber, 1m, 0, Barcode);
+            Start(HeartlandSettings(host, "Heartland"));
+            host.TalveNo.SetAccount(StoredValueNumber, 1m, 0, true, Barcode);
             host.TalveNo.SetPromotion("WELCOME5", 5m);
             host.Portico.Cards[CreditTrack] = 30m;
 
@@ -302,7 +319,7 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void CastlesPushesItsSettingsHearsSwipesAndHeartbeatsSellsOnTheTerminalAndReboots()
         {
-            Start(HeartlandSettings("Castles", "CreditHandler.Lynk.RetryInterval", "30", "CreditHandler.Lynk.MaxNumberAttempts", "2", "CreditHandler.Lynk.MaxNumberPiggybackAttempts", "4"));
+            Start(HeartlandSettings(host, "Castles", "CreditHandler.Lynk.RetryInterval", "30", "CreditHandler.Lynk.MaxNumberAttempts", "2", "CreditHandler.Lynk.MaxNumberPiggybackAttempts", "4"));
             var castles = Assert.IsType<CastlesPay>(service.Client);
             var terminal = (MockCastlesTerminal)deviceService.GetDevice<iCastlesTerminal>();
 
@@ -350,7 +367,7 @@ namespace Kiosk.Tests
         [DatabaseFact]
         public void CastlesStoredValueSwipesArePaidAndReloadedThroughHeartland()
         {
-            Start(HeartlandSettings("Castles"));
+            Start(HeartlandSettings(host, "Castles"));
             host.TalveNo.SetAccount(StoredValueNumber, 10m);
             CardData swiped = null;
             ((iCreditHandlerSwipe)service.Client).CardSwiped += (s, card) => swiped = card;

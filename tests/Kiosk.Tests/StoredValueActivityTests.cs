@@ -23,6 +23,8 @@ namespace Kiosk.Tests
         protected const string CardTrack = ";6277220000000001=4912?";
         protected const string AccountBarcode = "12345678901234";
         protected const string AccountId = "A" + CardNumber;
+        protected const string CreditTrack = "E3-CREDIT-0001";
+        protected const string CreditMasked = ";405501******1111=1812?";
 
         protected readonly ServerHost Host = new ServerHost(ServerHost.GetFreePort());
         protected readonly SwipeReader Swiper = new SwipeReader();
@@ -45,7 +47,7 @@ namespace Kiosk.Tests
             // A token of this test's own: a request a finished test's client still sends to a
             // reused port is refused.
             Host.TalveNo.Token = Guid.NewGuid().ToString("N");
-            Host.TalveNo.SetAccount(CardNumber, 8m, 40, AccountBarcode);
+            Host.TalveNo.SetAccount(CardNumber, 8m, 40, true, AccountBarcode);
             Host.Start();
         }
 
@@ -57,7 +59,7 @@ namespace Kiosk.Tests
 
         protected void StartHeartland(params string[] settings)
         {
-            Start(Swiper, new[] { "CreditHandler.Client", "Heartland", "CreditHandler.Heartland.Uri", Host.BaseUri + PorticoApi.Prefix.Substring(1), "CreditHandler.Heartland.TalveNoUri", Host.BaseUri + TalveNoApi.Prefix.Substring(1), "CreditHandler.Heartland.TalveNoToken", Host.TalveNo.Token }.Concat(settings).ToArray());
+            Start(Swiper, PaymentClientTests.HeartlandSettings(Host, "Heartland", settings));
         }
 
         /// <summary>
@@ -78,6 +80,17 @@ namespace Kiosk.Tests
         }
 
         /// <summary>
+        /// The void the kiosk saved, or null while there is none.
+        /// </summary>
+        protected static Transaction Reversal()
+        {
+            using (var db = new EfDbContext())
+            {
+                return db.Transactions.SingleOrDefault(x => x.TransactionType == "REVERSAL");
+            }
+        }
+
+        /// <summary>
         /// Waits for the local (offline) balance of the card number, which the credit handler
         /// keeps from each answered lookup.
         /// </summary>
@@ -89,9 +102,6 @@ namespace Kiosk.Tests
 
     public class StoredValueActivityTests : StoredValueTest
     {
-        private const string CreditTrack = "E3-CREDIT-0001";
-        private const string CreditMasked = ";405501******1111=1812?";
-
         [DatabaseFact]
         public void ASwipeABarcodeOrAPrintsTokenLooksTheAccountUpAndOfflineItsLastKnownBalanceIsShown()
         {
@@ -248,13 +258,7 @@ namespace Kiosk.Tests
         {
             // The stored-value service stops taking the kiosk's requests.
             Assert.Equal("failure", ReloadByCard(() => Host.TalveNo.Token = "rotated"));
-            Assert.True(WaitFor(() =>
-            {
-                using (var db = new EfDbContext())
-                {
-                    return db.Transactions.Any(x => x.TransactionType == "REVERSAL" && x.Status == "SUCCESS");
-                }
-            }));
+            Assert.True(WaitFor(() => Reversal()?.Status == "SUCCESS"));
             Assert.Equal(50m, Host.Portico.Cards[CreditTrack]);
             Assert.Equal(8m, Host.TalveNo.Balance(CardNumber));
         }

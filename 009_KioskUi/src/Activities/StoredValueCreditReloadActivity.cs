@@ -196,7 +196,7 @@ namespace Kiosk.Ui.Activities
                         var voidAuthorizationTransaction = new TransactionDto()
                         {
                             TransactionType = TransactionType.REVERSAL,
-                            TransactionId = Transaction.ReloadTransaction.TransactionId,
+                            TransactionId = Transaction.ReloadTransaction.TransactionId2,
                             Sale = Transaction.Sale
                         };
                         creditHandler.SubmitTransaction(voidAuthorizationTransaction);
@@ -237,7 +237,7 @@ namespace Kiosk.Ui.Activities
                 var voidAuthorizationTransaction = new TransactionDto()
                 {
                     TransactionType = TransactionType.REVERSAL,
-                    TransactionId = Transaction.ReloadTransaction.TransactionId,
+                    TransactionId = Transaction.ReloadTransaction.TransactionId2,
                     Sale = Transaction.Sale
                 };
                 creditHandler.SubmitTransaction(voidAuthorizationTransaction);
