@@ -19,7 +19,6 @@
 // body gets 400; while Unavailable every request gets 503.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Newtonsoft.Json.Linq;
 
 namespace KioskServers
@@ -104,11 +103,6 @@ namespace KioskServers
         {
             get { lock (sync) { return weather; } }
             set { lock (sync) { weather = value; } }
-        }
-
-        public void LoadProducts(string path)
-        {
-            Products = JArray.Parse(File.ReadAllText(path));
         }
 
         public void AddFile(Guid guid, byte[] data, string mimeType, string filename)

@@ -1,6 +1,8 @@
 // Stand-in for the servers the kiosk talks to (see ServerHost): run as
-//   KioskServers <port> [products.json]
-// and point the kiosk's server settings at http://127.0.0.1:<port>/...
+//   KioskServers <port> [file.json]
+// with what the stand-ins hold in file.json (see ServerHost.Load and sample.json, which matches
+// the settings 009_KioskUi/Config/Configuration.xml ships for port 8090), and point the kiosk's
+// server settings at http://127.0.0.1:<port>/...
 using System;
 using System.Threading;
 
@@ -13,7 +15,7 @@ namespace KioskServers
             int port;
             if (args.Length < 1 || !int.TryParse(args[0], out port) || port < 1 || port > 65535)
             {
-                Console.Error.WriteLine("usage: KioskServers <port> [products.json]");
+                Console.Error.WriteLine("usage: KioskServers <port> [file.json]");
                 return 2;
             }
 
@@ -21,8 +23,8 @@ namespace KioskServers
             {
                 if (args.Length > 1)
                 {
-                    host.Middleware.LoadProducts(args[1]);
-                    Console.WriteLine("Products from " + args[1] + ": " + host.Middleware.Products.Count);
+                    host.Load(args[1]);
+                    Console.WriteLine("Holding what " + args[1] + " sets, with " + host.Middleware.Products.Count + " products");
                 }
 
                 var stop = new ManualResetEvent(false);

@@ -1,13 +1,16 @@
 // Stand-in for the servers the kiosk talks to (back-office middleware, payment gateways,
 // card-registration service): one HttpListener on http://127.0.0.1:<port>/ that hands each
 // request to the stand-in registered for the longest matching path prefix. Tests construct it on
-// a free port, Start() it, set what the stand-ins answer and read what they were sent.
+// a free port, Start() it, set what the stand-ins answer and read what they were sent; the program
+// (Program.cs) sets what they hold from a JSON file (Load; sample.json beside this file).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 namespace KioskServers
 {
@@ -75,6 +78,56 @@ namespace KioskServers
             Register(EPortApi.Prefix, EPort);
             Register(LynxApi.Prefix, Lynx);
             Register(CardRegistrationApi.Prefix, CardRegistration);
+        }
+
+        /// <summary>
+        /// Sets what the stand-ins hold from a JSON file; a part left out holds nothing:
+        /// {"products": [Product, see MiddlewareApi.Products],
+        ///  "portico": {"credentials": [{licenseId, siteId, deviceId, userName, password}], "cards": {track: balance}},
+        ///  "talveno": {"token", "accounts": [{cardNumber, balance, points, active, aliases: [..]}], "promotions": {code: credit}},
+        ///  "eport": {"terminals": [{serialNumber, username, password}], "cards": [{track, cardId, consumerId, balance}]},
+        ///  "lynx": {"username", "password", "cards": {number: credit}}}
+        /// </summary>
+        public void Load(string path)
+        {
+            var held = JObject.Parse(File.ReadAllText(path));
+            Middleware.Products = held["products"] as JArray;
+            foreach (var x in Part(held, "portico", "credentials"))
+            {
+                Portico.SetCredentials((int)x["licenseId"], (int)x["siteId"], (int)x["deviceId"], (string)x["userName"], (string)x["password"]);
+            }
+            foreach (JProperty x in Part(held, "portico", "cards"))
+            {
+                Portico.Cards[x.Name] = (decimal)x.Value;
+            }
+            TalveNo.Token = (string)held["talveno"]?["token"];
+            foreach (var x in Part(held, "talveno", "accounts"))
+            {
+                TalveNo.SetAccount((string)x["cardNumber"], (decimal)x["balance"], (int?)x["points"] ?? 0, (bool?)x["active"] ?? true, x["aliases"]?.ToObject<string[]>() ?? new string[0]);
+            }
+            foreach (JProperty x in Part(held, "talveno", "promotions"))
+            {
+                TalveNo.SetPromotion(x.Name, (decimal)x.Value);
+            }
+            foreach (var x in Part(held, "eport", "terminals"))
+            {
+                EPort.SetTerminal((string)x["serialNumber"], (string)x["username"], (string)x["password"]);
+            }
+            foreach (var x in Part(held, "eport", "cards"))
+            {
+                EPort.SetCard((string)x["track"], (long)x["cardId"], (long)x["consumerId"], (decimal)x["balance"]);
+            }
+            Lynx.Username = (string)held["lynx"]?["username"];
+            Lynx.Password = (string)held["lynx"]?["password"];
+            foreach (JProperty x in Part(held, "lynx", "cards"))
+            {
+                Lynx.Cards[x.Name] = (decimal)x.Value;
+            }
+        }
+
+        private static IEnumerable<JToken> Part(JObject held, string server, string part)
+        {
+            return held[server]?[part]?.Children() ?? Enumerable.Empty<JToken>();
         }
 
         /// <summary>

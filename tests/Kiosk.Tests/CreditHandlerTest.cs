@@ -18,8 +18,9 @@ namespace Kiosk.Tests
         protected CreditHandlerService service;
 
         /// <summary>
-        /// The settings saved to the database and read back, the devices (their mocks here) and
-        /// the credit handler with the client the factory picks, built and started as App does.
+        /// The settings (Config/Configuration.xml when the test wrote one, then the database with
+        /// these saved), the devices (their mocks here) and the credit handler with the client the
+        /// factory picks, built and started as App does.
         /// </summary>
         protected CreditHandlerService Start(params string[] settings)
         {
@@ -33,6 +34,7 @@ namespace Kiosk.Tests
         protected CreditHandlerService Build(params string[] settings)
         {
             configuration = new ConfigurationService.ConfigurationService("KIOSKTEST");
+            configuration.LoadFromFile("Config/Configuration.xml");
             configuration.LoadFromDB();
             for (int i = 0; i < settings.Length; i += 2)
             {

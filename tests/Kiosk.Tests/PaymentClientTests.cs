@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Text.RegularExpressions;
 using CreditHandler;
 using CreditHandler.Commands.GlobalConnectCastles;
 using DeviceService.Devices;
@@ -117,6 +119,28 @@ namespace Kiosk.Tests
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, sale.Status);
             Assert.Contains("Authentication Error", sale.TransactionResult);
             Assert.Equal(10m, host.Portico.Cards[CreditTrack]);
+        }
+
+        [DatabaseFact]
+        public void WithTheSampleFileAndTheShippedSettingsTheKioskProvisionsAndAHeartlandSaleOfItsCardIsPaid()
+        {
+            // As KioskServers reads its file, and the shipped settings pointed at this test's port.
+            host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.json"));
+            Directory.CreateDirectory("Config");
+            File.WriteAllText("Config/Configuration.xml", Regex.Replace(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "Configuration.xml")), @"127\.0\.0\.1:\d+", "127.0.0.1:" + host.Port));
+            Start("CreditHandler.Client", "Heartland");
+            var middleware = new MiddlewareService.MiddlewareService(deviceService, new TemperatureMonitorService.TemperatureMonitorService(deviceService, configuration), service, configuration, 5);
+            middleware.Start();
+            Assert.True(WaitFor(() => host.Middleware.ApiKey != null && configuration.GetValue("Middleware.MiddlewareApiKey") == host.Middleware.ApiKey));
+            middleware.Stop();
+
+            CardData swiped = null;
+            var reader = (MockMagneticStripeReader)deviceService.GetDevice<iCardReader>();
+            reader.CardRead += (s, card) => swiped = card;
+            reader.OnMagstripeScanned();
+            service.GetCardDataType(swiped);
+            Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, Run(CardSale(swiped)).Status);
+            Assert.Equal(94.10m, host.Portico.Cards[swiped.Track2]);
         }
 
         [DatabaseFact]
