@@ -113,8 +113,15 @@ namespace Kiosk.Tests
                 Assert.Equal(PaymentType.CREDIT_CARD, sale.PaymentTypeId);
                 Assert.Equal(shown, sale.GrandTotal);
                 Assert.Equal(new[] { "C", "T", "W" }, db.SaleItems.Where(x => x.SaleId == sale.Id).Select(x => x.ProductCode).OrderBy(x => x).ToArray());
-                Assert.Equal("SUCCESS", db.Transactions.Single(x => x.Id == succeeded.Id).Status);
             }
+            // The client saves the status right after it raises it.
+            Assert.True(WaitFor(() =>
+            {
+                using (var db = new EfDbContext())
+                {
+                    return db.Transactions.Single(x => x.Id == succeeded.Id).Status == "SUCCESS";
+                }
+            }));
 
             Udp.MessageClient.Client.ReceiveTimeout = 5000;
             IPEndPoint from = null;
