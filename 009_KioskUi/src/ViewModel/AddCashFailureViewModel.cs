@@ -5,6 +5,7 @@ using LanguageService;
 using SessionService;
 using System;
 using System.Windows.Input;
+using System.Windows;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -46,6 +47,17 @@ namespace Kiosk.Ui.ViewModel
             CancelCommand = new RelayCommand<Object>(Cancel);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += AddCashFailureViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AddCashFailureViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         private void ViewLoaded()

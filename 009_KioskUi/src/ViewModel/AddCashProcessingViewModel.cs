@@ -57,6 +57,17 @@ namespace Kiosk.Ui.ViewModel
             this.sessionService = sessionService;
             this.languageService = lngSvc;
 
+
+            ((App)Application.Current).ServicesRestarted += AddCashProcessingViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AddCashProcessingViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         /// <summary>

@@ -100,6 +100,18 @@ namespace Kiosk.Ui.ViewModel
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
             CancelCommand = new RelayCommand<object>(Cancel);
+
+            ((App)Application.Current).ServicesRestarted += AddCreditPresentCardViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AddCreditPresentCardViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         /// <summary>

@@ -67,6 +67,18 @@ namespace Kiosk.Ui.ViewModel
 
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += AddCreditProcessingViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AddCreditProcessingViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using SessionService;
 using System.Windows;
 using System.Windows.Input;
 using ConfigurationService;
+using System;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -117,6 +118,17 @@ namespace Kiosk.Ui.ViewModel
             this.NoCommand = new GalaSoft.MvvmLight.CommandWpf.RelayCommand(No);
             this.EmailCommand = new GalaSoft.MvvmLight.CommandWpf.RelayCommand(Email);
             this.SMSCommand = new GalaSoft.MvvmLight.CommandWpf.RelayCommand(SMS);
+
+            ((App)Application.Current).ServicesRestarted += AddCreditSuccessViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AddCreditSuccessViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
         /// <summary>
         /// Resets the receipt text to a zero amount so a reused instance does not briefly show the

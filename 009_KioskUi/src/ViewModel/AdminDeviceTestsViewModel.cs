@@ -115,6 +115,18 @@ namespace Kiosk.Ui.ViewModel
             MainMenuCommand = new RelayCommand(MainMenu);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += AdminDeviceTestsViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AdminDeviceTestsViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.sessionService = ((App)Application.Current).SessionService;
         }
         #endregion
 

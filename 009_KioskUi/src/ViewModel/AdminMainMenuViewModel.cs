@@ -14,6 +14,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Input;
+using System.Windows;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -269,6 +270,18 @@ namespace Kiosk.Ui.ViewModel
             //Get build number
             string appversion = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
             VersionNumber = "Build: " + appversion;
+
+            ((App)Application.Current).ServicesRestarted += AdminMainMenuViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void AdminMainMenuViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         private void Loaded()

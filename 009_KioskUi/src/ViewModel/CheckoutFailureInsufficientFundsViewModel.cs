@@ -7,6 +7,7 @@ using LanguageService;
 using SessionService;
 using System;
 using System.Windows.Input;
+using System.Windows;
 
 namespace Kiosk.Ui.ViewModel {
   /// <summary>
@@ -63,6 +64,17 @@ namespace Kiosk.Ui.ViewModel {
       EditCartCommand = new RelayCommand<object>(EditCart);
       ViewLoadedCommand = new RelayCommand(ViewLoaded);
       ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+      ((App)Application.Current).ServicesRestarted += CheckoutFailureInsufficientFundsViewModel_ServicesRestarted;
+    }
+
+    /// <summary>
+    /// Swaps in the services the application holds after a restart; the view's next load
+    /// hooks their events.
+    /// </summary>
+    private void CheckoutFailureInsufficientFundsViewModel_ServicesRestarted(object sender, EventArgs e) {
+      this.sessionService = ((App)Application.Current).SessionService;
+      this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
     }
     #endregion
 

@@ -6,6 +6,7 @@ using LanguageService;
 using SessionService;
 using System;
 using System.Windows.Input;
+using System.Windows;
 
 namespace Kiosk.Ui.ViewModel {
   /// <summary>
@@ -58,6 +59,16 @@ namespace Kiosk.Ui.ViewModel {
       CancelCommand = new RelayCommand(Cancel);
       ViewLoadedCommand = new RelayCommand(ViewLoaded);
       ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+      ((App)Application.Current).ServicesRestarted += CheckoutFailureViewModel_ServicesRestarted;
+    }
+
+    /// <summary>
+    /// Swaps in the services the application holds after a restart; the view's next load
+    /// hooks their events.
+    /// </summary>
+    private void CheckoutFailureViewModel_ServicesRestarted(object sender, EventArgs e) {
+      this.sessionService = ((App)Application.Current).SessionService;
     }
     #endregion
 

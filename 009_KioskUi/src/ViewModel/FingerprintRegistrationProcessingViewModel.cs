@@ -66,6 +66,17 @@ namespace Kiosk.Ui.ViewModel
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
 
            Enrollment = new List<FingerprintData>();
+
+            ((App)Application.Current).ServicesRestarted += FingerprintRegistrationProcessingViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void FingerprintRegistrationProcessingViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         private void ViewUnloaded()

@@ -180,6 +180,19 @@ namespace Kiosk.Ui.ViewModel
 			this.BackCommand = new RelayCommand(this.Back);
 
             this.enrollment = new List<FingerprintData>();
+
+            ((App)Application.Current).ServicesRestarted += FingerprintRegistrationViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void FingerprintRegistrationViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
 
         private void ViewUnloaded()

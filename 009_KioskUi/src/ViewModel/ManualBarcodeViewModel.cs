@@ -105,6 +105,18 @@ namespace Kiosk.Ui.ViewModel
             CancelCommand = new RelayCommand(Cancel);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += ManualBarcodeViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ManualBarcodeViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.deviceService = ((App)Application.Current).DeviceService;
         }
         #endregion Constructor
 

@@ -159,6 +159,22 @@ namespace Kiosk.Ui.ViewModel
             ExitCommand = new RelayCommand(Exit);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += OperatorMenuViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// The menu is open while the services restart, so it leaves the stopped services and
+        /// shows the ones the application holds now as on load.
+        /// </summary>
+        private void OperatorMenuViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            ViewUnloaded();
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.temperatureMonitorService = ((App)Application.Current).TempMonitorService;
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
+            ViewLoaded();
         }
         #endregion
 

@@ -9,6 +9,7 @@ using ShoppingCartService;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using System;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -108,6 +109,17 @@ namespace Kiosk.Ui.ViewModel
             DoneCommand = new RelayCommand(Done);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += ProductInfoViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ProductInfoViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.shoppingCartService = ((App)Application.Current).ShoppingCartService;
         }
         #endregion
 

@@ -85,6 +85,18 @@ namespace Kiosk.Ui.ViewModel
             CancelCommand = new RelayCommand(Cancel);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += ProductSearchViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void ProductSearchViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.middlewareService = ((App)Application.Current).MiddlewareService;
         }
         #endregion
 

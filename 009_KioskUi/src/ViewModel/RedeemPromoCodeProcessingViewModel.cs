@@ -10,6 +10,7 @@ using LanguageService;
 using SessionService;
 using System.Windows;
 using System.Windows.Input;
+using System;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -52,6 +53,18 @@ namespace Kiosk.Ui.ViewModel
             languageService = lngSvc;
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += RedeemPromoCodeProcessingViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void RedeemPromoCodeProcessingViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
         }
         #endregion
 

@@ -7,6 +7,7 @@ using Kiosk.Ui.Activities;
 using Kiosk.Ui.Model;
 using LanguageService;
 using SessionService;
+using System;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -64,6 +65,17 @@ namespace Kiosk.Ui.ViewModel
             OkCommand = new RelayCommand<object>(Ok);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += RedeemPromoCodeSuccessViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void RedeemPromoCodeSuccessViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         private void ViewLoaded()

@@ -10,6 +10,7 @@ using LanguageService;
 using SessionService;
 using System.Windows;
 using System.Windows.Input;
+using System;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -80,6 +81,17 @@ namespace Kiosk.Ui.ViewModel
             BackCommand = new RelayCommand(Back);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += RedeemPromoCodeViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void RedeemPromoCodeViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
         #endregion
 

@@ -8,6 +8,7 @@ using LanguageService;
 using NLog;
 using System;
 using System.Windows.Input;
+using System.Windows;
 
 namespace Kiosk.Ui.ViewModel
 {
@@ -69,6 +70,17 @@ namespace Kiosk.Ui.ViewModel
 
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += RemoveProductConfirmationViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void RemoveProductConfirmationViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.shoppingCartService = ((App)Application.Current).ShoppingCartService;
         }
 
         private void ViewLoaded()

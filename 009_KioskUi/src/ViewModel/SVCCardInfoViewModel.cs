@@ -138,6 +138,17 @@ namespace Kiosk.Ui.ViewModel
             PrevRegistration = null;
             languageService = lngSvc;
             this.configurationService = configurationService;
+
+            ((App)Application.Current).ServicesRestarted += SVCCardInfoViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void SVCCardInfoViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         private async void ViewLoaded()

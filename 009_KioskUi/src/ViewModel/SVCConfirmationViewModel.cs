@@ -274,6 +274,18 @@ namespace Kiosk.Ui.ViewModel
             sessionService = session;
             CardManagementService = cardMgtSvc;
             languageService = lngSvc;
+
+            ((App)Application.Current).ServicesRestarted += SVCConfirmationViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void SVCConfirmationViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.CardManagementService = ((App)Application.Current).USATCardManager;
         }
 
         /// <summary>

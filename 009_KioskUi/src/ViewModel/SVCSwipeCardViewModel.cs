@@ -101,6 +101,18 @@ namespace Kiosk.Ui.ViewModel
             CancelCommand = new RelayCommand(Cancel);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += SVCSwipeCardViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void SVCSwipeCardViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         /// <summary>

@@ -203,6 +203,17 @@ namespace Kiosk.Ui.ViewModel
             languageService = lngSvc;
 
             PrevRegistration = null;
+
+            ((App)Application.Current).ServicesRestarted += SVCUserInfoViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void SVCUserInfoViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
         }
 
         /// <summary>

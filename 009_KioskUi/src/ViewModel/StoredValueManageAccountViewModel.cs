@@ -225,6 +225,20 @@ namespace Kiosk.Ui.ViewModel
             AddCashCommand = new RelayCommand(AddCash);
             ViewLoadedCommand = new RelayCommand(ViewLoaded);
             ViewUnloadedCommand = new RelayCommand(ViewUnloaded);
+
+            ((App)Application.Current).ServicesRestarted += StoredValueManageAccountViewModel_ServicesRestarted;
+        }
+
+        /// <summary>
+        /// Swaps in the services the application holds after a restart; the view's next load
+        /// hooks their events.
+        /// </summary>
+        private void StoredValueManageAccountViewModel_ServicesRestarted(object sender, EventArgs e)
+        {
+            this.sessionService = ((App)Application.Current).SessionService;
+            this.deviceService = ((App)Application.Current).DeviceService;
+            this.creditHandlerService = ((App)Application.Current).CreditHandlerService;
+            this.fingerprintService = ((App)Application.Current).FingerprintService;
         }
 
         #endregion Public Constructors
