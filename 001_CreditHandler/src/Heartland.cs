@@ -819,7 +819,10 @@ namespace CreditHandler
                     }
 
                     transaction.TransactionId = response.Ver10.Header.GatewayTxnId.ToString();
-                    transaction.SaveSalesToDB();
+                    if (transaction.Status == CreditHandlerTransactionStatus.OPENAUTH)
+                    {
+                        transaction.SaveSalesToDB();
+                    }
                     transaction.SaveToDb();
                 }
             }
