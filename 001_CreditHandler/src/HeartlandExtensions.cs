@@ -42,9 +42,11 @@ namespace CreditHandler
                         credential = (HeartlandCredential)serializer.Deserialize(reader);
                     }
                     // Saving happens before the rename, so a failed read leaves the file in place
-                    // for the next start. Save's return value is ignored, though, so a database
-                    // failure still lets the file be renamed.
-                    Save(credential, configuration);
+                    // for the next start. A database failure also leaves the file in place.
+                    if (!Save(credential, configuration))
+                    {
+                        return credential;
+                    }
                     string backupFile = configFilePath + "/" + configFile + ".bak";   // Renaming the current file to a backup file
                     // FileInfo.MoveTo throws if the destination exists, so an older backup is
                     // removed first.
