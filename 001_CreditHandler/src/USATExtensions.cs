@@ -47,9 +47,12 @@ namespace CreditHandler
                     usatConfiguration.CardRegistrationWebsite = !String.IsNullOrEmpty(usatConfiguration.CardRegistrationWebsite) ? usatConfiguration.CardRegistrationWebsite.Replace("usatech", "cantaloupe") : usatConfiguration.CardRegistrationWebsite = "https://getmore.cantaloupe.com";
 
                     // Save reports failure by returning false and does not throw. A failed
-                    // database write still lets the file below be moved to .bak, and the imported
-                    // values then live only in the returned object.
-                    usatConfiguration.Save(configuration);
+                    // database write leaves the file in place, so a later call imports it again.
+                    if (!usatConfiguration.Save(configuration))
+                    {
+                        logger.Error("USAT credentials file could not be saved to the database; leaving file in place");
+                        return usatConfiguration;
+                    }
 
                     var backupPath = configFilePath + "/" + configFile + ".bak";
 
