@@ -169,6 +169,7 @@ namespace DeviceService.Devices
         {
             // The stacked handler is attached here and removed in Stop, so notes are reported only
             // between Start and Stop.
+            validator.OnStackedWithDocInfo -= Validator_OnStackedWithDocInfo;
             validator.OnStackedWithDocInfo += Validator_OnStackedWithDocInfo;
 
             // Open is skipped when already connected, so calling Start twice does not reopen the
