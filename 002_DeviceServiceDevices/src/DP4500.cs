@@ -137,17 +137,27 @@ namespace DeviceService.Devices
 
                         // Exclusive priority keeps other processes off the reader while it is
                         // held.
-                        reader.Open(Constants.CapturePriority.DP_PRIORITY_EXCLUSIVE); // Take exclusive acces of the reader
+                        try
+                        {
+                            reader.Open(Constants.CapturePriority.DP_PRIORITY_EXCLUSIVE); // Take exclusive acces of the reader
 
-                        // Picks the highest resolution the reader supports.
-                        var readerResolutions = reader.Capabilities.Resolutions.OrderByDescending(item => item).FirstOrDefault(); // Get the highest resolution
+                            // Picks the highest resolution the reader supports.
+                            var readerResolutions = reader.Capabilities.Resolutions.OrderByDescending(item => item).FirstOrDefault(); // Get the highest resolution
 
-                        // Begin the scanner on callback
-                        logger.Info($"Starting Fingerprint Reader: {reader.Description} @ Resolution(DPI): {readerResolutions}");
+                            // Begin the scanner on callback
+                            logger.Info($"Starting Fingerprint Reader: {reader.Description} @ Resolution(DPI): {readerResolutions}");
 
-                        reader.CaptureAsync(Constants.Formats.Fid.ISO, Constants.CaptureProcessing.DP_IMG_PROC_DEFAULT, readerResolutions);
-                        // If Open or CaptureAsync throws, reader stays set without a handler. The
-                        // next pass then only checks its status.
+                            reader.CaptureAsync(Constants.Formats.Fid.ISO, Constants.CaptureProcessing.DP_IMG_PROC_DEFAULT, readerResolutions);
+                        }
+                        catch
+                        {
+                            var failedReader = reader;
+                            reader = null;
+                            failedReader?.Dispose();
+                            throw;
+                        }
+                        // If Open or CaptureAsync throws, the reader is released and the next pass
+                        // opens it again.
                         reader.On_Captured += Reader_On_Captured;
                     }
                 }
@@ -192,7 +202,7 @@ namespace DeviceService.Devices
 
             if (reader != null)
             {
-                ret = reader.Status == null || reader.Status.Status != ReaderStatuses.DP_STATUS_READY;
+                ret = reader.Status != null && reader.Status.Status == ReaderStatuses.DP_STATUS_READY;
             }
 
             return ret;
