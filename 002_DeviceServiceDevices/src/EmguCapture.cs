@@ -93,6 +93,8 @@ namespace DeviceService.Devices
             // Status stays false until then.
             Task.Factory.StartNew(() =>
             {
+                try
+                {
                 var cameras = Devices.Camera.GetWebCameras();
 
                 if (cameras.Count > 0)
@@ -117,6 +119,17 @@ namespace DeviceService.Devices
                         var message = $"No cameras detected, please attach camera";
                         DeviceAlert?.Invoke(this, new DeviceAlertArgs("DeviceAlert", message));
                         logger.Error(message);
+                        alertSent = true;
+                    }
+                }
+                }
+                catch (Exception ex)
+                {
+                    var message = $"Camera - Error: failed to start camera: {ex.Message}";
+                    logger.Error(ex, message);
+                    if (!alertSent)
+                    {
+                        DeviceAlert?.Invoke(this, new DeviceAlertArgs("DeviceAlert", message));
                         alertSent = true;
                     }
                 }
