@@ -164,8 +164,16 @@ namespace DeviceService.Devices
                 {
                     logger.Info($"Ingenico iUC285 - Connnection went away, restarting");
                     this.Stop();
-                    this.Start();
-                    return;
+                    try
+                    {
+                        this.Start();
+                        return;
+                    }
+                    catch (Exception)
+                    {
+                        // Start has logged the failure; keep checking so the restart is tried again.
+                        cts = new CancellationTokenSource();
+                    }
                 }
                 else if (status == "00") //  PAD is offline - Wait for Connection Establishment command
                 {
@@ -201,6 +209,8 @@ namespace DeviceService.Devices
             catch (Exception e)
             {
                 logger.Error(e, "An unhandled exception has occurred while attempting to Start Ingenico iUC285");
+                // Rethrown after logging so the caller knows the device did not start.
+                throw;
             }
         }
 
