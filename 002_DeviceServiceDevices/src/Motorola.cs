@@ -177,11 +177,11 @@ namespace DeviceService.Devices
             {
                 SerialPort sp = (SerialPort)sender;
 
-                // BytesToRead is read twice. Bytes that arrive between the two reads stay in the
-                // buffer for the next event.
+                // BytesToRead is read once, to size the array. Bytes that arrive after that stay
+                // in the buffer for the next event.
                 byte[] sarr = new byte[sp.BytesToRead];
 
-                sp.Read(sarr, 0, sp.BytesToRead);
+                sp.Read(sarr, 0, sarr.Length);
 
                 // Remove trailing line feed
                 string scan = Encoding.ASCII.GetString(sarr).Replace("\r\n", string.Empty);
