@@ -158,17 +158,26 @@ namespace Kiosk.Configuration
 
                     config.MiddlewareUri = !string.IsNullOrEmpty(config.MiddlewareUri) ? config.MiddlewareUri.Replace("kiosk", "equipment-api").Replace("equipment-api-v1", "equipment-api") : config.MiddlewareUri = "https://equipment-api.example";
 
-                    // These three values are assigned without any condition, so whatever the file
-                    // held for them is replaced.
+                    // The port is assigned without any condition, so whatever the file held for it
+                    // is replaced. The passwords are filled only when the file left them empty.
                     config.UdpMessagePort = 5001;
 
-                    config.AdminPassword = "12345";
+                    if (string.IsNullOrEmpty(config.AdminPassword))
+                    {
+                        config.AdminPassword = "12345";
+                    }
 
-                    config.Password = "8700";
+                    if (string.IsNullOrEmpty(config.Password))
+                    {
+                        config.Password = "8700";
+                    }
 
                     // The imported values go to the database before the file is renamed. Once the
                     // file is gone, later starts skip this import and read only the database.
-                    config.Save();
+                    if (!config.Save())
+                    {
+                        return config;
+                    }
 
                     // FileInfo.MoveTo throws when the target already exists, so any earlier backup
                     // is deleted first.
@@ -485,7 +494,7 @@ namespace Kiosk.Configuration
 
         /// <summary>
         /// This returns false when either step throws inside this method. SaveToDB catches its own
-        /// errors and reports them through its return value, which this method does not check.
+        /// errors and reports them through its return value, which this method returns.
         /// </summary>
         public static bool Save(this KioskConfiguration config)
         {
@@ -497,9 +506,7 @@ namespace Kiosk.Configuration
                 // edits made to the properties would not be saved.
                 config.SetConfigProperties();
 
-                config.SaveToDB();
-
-                success = true;
+                success = config.SaveToDB();
             }
             catch (Exception ex)
             {

@@ -73,7 +73,8 @@ namespace Kiosk.Tests
             Assert.Equal(60, configuration.SessionTimeout);
             Assert.Equal(180, configuration.ScreenSaverTimeout);
             Assert.Equal("5001", Row("UdpMessage.Port").Value);
-            Assert.Equal("8700", Row("Password").Value);
+            Assert.Equal("1", Row("Password").Value);
+            Assert.Equal("12345", Row("AdminPassword").Value);
             Assert.Equal("https://equipment-api.example", Row("Middleware.MiddlewareUri").Value);
             Assert.False(File.Exists("Config/Kiosk.config"));
             Assert.True(File.Exists("Config/Kiosk.config.bak"));
