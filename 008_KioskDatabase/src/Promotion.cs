@@ -8,10 +8,10 @@ namespace Kiosk.Database
         #region Properties
         public int Id { get; set; }
         /// <summary>
-        /// The pattern is unanchored, but the validator anchors it, so only a value whose text is
-        /// exactly 1, 2, 3 or 4 passes; an undefined enum number fails validation.
+        /// Only a value whose number is 1, 2, 3 or 4 passes; an undefined enum number fails
+        /// validation.
         /// </summary>
-        [RegularExpression("1|2|3|4", ErrorMessage = "PromotionType must be 1, 2, 3 or 4")]
+        [Range(1, 4, ErrorMessage = "PromotionType must be 1, 2, 3 or 4")]
         public PromotionTypes PromotionType { get; set; }
         
         [MaxLength(255)]
