@@ -144,6 +144,14 @@ namespace Kiosk.Tests
             Session.ResetActivities();
             Assert.Null(account.Transaction);
             Assert.True(Session.IsIdle);
+
+            // A lookup still unanswered when the session ends: its late answer is let go.
+            Host.Stop();
+            Scanner.OnBarcodeScanned(AccountBarcode);
+            var late = Focused<iStoredValueActivity>().Transaction;
+            Session.ResetActivities();
+            late.Status = CreditHandlerTransactionStatus.SUCCESS;
+            Assert.Null(account.Transaction);
         }
 
         /// <summary>

@@ -349,6 +349,10 @@ namespace Kiosk.Ui.Activities
         public void Complete()
         {
             IsCompleted = true;
+            if (Transaction != null)
+            {
+                Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
+            }
             Transaction = null;
         }
 
