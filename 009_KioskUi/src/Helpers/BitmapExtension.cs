@@ -93,7 +93,10 @@ namespace Kiosk.Ui.Helpers
         {
             if (image1 == null || image2 == null) return false;
             // Compares the JPEG encodings, not the decoded pixels.
-            return ToBytes(image1).SequenceEqual(ToBytes(image2));
+            byte[] bytes1 = ToBytes(image1);
+            byte[] bytes2 = ToBytes(image2);
+            if (bytes1 == null || bytes2 == null) return false;
+            return bytes1.SequenceEqual(bytes2);
         }
     }
 }
