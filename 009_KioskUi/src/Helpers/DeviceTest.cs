@@ -120,11 +120,12 @@ namespace Kiosk.Ui.Helpers
             // if any test failed then set to failed
             if (Tests.Any(x => x.Status == TestStatus.FAILED))
             {
-                // Reached only when no test is untested. If none failed either, Status keeps its
-                // previous value.
+                // Reached only when no test is untested.
                 Status = TestStatus.FAILED;
                 return;
             }
+            // all tests done and none failed, so set to passed
+            Status = TestStatus.PASSED;
         }
 
         private void SetStatusColor(TestStatus status)
