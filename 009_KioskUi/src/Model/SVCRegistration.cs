@@ -408,7 +408,7 @@ namespace Kiosk.Ui.Model
                         // length alone.
                         if (string.IsNullOrEmpty(Password)) { invalidCount++; }
                         if (Password == PASSWORD_DEFAULT) { invalidCount++; }
-                        if (Password.Length < 8) { invalidCount++; }
+                        if (Password?.Length < 8) { invalidCount++; }
                         // Composition rules run only when the basic checks passed: upper and lower
                         // case plus a digit or non-word character. "Password" fails, "Passw0rd"
                         // passes.
