@@ -47,8 +47,8 @@ namespace Kiosk.Ui.ViewModel
         /// </summary>
         private List<Advertisement> advertisements;
         /// <summary>
-        /// Post-incremented on every banner shown; reset to zero only once it passes the count, so
-        /// it can reach advertisements.Count.
+        /// Post-incremented on every banner shown; reset to zero once it reaches
+        /// advertisements.Count.
         /// </summary>
         private int currentAdIndex;
         private iMiddlewareService middlewareService;
@@ -214,9 +214,8 @@ namespace Kiosk.Ui.ViewModel
         {
             if (advertisements.Any())
             {
-                // With three ads the index runs 0, 1, 2, 3 before the reset. At 3
-                // ElementAtOrDefault returns null, so one cycle in four shows the logo.
-                if (currentAdIndex > advertisements.Count)
+                // With three ads the index runs 0, 1, 2 and is reset when it reaches 3.
+                if (currentAdIndex >= advertisements.Count)
                 {
                     currentAdIndex = 0;
                 }
