@@ -469,10 +469,17 @@ namespace Kiosk.Ui.ViewModel
             MessengerInstance.Send(openMessage);
 
             // Clearing runs on the calling thread and blocks the UI until it finishes; if it
-            // throws, CloseProcessing is never sent.
-            using (var context = new EfDbContext())
+            // throws, the error is logged and CloseProcessing is still sent.
+            try
             {
-                context.ClearContent();
+                using (var context = new EfDbContext())
+                {
+                    context.ClearContent();
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "Clearing database content failed");
             }
 
             // An empty message with the "CloseProcessing" token closes the processing dialog once
