@@ -59,6 +59,7 @@ namespace Kiosk.Ui.ViewModel
             {
                 _deviceTests = value;
                 RaisePropertyChanged("DeviceTests");
+                CreateReport();
             }
         }
 
