@@ -48,7 +48,7 @@ namespace Kiosk.Ui.ViewModel
             // Star weights for the rows in order: image, title, description, dates. A zero weight
             // collapses its row. With a description and a start date, for example, the image gets
             // 4 of the 5.5 shares the other three rows use.
-            Double[] daGridLengths = { 4, (!Promo.ShowTitle ? 1 : 0), (!String.IsNullOrEmpty(Promo.Description) ? 1 : 0), (!Promo.StartDate.HasValue ? 0 : .5) };
+            Double[] daGridLengths = { 4, (Promo.ShowTitle ? 1 : 0), (!String.IsNullOrEmpty(Promo.Description) ? 1 : 0), (!Promo.StartDate.HasValue ? 0 : .5) };
             Style descriptorStyle = Application.Current.FindResource("DialogueTextBlock") as Style;
 
             PromoContent = new Grid();
