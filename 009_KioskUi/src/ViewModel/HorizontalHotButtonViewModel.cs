@@ -342,14 +342,16 @@ namespace Kiosk.Ui.ViewModel
 
         /// <summary>
         /// Swaps in the services the application holds after a restart. The ProductUpdate handler
-        /// stays attached to the previous middleware instance and is not moved to the new one.
+        /// is moved from the previous middleware instance to the new one.
         /// </summary>
         private void HorizontalHotButtonViewModel_ServicesRestarted(object sender, EventArgs e)
         {
+            this.MiddlewareService.ProductUpdate -= MiddlewareService_ProductUpdate;
             this.SessionService = ((App)Application.Current).SessionService;
             this.DeviceService = ((App)Application.Current).DeviceService;
             this.CreditHandlerService = ((App)Application.Current).CreditHandlerService;
             this.MiddlewareService = ((App)Application.Current).MiddlewareService;
+            this.MiddlewareService.ProductUpdate += MiddlewareService_ProductUpdate;
         }
 
         private void MiddlewareService_ProductUpdate(object sender, EventArgs e)
