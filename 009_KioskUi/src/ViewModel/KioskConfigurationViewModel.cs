@@ -333,7 +333,7 @@ namespace Kiosk.Ui.ViewModel
             {
                 // The reset is one-way. Switching from Nayax back to another client shows the
                 // field again, but the reader stays None until the user picks one.
-                config.MagneticStripeReader = Kiosk.Configuration.magneticStripeReaderTypes.None;
+                MagneticStripeReader = Kiosk.Configuration.magneticStripeReaderTypes.None;
                 MagneticStripeReaderVisibility = Visibility.Hidden;
             }
             else
