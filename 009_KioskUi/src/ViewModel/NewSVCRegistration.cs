@@ -424,7 +424,7 @@ namespace Kiosk.Ui.ViewModel
             switch(stepValue)
             {
                 case 1:
-                    errCount += Validate("CardNumber");
+                    errCount += Validate(CardNumberAuto != CARDNUMBER_DEFAULT_AUTO ? "CardNumberAuto" : "CardNumberFull");
                     errCount += Validate("CSV");
                     break;
                 case 2:
