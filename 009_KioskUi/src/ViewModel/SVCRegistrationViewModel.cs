@@ -631,9 +631,9 @@ namespace Kiosk.Ui.ViewModel
 
         private void SvcRegistrationActivity_CardSwiped(object sender, string e)
         {
-            // A null or empty swipe returns the screen to the start step and shows the
+            // A null, empty or malformed swipe returns the screen to the start step and shows the
             // invalid-card prompt with a line break inserted.
-            if(string.IsNullOrEmpty(e))
+            if(string.IsNullOrEmpty(e) || e.IndexOf(';') + 5 > e.Length || e.IndexOf('=') < 3)
             {
                 cardNumber = string.Empty;
                 Reset();
@@ -644,9 +644,8 @@ namespace Kiosk.Ui.ViewModel
             }
             else
             {
-                // The swipe must contain ';' followed by at least four characters, and '=' at
-                // position 3 or later; otherwise Substring throws. For ";1234...567=...", the
-                // prefix is "1234" and the last part is "567", the three characters before '='.
+                // The prefix is the four characters after ';' and the last part the three before
+                // '='. For ";1234...567=...", the prefix is "1234" and the last part is "567".
                 CardPrefix = e.Substring(e.IndexOf(';') + 1, 4);
                 CardLast4 = e.Substring(e.IndexOf('=') - 3, 3);
                 // The full number is built later, when CardNumberAuto loses focus, from the
