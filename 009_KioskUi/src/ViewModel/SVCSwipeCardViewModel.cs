@@ -143,12 +143,12 @@ namespace Kiosk.Ui.ViewModel
         }
 
         /// <summary>
-        /// e is the raw swipe data. An empty swipe leaves the user on this screen with an
-        /// invalid-card message.
+        /// e is the raw swipe data. An empty or malformed swipe leaves the user on this screen
+        /// with an invalid-card message.
         /// </summary>
         private void SvcRegistrationActivity_CardSwiped(object sender, string e)
         {
-            if (string.IsNullOrEmpty(e))
+            if (string.IsNullOrEmpty(e) || e.IndexOf(';') + 5 > e.Length || e.IndexOf('=') < 3)
             {
                 cardNumber = string.Empty;
                 // The localized text uses {0} as a line break.
@@ -158,8 +158,8 @@ namespace Kiosk.Ui.ViewModel
 
             SVCCardInfoViewModel parent = SimpleIoc.Default.GetInstance<SVCCardInfoViewModel>();
             // Takes the 4 characters right after the first ';' and the 3 characters just before
-            // the first '='. For ";1234567890=..." that gives "1234" and "890". The Substring
-            // calls throw if the data is shorter than this or if '=' appears before position 3.
+            // the first '='. For ";1234567890=..." that gives "1234" and "890". Data that is
+            // shorter than this or lacks '=' at position 3 or later is treated as an invalid card.
             parent.CardPrefix = e.Substring(e.IndexOf(';') + 1, 4);
             parent.CardLast3 = e.Substring(e.IndexOf('=') - 3, 3);
 
