@@ -306,7 +306,7 @@ namespace Kiosk.Ui.ViewModel
             // mock or not-ready reader, or when the card number starts with QUADPREFIX.
             if ((!(creditHandlerService.Client is CastlesPay) ) && (
                 device is MockCardReader || !device.Status() || //Only Castles CardReader can Add Credit
-                (TransactionDtoExtensions.GetStoredValueCardNumber(storedValueActivity.Transaction)).Substring(0, 6).Equals(QUADPREFIX)))
+                (storedValueActivity != null && (TransactionDtoExtensions.GetStoredValueCardNumber(storedValueActivity.Transaction)).Substring(0, 6).Equals(QUADPREFIX))))
             {
                 AddCreditRow = Visibility.Hidden;
             } else
@@ -317,7 +317,7 @@ namespace Kiosk.Ui.ViewModel
             // Promo codes are hidden when the handler has none, or for cards with the QUADPREFIX
             // prefix.
             if (!creditHandlerService.HasPromotionCodes() || 
-                (TransactionDtoExtensions.GetStoredValueCardNumber(storedValueActivity.Transaction)).Substring(0, 6).Equals(QUADPREFIX))
+                (storedValueActivity != null && (TransactionDtoExtensions.GetStoredValueCardNumber(storedValueActivity.Transaction)).Substring(0, 6).Equals(QUADPREFIX)))
             {
                 RedeemPromoCodesRow = Visibility.Hidden;
             }
