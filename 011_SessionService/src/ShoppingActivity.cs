@@ -214,7 +214,7 @@ namespace SessionService
             if (product.TempLock)
             {
                 var alert = $"ShoppingActivity ProductTempLocked - Temperature Lock detected on {product.Name} ({product.Area}), cannot add to cart.";
-                sessionService.ActivityDetected("ProductTempLocked", alert);
+                sessionService.ActivityAlert("ProductTempLocked", alert);
                 logger.Error(alert);
                 this.shoppingCartService.RemoveAllItem(product);
                 return;
