@@ -25,7 +25,7 @@ namespace SessionService
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private TransactionDto transaction;
         private TransactionDto infoTransaction;
-        private List<Bill> bills;
+        private List<Bill> bills = new List<Bill>();
         private iSessionService sessionService;
         private iDeviceService deviceService;
         private iCreditHandlerService creditHandler;
