@@ -65,7 +65,7 @@ namespace SessionService
             sessionService.ActivityDetected(this, "StoredValueRedeemPromoActivity - Attempting to start Promo Redemption");
             // SetInfoTransaction must be called before Redeem. Complete clears it, so it has to be
             // set again for each redemption.
-            if (this.infoTransaction.StoredValueInfo != null)
+            if (this.infoTransaction?.StoredValueInfo != null)
             {
                 transaction = new TransactionDto() { TransactionType = TransactionType.RedeemPromo };
                 // Subscribes before submitting so that a status change made during
@@ -118,6 +118,10 @@ namespace SessionService
         public void Complete()
         {
             this.IsCompleted = true;
+            if (this.transaction != null)
+            {
+                this.transaction.PropertyChanged -= Transaction_PropertyChanged;
+            }
             this.transaction = null;
             this.infoTransaction = null;
         }
