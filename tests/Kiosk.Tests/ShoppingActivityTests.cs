@@ -79,7 +79,7 @@ namespace Kiosk.Tests
             Assert.Contains(Detected, x => x.Contains("Invalid Barcode Scanned 999"));
 
             Scanner.OnBarcodeScanned("222");
-            Assert.Contains(Detected, x => x.Contains("ProductTempLocked") && x.Contains("Milk"));
+            Assert.Contains(Alerts, x => x.Subject == "ProductTempLocked" && x.Body.Contains("Milk"));
             Assert.DoesNotContain(Cart.GetShoppingCart(), x => x.Product.Code == "M");
 
             // A product locked once in the cart is taken out at its next scan.

@@ -265,7 +265,7 @@ namespace Kiosk.Ui.Activities
             {
                 var logMessage = $"ShoppingActivity ProductTempLocked - Temperature Lock detected on {product.Name} ({product.Area}), cannot add to cart.";
 
-                sessionService.ActivityDetected("ProductTempLocked", logMessage);
+                sessionService.ActivityAlert("ProductTempLocked", logMessage);
                 logger.Error(logMessage);
                 // A locked product is also taken out of the cart where it already is, not just
                 // refused.
