@@ -86,9 +86,7 @@ namespace Kiosk.Ui.Activities
         {
             sessionService.ActivityDetected(this, "StoredValueRedeemPromoActivity - Attempting to start Promo Redemption");
 
-            // Throws if SetInfoTransaction was never called, since infoTransaction itself is not
-            // null-checked.
-            if (infoTransaction.StoredValueInfo != null)
+            if (infoTransaction?.StoredValueInfo != null)
             {
                 transaction = new TransactionDto()
                 {
@@ -146,6 +144,10 @@ namespace Kiosk.Ui.Activities
         public void Complete()
         {
             IsCompleted = true;
+            if (transaction != null)
+            {
+                transaction.PropertyChanged -= Transaction_PropertyChanged;
+            }
             transaction = null;
             infoTransaction = null;
         }
