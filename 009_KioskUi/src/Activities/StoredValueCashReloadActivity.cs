@@ -231,6 +231,10 @@ namespace Kiosk.Ui.Activities
             bills?.Where(x => x.TransactionId == "0").ToList().ForEach(x => x.TransactionId = transaction.Id.ToString());
             // SaveBillsToDB runs after the transactions are cleared. It reads only the bills list,
             // which is cleared afterwards.
+            if (transaction != null)
+            {
+                transaction.PropertyChanged -= this.Transaction_PropertyChanged;
+            }
             transaction = null;
             infoTransaction = null;
             SaveBillsToDB();

@@ -264,6 +264,10 @@ namespace Kiosk.Ui.Activities
             IsCompleted = true;
             infoTransaction = null;
             reloadAmount = 0;
+            if (Transaction != null)
+            {
+                Transaction.PropertyChanged -= this.Transaction_PropertyChanged;
+            }
             Transaction = null;
 
         }

@@ -244,6 +244,11 @@ namespace Kiosk.Ui.Activities
 		{
 			IsCompleted = true;
 			infoTransaction = null;
+			if (transaction != null)
+			{
+				transaction.PropertyChanged -= Transaction_Registration_PropertyChanged;
+				transaction.PropertyChanged -= Transaction_Unregister_PropertyChanged;
+			}
 			transaction = null;
 			enrollment = null;
 		}
