@@ -1,7 +1,7 @@
 // Stand-in for the servers the kiosk talks to (see ServerHost): run as
 //   KioskServers <port> [file.json]
 // with what the stand-ins hold in file.json (see ServerHost.Load and sample.json, which matches
-// the settings 009_KioskUi/Config/Configuration.xml ships for port 8090), and point the kiosk's
+// the settings Kiosk.Ui/Config/Configuration.xml ships for port 8090), and point the kiosk's
 // server settings at http://127.0.0.1:<port>/...
 using System;
 using System.Threading;
