@@ -62,16 +62,13 @@ namespace Kiosk.Ui.ViewModel
             }
         }
 
-        /// <summary>
-        /// The field name says left, but it backs RightMenu.
-        /// </summary>
-        private UserControl _leftMenu;
+        private UserControl _rightMenu;
         public UserControl RightMenu
         {
-            get { return _leftMenu; }
+            get { return _rightMenu; }
             set
             {
-                _leftMenu = value;
+                _rightMenu = value;
                 this.RaisePropertyChanged();
             }
         }
