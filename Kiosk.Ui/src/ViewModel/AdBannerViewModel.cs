@@ -310,28 +310,28 @@ namespace Kiosk.Ui.ViewModel
                 // Opacity runs from 0 when there are ads to fade between. With none, both
                 // animations stay at 1, so the logo is never hidden.
                 var startLocation = advertisements.Count > 0 ? 0.0 : 1.0; //if there are no advertisements, then the start location is 1.  
-                // Despite its name, this animation raises opacity from startLocation to full over
+                // This animation raises opacity from startLocation to full over
                 // two seconds.
-                DoubleAnimation fadeOut = new DoubleAnimation { From = startLocation, To = 1.0, Duration = new Duration(duration) };
+                DoubleAnimation fadeIn = new DoubleAnimation { From = startLocation, To = 1.0, Duration = new Duration(duration) };
                 // Lowers opacity back to startLocation; its BeginTime of 30 seconds makes one
                 // cycle last 32 seconds.
-                DoubleAnimation fadeIn = new DoubleAnimation { From = 1.0, To = startLocation, Duration = new Duration(duration) };
-                //start the fade in after a MAX_DISPLAY_TIME.
-                fadeIn.BeginTime = TimeSpan.FromSeconds(MAX_DISPLAY_TIME);
-
-                //fade out
-                Storyboard.SetTarget(fadeOut, AdBannerContent);
-                Storyboard.SetTargetProperty(fadeOut, new PropertyPath(UIElement.OpacityProperty));
-                story.Children.Add(fadeOut);
-                // The first Begin runs the storyboard with only the fade-up in it; the second
-                // Begin below restarts it with both animations, so the fade-up plays from the
-                // start again.
-                story.Begin((FrameworkElement)AdBannerContent);
+                DoubleAnimation fadeOut = new DoubleAnimation { From = 1.0, To = startLocation, Duration = new Duration(duration) };
+                //start the fade out after a MAX_DISPLAY_TIME.
+                fadeOut.BeginTime = TimeSpan.FromSeconds(MAX_DISPLAY_TIME);
 
                 //fade in
                 Storyboard.SetTarget(fadeIn, AdBannerContent);
                 Storyboard.SetTargetProperty(fadeIn, new PropertyPath(UIElement.OpacityProperty));
                 story.Children.Add(fadeIn);
+                // The first Begin runs the storyboard with only the fade-up in it; the second
+                // Begin below restarts it with both animations, so the fade-up plays from the
+                // start again.
+                story.Begin((FrameworkElement)AdBannerContent);
+
+                //fade out
+                Storyboard.SetTarget(fadeOut, AdBannerContent);
+                Storyboard.SetTargetProperty(fadeOut, new PropertyPath(UIElement.OpacityProperty));
+                story.Children.Add(fadeOut);
                 // Completed fires once after the fade-down ends, about 32 seconds after Begin, and
                 // that starts the five-second delay to the next banner.
                 story.Completed += Story_Completed;
