@@ -663,7 +663,6 @@ namespace CreditHandler
                 }
                 request.Ver10.Transaction = transaction;
 
-                var xistreamWriter = request.ToXml();
                 // A new WCF client is built for every message; if GetClient returned null, this
                 // line throws to the caller.
                 var response = client.DoTransaction(request);
