@@ -118,15 +118,15 @@ namespace SessionService
 
         private void BillValidator_BillInserted(object sender, BillValidatorEventArgs e)
         {
-            sessionService.ActivityDetected(this, $"StoredValueCashReloadActivity BillInserted - Denomination:{((decimal)e.Denomination):c}");
+            sessionService.ActivityDetected(this, $"StoredValueCashReloadActivity BillInserted - Denomination:{e.Denomination:c}");
             
             // For example, inserting $5 and then $10 gives a ReloadAmount of 15 and raises the
             // balance copy by 15.
-            transaction.ReloadAmount += (decimal)e.Denomination;
-            transaction.StoredValueInfo.Balance += (decimal)e.Denomination;
+            transaction.ReloadAmount += e.Denomination;
+            transaction.StoredValueInfo.Balance += e.Denomination;
             // Each bill is first tagged with the local transaction Id. On approval this is
             // replaced by TransactionId.
-            bills.Add(new Bill { Denomination = (decimal)e.Denomination, AcceptedDate = DateTime.Now , TransactionId = transaction.Id.ToString()});
+            bills.Add(new Bill { Denomination = e.Denomination, AcceptedDate = DateTime.Now , TransactionId = transaction.Id.ToString()});
             canSubmit = true;
             BillInserted?.Invoke(this, transaction);
         }

@@ -221,7 +221,7 @@ namespace Kiosk.Ui.Activities
             bills.Add(
                 new Bill()
                 {
-                    Denomination = (decimal)e.Denomination,
+                    Denomination = e.Denomination,
                     AcceptedDate = DateTime.Now,
                     TransactionId = Transaction.TransactionId
                 }

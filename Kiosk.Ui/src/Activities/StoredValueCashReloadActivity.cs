@@ -127,11 +127,11 @@ namespace Kiosk.Ui.Activities
             sessionService.ActivityDetected(this, GetType().Name + " BillInserted - Denomination:" + e.Denomination.ToString("c"));
             // Each bill adds to both the reload amount and the displayed balance. For example, a
             // 12.50 balance plus a 20 bill shows 32.50 with a ReloadAmount of 20.
-            transaction.ReloadAmount = transaction.ReloadAmount + (decimal)e.Denomination;
-            transaction.StoredValueInfo.Balance += (decimal)e.Denomination;
+            transaction.ReloadAmount = transaction.ReloadAmount + e.Denomination;
+            transaction.StoredValueInfo.Balance += e.Denomination;
             bills.Add(new Bill()
             {
-                Denomination = (decimal)e.Denomination,
+                Denomination = e.Denomination,
                 AcceptedDate = DateTime.Now,
                 TransactionId = transaction.Id.ToString()
             });
