@@ -91,7 +91,7 @@ namespace DeviceService.Devices
                         CommSet.interface_id = 1; //RS232
                         CommSet.rs232_config.ComPort = serialPort;
                         CommSet.rs232_config.BaudRate = DefaultBaudRate;
-                        CommSet.rs232_config.DataBits = 8;
+                        CommSet.rs232_config.DataBits = DefaultDataBits;
                         CommSet.rs232_config.Parity = 0;
                         CommSet.rs232_config.StopBits = 1;
                         CommSet.rs232_config.FlowControl = 0;
