@@ -254,8 +254,8 @@ namespace Kiosk.Ui.ViewModel {
             _barcodeScanner = _deviceService.GetDevice<iBarcodeScanner>();
             _barcodeScanner.BarcodeScanned += Bcs_BarcodeScanned;
 
-            _shoppingCartService.ShoppingCartMaxAmountExceeded += CreditHandlerService_ShoppingCartMaxAmountExceeded;
-            _shoppingCartService.ShoppingCartMaxQuantityExceeded += CreditHandlerService_ShoppingCartMaxQuantityExceeded;
+            _shoppingCartService.ShoppingCartMaxAmountExceeded += ShoppingCartService_ShoppingCartMaxAmountExceeded;
+            _shoppingCartService.ShoppingCartMaxQuantityExceeded += ShoppingCartService_ShoppingCartMaxQuantityExceeded;
 
             _fingerprintScanner = _deviceService.GetDevice<iFingerprintScanner>();
             _fingerprintScanner.FingerprintScanned += FingerprintScanner_FingerprintScanned;
@@ -290,8 +290,8 @@ namespace Kiosk.Ui.ViewModel {
 
             _barcodeScanner.BarcodeScanned -= Bcs_BarcodeScanned;
 
-            _shoppingCartService.ShoppingCartMaxAmountExceeded -= CreditHandlerService_ShoppingCartMaxAmountExceeded;
-            _shoppingCartService.ShoppingCartMaxQuantityExceeded -= CreditHandlerService_ShoppingCartMaxQuantityExceeded;
+            _shoppingCartService.ShoppingCartMaxAmountExceeded -= ShoppingCartService_ShoppingCartMaxAmountExceeded;
+            _shoppingCartService.ShoppingCartMaxQuantityExceeded -= ShoppingCartService_ShoppingCartMaxQuantityExceeded;
 
             _fingerprintScanner.FingerprintScanned -= FingerprintScanner_FingerprintScanned;
 
@@ -301,7 +301,7 @@ namespace Kiosk.Ui.ViewModel {
             MessengerInstance.Unregister<NotificationMessage<OperatorMenuMessage>>(this, OnToggleOpMenu);
         }
 
-        private void CreditHandlerService_ShoppingCartMaxAmountExceeded(object sender, string e) {
+        private void ShoppingCartService_ShoppingCartMaxAmountExceeded(object sender, string e) {
             Application.Current.Dispatcher.Invoke(new Action(() => {
                 DialogMessageViewModel dialogMessageViewModel = SimpleIoc.Default.GetInstance<DialogMessageViewModel>();
                 decimal shoppingCartMaxAmount = _configurationService.GetValue(SettingNames.SHOPPINGCART_MAXAMOUNT, 0m);
@@ -315,7 +315,7 @@ namespace Kiosk.Ui.ViewModel {
             }));
         }
 
-        private void CreditHandlerService_ShoppingCartMaxQuantityExceeded(object sender, string e) {
+        private void ShoppingCartService_ShoppingCartMaxQuantityExceeded(object sender, string e) {
             Application.Current.Dispatcher.Invoke(new Action(() => {
                 DialogMessageViewModel dialogMessageViewModel = SimpleIoc.Default.GetInstance<DialogMessageViewModel>();
                 int shoppingCartMaxQuantity = _configurationService.GetValue(SettingNames.SHOPPINGCART_MAXQUANTITY, 0);
