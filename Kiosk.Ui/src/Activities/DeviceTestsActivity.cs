@@ -76,8 +76,8 @@ namespace Kiosk.Ui.Activities
 
             sensorBoard = deviceService.GetDevice<iSensorBoard>();
             doorSwitch = deviceService.GetDevice<iDoorSwitch>();
-            doorSwitch.DoorClosed += SensorBoard_DoorClosed;
-            doorSwitch.DoorOpened += SensorBoard_DoorOpened;
+            doorSwitch.DoorClosed += DoorSwitch_DoorClosed;
+            doorSwitch.DoorOpened += DoorSwitch_DoorOpened;
 
             fingerprintScanner = deviceService?.GetDevice<iFingerprintScanner>();
             fingerprintScanner.FingerprintScanned += FingerprintScanner_FingerprintScanned;
@@ -97,8 +97,8 @@ namespace Kiosk.Ui.Activities
             magneticStripeReader.CardRead -= MagneticStripeReader_MagstripeScanned;
             billValidator.BillInserted -= BillValidator_BillInserted;
             billValidator.DisableAcceptance();
-            doorSwitch.DoorClosed -= SensorBoard_DoorClosed;
-            doorSwitch.DoorOpened -= SensorBoard_DoorOpened;
+            doorSwitch.DoorClosed -= DoorSwitch_DoorClosed;
+            doorSwitch.DoorOpened -= DoorSwitch_DoorOpened;
             fingerprintScanner.FingerprintScanned -= FingerprintScanner_FingerprintScanned;
 
             // undo the MSR fallback setting upon exiting this activity
@@ -175,13 +175,13 @@ namespace Kiosk.Ui.Activities
             TestPerformed?.Invoke(this, new DeviceTestResult { DeviceType = typeof(iCardReader), Results = resultSet.ToArray() });
         }
 
-        private void SensorBoard_DoorOpened(object sender, EventArgs e)
+        private void DoorSwitch_DoorOpened(object sender, EventArgs e)
         {
             doorOpen = true;
             ReadSensorBoard();
         }
 
-        private void SensorBoard_DoorClosed(object sender, EventArgs e)
+        private void DoorSwitch_DoorClosed(object sender, EventArgs e)
         {
             doorOpen = false;
             ReadSensorBoard();

@@ -77,8 +77,8 @@ namespace Kiosk.Ui.ViewModel {
 
     private void ViewLoaded() {
       checkoutActivity = sessionService.GetActivity<iCheckoutActivity>(true);
-      checkoutActivity.CheckoutSuccess += ShoppingActivity_CheckoutSuccess;
-      checkoutActivity.CheckoutFailed += ShoppingActivity_CheckoutFailed;
+      checkoutActivity.CheckoutSuccess += CheckoutActivity_CheckoutSuccess;
+      checkoutActivity.CheckoutFailed += CheckoutActivity_CheckoutFailed;
 
       MessengerInstance.Register<NotificationMessage<DialogTimeoutMessage>>(this, DialogTimedOut);
 
@@ -98,15 +98,15 @@ namespace Kiosk.Ui.ViewModel {
 
     private void ViewUnloaded() {
       MessengerInstance.Unregister<NotificationMessage<DialogTimeoutMessage>>(this, DialogTimedOut);
-      checkoutActivity.CheckoutFailed -= ShoppingActivity_CheckoutFailed;
-      checkoutActivity.CheckoutSuccess -= ShoppingActivity_CheckoutSuccess;
+      checkoutActivity.CheckoutFailed -= CheckoutActivity_CheckoutFailed;
+      checkoutActivity.CheckoutSuccess -= CheckoutActivity_CheckoutSuccess;
     }
 
     /// <summary>
     /// Activity events may be raised off the UI thread, so the dialog messages are sent through the
     /// dispatcher.
     /// </summary>
-    private void ShoppingActivity_CheckoutFailed(object sender, TransactionDto e) {
+    private void CheckoutActivity_CheckoutFailed(object sender, TransactionDto e) {
       System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
         MessengerInstance.Send(new NotificationMessage<DialogWindowMessage>(
           new DialogWindowMessage()
@@ -116,7 +116,7 @@ namespace Kiosk.Ui.ViewModel {
       }));
     }
 
-    private void ShoppingActivity_CheckoutSuccess(object sender, TransactionDto e) {
+    private void CheckoutActivity_CheckoutSuccess(object sender, TransactionDto e) {
       System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
         // The success view model is filled in before the message so that it already has the
         // transaction when its dialog opens.

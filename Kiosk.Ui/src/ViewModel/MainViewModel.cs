@@ -248,8 +248,8 @@ namespace Kiosk.Ui.ViewModel {
             // from the same instances, so the handlers added here and removed there must stay
             // paired.
             _doorSwitch = _deviceService.GetDevice<iDoorSwitch>();
-            _doorSwitch.DoorClosed += SensorBoard_DoorClosed;
-            _doorSwitch.DoorOpened += SensorBoard_DoorOpened;
+            _doorSwitch.DoorClosed += DoorSwitch_DoorClosed;
+            _doorSwitch.DoorOpened += DoorSwitch_DoorOpened;
 
             _barcodeScanner = _deviceService.GetDevice<iBarcodeScanner>();
             _barcodeScanner.BarcodeScanned += Bcs_BarcodeScanned;
@@ -285,8 +285,8 @@ namespace Kiosk.Ui.ViewModel {
 
             _dialogTimer.Elapsed -= DialogTimer_Elapsed;
 
-            _doorSwitch.DoorClosed -= SensorBoard_DoorClosed;
-            _doorSwitch.DoorOpened -= SensorBoard_DoorOpened;
+            _doorSwitch.DoorClosed -= DoorSwitch_DoorClosed;
+            _doorSwitch.DoorOpened -= DoorSwitch_DoorOpened;
 
             _barcodeScanner.BarcodeScanned -= Bcs_BarcodeScanned;
 
@@ -727,7 +727,7 @@ namespace Kiosk.Ui.ViewModel {
         /// Opening the door drops any dialog and brings up the operator menu. It is left alone if
         /// the operator menu or the device tests are already showing.
         /// </summary>
-        private void SensorBoard_DoorOpened(object sender, EventArgs e) {
+        private void DoorSwitch_DoorOpened(object sender, EventArgs e) {
             CloseDialog();
 
             if (CurrentView is not OperatorMenuControl && CurrentView is not AdminDeviceTestsControl) {
@@ -739,7 +739,7 @@ namespace Kiosk.Ui.ViewModel {
         /// Closing the door returns to the main menu only from the operator menu; other screens
         /// such as the device tests are kept.
         /// </summary>
-        private void SensorBoard_DoorClosed(object sender, EventArgs e) {
+        private void DoorSwitch_DoorClosed(object sender, EventArgs e) {
             if (CurrentView is OperatorMenuControl) {
                 Application.Current.Dispatcher.Invoke(new Action(() => { SwitchView(CurrentMainMenu.GetType()); }));
             }
