@@ -161,7 +161,13 @@ namespace CreditHandler
                     Token = transaction.Token,
                     TransactionId = transaction.TransactionId,
                     TransactionId2 = transaction.TransactionId2,
-                    Offline = transaction.Offline
+                    Offline = transaction.Offline,
+                    ReloadTransactionId = transaction.ReloadTransactionId,
+                    TransactionDate = transaction.TransactionDate,
+                    TransactionData = transaction.TransactionData,
+                    TransactionResult = transaction.TransactionResult,
+                    InsufficientFunds = transaction.InsufficientFunds,
+                    LastAttempt = transaction.LastAttempt
                 };
 
                 using (XmlReader q = XmlReader.Create(new StringReader(transaction.SaleData)))

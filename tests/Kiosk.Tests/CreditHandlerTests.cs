@@ -84,7 +84,7 @@ namespace Kiosk.Tests
             }
 
             var stale = Seed(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 5m, Barcode = Barcode, TransactionDate = DateTime.Now.AddDays(-8) }, CreditHandlerTransactionStatus.SUBMITTED);
-            var reload = Seed(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 10m, Barcode = Barcode }, CreditHandlerTransactionStatus.PROCESSING);
+            var reload = Seed(new TransactionDto { TransactionType = TransactionType.RELOAD, TransactionMethod = TransactionMethod.CASH, ReloadAmount = 10m, Barcode = Barcode, TransactionDate = DateTime.Now.AddDays(-1) }, CreditHandlerTransactionStatus.PROCESSING);
             var reversal = Seed(new TransactionDto { TransactionType = TransactionType.REVERSAL, TransactionMethod = TransactionMethod.CARD, TransactionId = "1700000000", Sale = NewSale() }, CreditHandlerTransactionStatus.SUBMITTED);
             var purchase = Seed(new TransactionDto { TransactionType = TransactionType.AUTH_PURCHASE, Sale = NewSale() }, CreditHandlerTransactionStatus.PROCESSING);
 
@@ -93,6 +93,8 @@ namespace Kiosk.Tests
             Assert.Equal("FAILURE", Row(stale.Id).Status);
             Assert.True(WaitFor(() => Row(reload.Id).Status == "SUCCESS" && Row(reversal.Id).Status == "SUCCESS"));
             Assert.True(Row(reload.Id).Offline);
+            // A recovered row keeps its own date when it is saved again.
+            Assert.True(Row(reload.Id).TransactionDate < DateTime.Now.AddHours(-1));
             // Purchases are recovered only with OfflineSales on.
             Assert.Equal("PROCESSING", Row(purchase.Id).Status);
             using (var db = new EfDbContext())
