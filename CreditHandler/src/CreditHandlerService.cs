@@ -578,7 +578,11 @@ namespace CreditHandler
                         }
                     }
 
-                    var pendingTransactions = GetPendingTransactions();
+                    List<TransactionDto> pendingTransactions;
+                    lock (transactions)
+                    {
+                        pendingTransactions = GetPendingTransactions();
+                    }
 
                     if (pendingTransactions.Any())
                     {
