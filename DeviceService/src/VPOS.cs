@@ -84,8 +84,8 @@ namespace DeviceService.Devices
             // logged.
             if (timedOut)
             {
-                nayaxOnReady.Set();
                 timedOut = false;
+                nayaxOnReady.Set();
             }
         }
 
