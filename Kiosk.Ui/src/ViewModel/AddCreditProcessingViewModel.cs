@@ -98,16 +98,16 @@ namespace Kiosk.Ui.ViewModel
         {
             
             MessengerInstance.Register<NotificationMessage<DialogTimeoutMessage>>(this, DialogueTimedOut);
+            displayReceiptTimeout = config.GetValue(ConfigurationService.SettingNames.DISPLAYRECEIPTTIMEOUT, 5);
+            // Values below 5, including 0 or negative settings, become 5, so the receipt shows for
+            // at least 5000 ms.
+            displayReceiptTimeout = displayReceiptTimeout >= 5 ? displayReceiptTimeout : 5;
             storedValueCreditReloadActivity = sessionService.GetActivity<iStoredValueCreditReloadActivity>(true);
             storedValueCreditReloadActivity.CreditReloadSuccess += StoredValueCreditReloadActivity_CreditReloadSuccess;
             storedValueCreditReloadActivity.CreditReloadFailure += StoredValueCreditReloadActivity_CreditReloadFailure;
             // Handlers are attached before Reload so that a result raised during the call is not
             // missed.
             storedValueCreditReloadActivity.Reload();
-            displayReceiptTimeout = config.GetValue(ConfigurationService.SettingNames.DISPLAYRECEIPTTIMEOUT, 5);
-            // Values below 5, including 0 or negative settings, become 5, so the receipt shows for
-            // at least 5000 ms.
-            displayReceiptTimeout = displayReceiptTimeout >= 5 ? displayReceiptTimeout : 5;
             ProcessingCreditText = languageService.GetValueToUpper("PROCESSING_CREDIT_TRANSACTION");
         }
 
