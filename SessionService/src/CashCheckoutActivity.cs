@@ -149,12 +149,10 @@ namespace SessionService
 
         public void Checkout()
         {
-            // Credit and total are read before Unfocus disables the validator. A bill inserted
-            // after this read is not in availableCredit.
+            // Acceptance stops here so no bill can arrive while credit is read and settled.
+            Unfocus();
             decimal availableCredit = this.UCBMonitorService.Credit;
             decimal cartTotal = shoppingCartService.GetShoppingCart().GetShoppingCartTotal(configuration).Total;
-            // Acceptance stops here so no bill can arrive while credit is being settled.
-            Unfocus();
 
             // Configuration to make cash payments just zero out the amount,
             // so that zero change is given in any cash transactions

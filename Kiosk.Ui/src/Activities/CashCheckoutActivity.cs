@@ -286,13 +286,13 @@ namespace Kiosk.Ui.Activities
         /// </summary>
         public void Checkout()
         {
-            decimal credit = this.UCBMonitorService.Credit;
-            // Credit and total are both read before Unfocus, and the credit read here is what gets
-            // settled. For example, credit of 20.00 against a total of 13.50 gives 6.50 further
-            // down.
-            decimal shoppingCartTotal = shoppingCartService.GetShoppingCart().GetShoppingCartTotal(configurationService).Total;
-
             Unfocus();
+
+            decimal credit = this.UCBMonitorService.Credit;
+            // Credit and total are both read after Unfocus, so no bill can arrive after the read,
+            // and the credit read here is what gets settled. For example, credit of 20.00 against
+            // a total of 13.50 gives 6.50 further down.
+            decimal shoppingCartTotal = shoppingCartService.GetShoppingCart().GetShoppingCartTotal(configurationService).Total;
 
             // When the zero-change setting is on, all credit is cleared regardless of the total.
             // Otherwise any excess over the total is left as credit: inserting 20.00 against a
